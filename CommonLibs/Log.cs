@@ -1,0 +1,24 @@
+using System;
+using System.IO;
+
+namespace CommonLibs
+{
+    /// <summary>
+    /// The program's log file, in its data folder.
+    /// </summary>
+    public static class Log
+    {
+        private static readonly object _lock = new object();
+
+        public static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FENMETRA", "ZALRINIX", "ZALRINIX.log");
+
+        public static void Write(string message)
+        {
+            lock (_lock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
+            }
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Data.Sqlite;
+
+namespace Database
+{
+    /// <summary>
+    /// The program's database: one SQLite file in its data folder, its tables created when missing.
+    /// </summary>
+    public partial class SecureSQLite3Interface
+    {
+        private static readonly SecureSQLite3Interface _instance = new SecureSQLite3Interface();
+
+        private readonly object _lock = new object();
+
+        private SqliteConnection _connection = null;
+
+        private const string _schema =
+            "CREATE TABLE IF NOT EXISTS WorklistTable (Id INTEGER PRIMARY KEY AUTOINCREMENT, Type INTEGER, ScheduleTime DATETIME, " +
+            "AccessNum TEXT, StudyUId TEXT, StudyDescription TEXT, Physician TEXT, PatientId TEXT, FirstName TEXT, LastName TEXT, " +
+            "Birthday DATETIME, Age INTEGER, Gender INTEGER, Race INTEGER, Weight REAL, Height REAL, AgeUnit INTEGER, " +
+            "Smoke INTEGER DEFAULT 0, Pacemaker INTEGER DEFAULT 0, Department TEXT, RoomNum TEXT);";
+
+        private SecureSQLite3Interface()
+        { }
+
+        public static SecureSQLite3Interface GetInstance()
+        {
+            return _instance;
+        }
+
+        public static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FENMETRA", "ZALRINIX", "ZALRINIX.db");
+
+        /// <summary>
+        /// Runs a statement with its values as parameters, on the open database (opened and its tables made on first use).
+        /// </summary>
+        private T Run<T>(string sql, Func<SqliteCommand, T> action, params (string Name, object Value)[] values)
+        {
+            lock (_lock)
+            {
+                if (_connection == null)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                    _connection = new SqliteConnection($"Data Source={FilePath}");
+                    _connection.Open();
+                    using (var create = new SqliteCommand(_schema, _connection))
+                    {
+                        create.ExecuteNonQuery();
+                    }
+                }
+                using (var command = new SqliteCommand(sql, _connection))
+                {
+                    foreach (var value in values)
+                    {
+                        command.Parameters.AddWithValue(value.Name, value.Value ?? DBNull.Value);
+                    }
+                    return action(command);
+                }
+            }
+        }
+
+        private int Execute(string sql, params (string, object)[] values)
+        {
+            return Run(sql, c => c.ExecuteNonQuery(), values);
+        }
+
+        public void Close()
+        {
+            lock (_lock)
+            {
+                _connection?.Dispose();
+                _connection = null;
+                SqliteConnection.ClearAllPools();
+            }
+        }
+
+        private static (string, object)[] WorklistValues(Worklist w)
+        {
+            return new (string, object)[]
+            {
+                ("@Type", (int)w.Type), ("@ScheduleTime", w.ScheduleTime), ("@AccessNum", w.AccessNum), ("@StudyUId", w.StudyUId),
+                ("@StudyDescription", w.StudyDescription), ("@Physician", w.Physician), ("@PatientId", w.PatientId),
+                ("@FirstName", w.FirstName), ("@LastName", w.LastName), ("@Birthday", w.Birthday), ("@Age", w.Age),
+                ("@Gender", (int)w.Gender), ("@Race", (int)w.Race), ("@Weight", w.Weight), ("@Height", w.Height), ("@AgeUnit", (int)w.AgeUnit),
+            };
+        }
+
+        public bool CreateRecord(Worklist worklist)
+        {
+            return Execute("INSERT INTO WorklistTable (Type, ScheduleTime, AccessNum, StudyUId, StudyDescription, Physician, PatientId, FirstName, " +
+                "LastName, Birthday, Age, Gender, Race, Weight, Height, AgeUnit) VALUES (@Type, @ScheduleTime, @AccessNum, @StudyUId, @StudyDescription, " +
+                "@Physician, @PatientId, @FirstName, @LastName, @Birthday, @Age, @Gender, @Race, @Weight, @Height, @AgeUnit)", WorklistValues(worklist)) > 0;
+        }
+
+        /// <summary>
+        /// Replaces the orders of the same patient and study kind with the given one.
+        /// </summary>
+        public bool UpdateRecord(Worklist worklist)
+        {
+            return Execute("UPDATE WorklistTable SET ScheduleTime=@ScheduleTime, AccessNum=@AccessNum, StudyUId=@StudyUId, " +
+                "StudyDescription=@StudyDescription, Physician=@Physician, FirstName=@FirstName, LastName=@LastName, Birthday=@Birthday, Age=@Age, " +
+                "Gender=@Gender, Race=@Race, Weight=@Weight, Height=@Height, AgeUnit=@AgeUnit WHERE PatientId=@PatientId AND Type=@Type",
+                WorklistValues(worklist)) > 0;
+        }
+
+        /// <summary>
+        /// Deletes the orders of each patient and study kind that are scheduled up to the given time.
+        /// </summary>
+        public bool DeleteRecords(List<Worklist> worklists)
+        {
+            int count = 0;
+            foreach (var w in worklists)
+            {
+                count += Execute("DELETE FROM WorklistTable WHERE PatientId=@PatientId AND Type=@Type AND ScheduleTime<=@ScheduleTime",
+                    ("@PatientId", w.PatientId), ("@Type", (int)w.Type), ("@ScheduleTime", w.ScheduleTime));
+            }
+            return count > 0;
+        }
+    }
+}

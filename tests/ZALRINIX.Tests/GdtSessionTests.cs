@@ -1,0 +1,109 @@
+using System.IO;
+using System.Threading.Tasks;
+using CommonLibs;
+using GDT;
+using Xunit;
+
+namespace ZALRINIX.Tests
+{
+    public class GdtSessionTests
+    {
+        private static void Drop(string folder, string name, string recordType, string test = "EKG01")
+        {
+            string[] fields = { "8000" + recordType, "8315EKG1", "8316PRAX", "921802.10", "30004711", "3101Muster", "3102Max",
+                "310304051970", "31101", "3622180", "362380", "8402" + test };
+            var text = string.Concat(System.Array.ConvertAll(fields, f => $"{f.Length + 5:D3}{f}\r\n"));
+            File.WriteAllText(Path.Combine(folder, "tmp_" + name), text);
+            File.Move(Path.Combine(folder, "tmp_" + name), Path.Combine(folder, name));
+        }
+
+        private static GdtSession Session(string folder, bool auto)
+        {
+            var session = GdtSession.GetInstance();
+            session.AutoMode = auto;
+            session.RemoteId = "PRAX";
+            session.DeviceId = "EKG1";
+            session.SharedFolder = folder;
+            session.DateFormat = DateFormatEnum.DDMMYYYY;
+            session.CycleTime = 100;
+            return session;
+        }
+
+        [Fact]
+        public async Task OrderFileBecomesWorklistAndCancelRemovesIt()
+        {
+            var folder = TestEnvironment.NewFolder();
+            var session = Session(folder, true);
+            int updates = 0;
+            GdtSession.GdtWorklistUpdateCallback counter = () => updates++;
+            session.Updated += counter;
+            try
+            {
+                Assert.True(await session.Open("user", "secret"));
+                Drop(folder, "EKG1PRAX.012", "6302");
+                Assert.True(TestEnvironment.WaitFor(() => !File.Exists(Path.Combine(folder, "EKG1PRAX.012")) && updates == 1));
+
+                var rows = TestEnvironment.Rows("SELECT * FROM WorklistTable WHERE PatientId='4711'");
+                var row = Assert.Single(rows);
+                Assert.Equal("Max", row["FirstName"]);
+                Assert.Equal("Muster", row["LastName"]);
+                Assert.StartsWith("1970-05-04", (string)row["Birthday"]);
+                Assert.Equal((long)GenderEnum.Male, row["Gender"]);
+                Assert.Equal(180.0, row["Height"]);
+                Assert.Equal(80.0, row["Weight"]);
+                Assert.Equal("12", row["AccessNum"]);
+                Assert.Equal((long)StudyEnum.ECG, row["Type"]);
+
+                // another device's file and another test are left alone or dropped
+                Drop(folder, "EKG1PRAX.013", "6302", "LZBD01");
+                Assert.True(TestEnvironment.WaitFor(() => !File.Exists(Path.Combine(folder, "EKG1PRAX.013"))));
+                Assert.Equal(1, updates);
+
+                Drop(folder, "EKG1PRAX.014", "6303");
+                Assert.True(TestEnvironment.WaitFor(() => updates == 2));
+                Assert.Empty(TestEnvironment.Rows("SELECT * FROM WorklistTable WHERE PatientId='4711'"));
+            }
+            finally
+            {
+                session.Updated -= counter;
+                await session.Close();
+            }
+            Assert.False(session.IsWorking);
+        }
+
+        [Fact]
+        public async Task ClientModeFetchesOnlyOnGetRecordAndReopens()
+        {
+            var session = Session(TestEnvironment.NewFolder(), false);
+            Assert.True(await session.Open("user", "secret"));
+            await session.Close();
+
+            var folder = TestEnvironment.NewFolder();
+            session.SharedFolder = folder;
+            Assert.True(await session.Open("user", "secret"));
+            try
+            {
+                Drop(folder, "EKG1PRAX.021", "6302");
+                await Task.Delay(500);
+                Assert.True(File.Exists(Path.Combine(folder, "EKG1PRAX.021")));
+
+                Assert.True(await session.GetRecord());
+                Assert.False(File.Exists(Path.Combine(folder, "EKG1PRAX.021")));
+                Assert.Single(TestEnvironment.Rows("SELECT * FROM WorklistTable WHERE PatientId='4711' AND AccessNum='21'"));
+            }
+            finally
+            {
+                await session.Close();
+                Database.SecureSQLite3Interface.GetInstance().DeleteRecords(new() { new() { PatientId = "4711", Type = StudyEnum.ECG, ScheduleTime = System.DateTime.Now } });
+            }
+        }
+
+        [Fact]
+        public async Task OpenRefusesMissingFolder()
+        {
+            var session = Session(Path.Combine(TestEnvironment.Root, "missing"), true);
+            Assert.False(await session.Open("user", "secret"));
+            Assert.False(session.IsWorking);
+        }
+    }
+}

@@ -15,11 +15,11 @@ namespace CommonLibs
     /// </summary>
     public enum StudyEnum
     {
-        Resting = 0,
-        LongTerm = 1,
+        Resting = 1,
+        LongTerm = 2,
         Longterm = LongTerm,
         Long = LongTerm,
-        ECG = 2,
+        ECG = 3,
         EKG = ECG,
         WORKLIST = ECG,
     }
@@ -66,5 +66,205 @@ namespace CommonLibs
         _StudyStatusInit = COMPLETED,
         ABORTED = 1,
         CANCELLED = 2,
+    }
+}
+
+namespace CommonLibs
+{
+    /// <summary>
+    /// Length of a recording; the index order is the record time list's (10 s, 1, 3, 5 min).
+    /// </summary>
+    public enum RecordPeriodEnum
+    {
+        Q10Sec = 0,
+        NORMAL = Q10Sec,
+        None = Q10Sec,
+        _RecordPeriodInit = Q10Sec,
+        Q1Min = 1,
+        Q3Min = 2,
+        Q5Min = 3,
+        Q10Min = 4,
+        Period10m = Q10Min,
+        LONGTERM = Q10Min,
+        Longterm2 = Q10Min,
+        Q20Min = 5,
+        Q30Min = 6,
+        Period30s = 7,
+    }
+
+    public enum SmokeEnum
+    {
+        Nonsmoke = 0,
+        No = Nonsmoke,
+        Smoker = 1,
+    }
+
+    public enum SpeciesEnum
+    {
+        Dog = 0,
+        Cat = 1,
+        Horse = 2,
+    }
+
+    public enum NeuteredEnum
+    {
+    }
+
+    public enum PetBodyTypeEnum
+    {
+    }
+
+    public enum BreedsEnum
+    {
+    }
+
+    public enum HeightEnum
+    {
+    }
+
+    public enum WeightEnum
+    {
+    }
+
+    public enum UserRoleEnum
+    {
+        Admin = 0,
+        Administrator = Admin,
+        ADMIN = Admin,
+        Doctor = 1,
+        User = 2,
+    }
+
+    /// <summary>
+    /// Baseline filter, in the order of the filter setting (Off, 0.05, 0.15, 0.5 Hz); raw data is taken with it off.
+    /// </summary>
+    public enum DspBaseFilterEnum
+    {
+        Off = 0,
+        F_operation = Off,
+        Hz0_05 = 1,
+        Hz0_15 = 2,
+        Hz0_5 = 3,
+    }
+
+    /// <summary>
+    /// AC (mains) notch filter: Off, 50 Hz, 60 Hz; raw data is taken with it off.
+    /// </summary>
+    public enum DspACFilterEnum
+    {
+        Off = 0,
+        A_operation = Off,
+        Hz50 = 1,
+        Hz60 = 2,
+    }
+
+    /// <summary>
+    /// Low-pass filter: 40, 100, 150, 250 Hz; raw data is taken at the widest band.
+    /// </summary>
+    public enum DspLowPassFilterEnum
+    {
+        Hz40 = 0,
+        Hz100 = 1,
+        Hz150 = 2,
+        Hz250 = 3,
+        R_operation = Hz250,
+    }
+
+    /// <summary>
+    /// Export file formats.
+    /// </summary>
+    public enum FileFormatEnum
+    {
+        HDD_DICOM = 0,
+        HDD_KOSMOS = 1,
+        HDD_MFER = 2,
+        HDD_XMLCLOUD = 3,
+    }
+
+    public enum DicomImageFormatEnum
+    {
+        Raw = 0,
+        Gsps = 1,
+    }
+}
+
+namespace CommonLibs
+{
+    /// <summary>
+    /// The button sets of the message window; the sets after Cancel answer Yes/No.
+    /// </summary>
+    public enum MessageWindowButton
+    {
+        OK,
+        OKCancel,
+        Cancel,
+        YesNo,
+        YesNoCancel,
+        Close,
+    }
+}
+
+namespace CommonLibs
+{
+    /// <summary>
+    /// Real-time arrhythmia codes of the human analysis; codes up to 1 are no finding (never stored), USR (15) is a user event.
+    /// </summary>
+    public enum ArrhythmiaEnum
+    {
+        PB = 2,
+        IRR = 3,
+        RST = 4,
+        BG = 5,
+        TRI = 6,
+        CPL = 7,
+        SHR = 8,
+        VTC = 9,
+        ACV = 10,
+        PVC = 11,
+        ASY = 12,
+        SVB = 13,
+        PM = 14,
+        USR = 15,
+    }
+
+    /// <summary>
+    /// Real-time arrhythmia codes of the vet analysis; codes up to 1 are no finding and 15 is kept for the user event.
+    /// </summary>
+    public enum ArrhythmiaEnumVet
+    {
+        IRG = 2,
+        BRA = 3,
+        TAC = 4,
+        PVC = 5,
+        RON = 6,
+        TRI = 7,
+        PB = 8,
+        BIG = 9,
+        CPL = 10,
+        SR = 11,
+        ACVP = 12,
+        SVB = 13,
+        VF = 14,
+        VT = 16,
+        ASY = 17,
+    }
+
+    /// <summary>
+    /// The file server setting's connections that open a session: 2 GDT, 4 EMR/HIS.
+    /// </summary>
+    public enum FileServerConn
+    {
+        GD3 = 2,
+        PEBC = 4,
+    }
+}
+
+namespace CommonLibs
+{
+    /// <summary>
+    /// Character set of the DICOM store, in the order of the PACS setting.
+    /// </summary>
+    public enum DicomCharsetEnum
+    {
     }
 }

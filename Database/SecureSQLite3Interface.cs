@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using CommonLibs;
 using Microsoft.Data.Sqlite;
 
 namespace Database
@@ -20,7 +21,9 @@ namespace Database
             "CREATE TABLE IF NOT EXISTS WorklistTable (Id INTEGER PRIMARY KEY AUTOINCREMENT, Type INTEGER, ScheduleTime DATETIME, " +
             "AccessNum TEXT, StudyUId TEXT, StudyDescription TEXT, Physician TEXT, PatientId TEXT, FirstName TEXT, LastName TEXT, " +
             "Birthday DATETIME, Age INTEGER, Gender INTEGER, Race INTEGER, Weight REAL, Height REAL, AgeUnit INTEGER, " +
-            "Smoke INTEGER DEFAULT 0, Pacemaker INTEGER DEFAULT 0, Department TEXT, RoomNum TEXT);";
+            "Smoke INTEGER DEFAULT 0, Pacemaker INTEGER DEFAULT 0, Department TEXT, RoomNum TEXT);" +
+            "CREATE TABLE IF NOT EXISTS StudyTable (Id INTEGER PRIMARY KEY AUTOINCREMENT, PatientKey INTEGER, Type INTEGER, Period INTEGER, " +
+            "RecordFile TEXT, RecordTime DATETIME, Status INTEGER, AccessNum TEXT, Physician TEXT, StudyDescription TEXT, StudyUId TEXT);";
 
         private SecureSQLite3Interface()
         { }
@@ -116,6 +119,89 @@ namespace Database
                     ("@PatientId", w.PatientId), ("@Type", (int)w.Type), ("@ScheduleTime", w.ScheduleTime));
             }
             return count > 0;
+        }
+
+        /// <summary>
+        /// Number of rows of a table, with the caller's WHERE clause when one is given.
+        /// </summary>
+        public int ReadRecordCountFrom(string table, string whereClause = null)
+        {
+            return Run($"SELECT COUNT(*) FROM {table} {whereClause}", c => Convert.ToInt32(c.ExecuteScalar()));
+        }
+
+        public bool CreateRecord(Study study)
+        {
+            return Execute("INSERT INTO StudyTable (PatientKey, Type, Period, RecordFile, RecordTime, Status, AccessNum, Physician, StudyDescription, StudyUId) " +
+                "VALUES (@PatientKey, @Type, @Period, @RecordFile, @RecordTime, @Status, @AccessNum, @Physician, @StudyDescription, @StudyUId)",
+                ("@PatientKey", study.PatientKey), ("@Type", (int)study.Type), ("@Period", (int)study.Period), ("@RecordFile", study.RecordFile),
+                ("@RecordTime", study.RecordTime), ("@Status", study.Status), ("@AccessNum", study.AccessNum), ("@Physician", study.Physician),
+                ("@StudyDescription", study.StudyDescription), ("@StudyUId", study.StudyUId)) > 0;
+        }
+
+        public void DeleteRecord(List<Study> studies)
+        {
+            foreach (var study in studies)
+            {
+                Execute("DELETE FROM StudyTable WHERE Id=@Id", ("@Id", study.Id));
+            }
+        }
+
+        /// <summary>
+        /// All studies, the oldest recording first.
+        /// </summary>
+        public IEnumerable<Study> ReadOldestStudy()
+        {
+            return ReadStudies("");
+        }
+
+        private List<Study> ReadStudies(string condition, params (string, object)[] values)
+        {
+            return Run($"SELECT * FROM StudyTable {condition} ORDER BY RecordTime, Id", c =>
+            {
+                var studies = new List<Study>();
+                using (var reader = c.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        studies.Add(new Study
+                        {
+                            Id = reader.GetInt32(reader.GetOrdinal("Id")),
+                            PatientKey = reader.GetInt32(reader.GetOrdinal("PatientKey")),
+                            Type = (StudyEnum)reader.GetInt32(reader.GetOrdinal("Type")),
+                            Period = (RecordPeriodEnum)reader.GetInt32(reader.GetOrdinal("Period")),
+                            RecordFile = reader["RecordFile"] as string,
+                            RecordTime = reader.GetDateTime(reader.GetOrdinal("RecordTime")),
+                            Status = reader.GetInt32(reader.GetOrdinal("Status")),
+                            AccessNum = reader["AccessNum"] as string,
+                            Physician = reader["Physician"] as string,
+                            StudyDescription = reader["StudyDescription"] as string,
+                            StudyUId = reader["StudyUId"] as string,
+                        });
+                    }
+                }
+                return studies;
+            }, values);
+        }
+
+        /// <summary>
+        /// The study files of a patient, oldest first, with their times in the given date format.
+        /// </summary>
+        public StudyCollection ReadStudyCollection(int patientKey, DateFormatEnum dateFormat)
+        {
+            var collection = new StudyCollection();
+            foreach (var study in ReadStudies("WHERE PatientKey=@PatientKey", ("@PatientKey", patientKey)))
+            {
+                collection.Add(new FileListItem
+                {
+                    Key = study.Id,
+                    AccessNumber = study.AccessNum,
+                    CreationTime = study.RecordTime,
+                    RecordTime = study.RecordTime.ToString(Utils.GetDateFormat(dateFormat) + " HH:mm:ss"),
+                    Period = study.Period,
+                    FileName = study.RecordFile,
+                });
+            }
+            return collection;
         }
     }
 }

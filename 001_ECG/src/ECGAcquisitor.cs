@@ -35,7 +35,7 @@ namespace ECG
         /// <summary>
         /// COM 포트
         /// </summary>
-        SerialPort _com = new SerialPort();
+        SerialPort _com = new SerialPort() { BaudRate = 115200, ReadTimeout = 100, WriteTimeout = 100 };
 
         /// <summary>
         /// 큐

@@ -98,8 +98,8 @@ namespace ECG
             // Only full records are written to the store, so anything read back is marked full.
             obj.IsFull = true;
 
-            // One pace flag per 20 samples, e.g. 500 samples give 25 flags.
-            obj.IsPaceDetected = new bool[obj.SampleCount / 20];
+            // The flag count comes first: one flag per 20 samples, e.g. 500 samples give 25 flags.
+            obj.IsPaceDetected = new bool[reader.ReadInt32()];
             byte[] raw = reader.ReadBytes(obj.IsPaceDetected.Length);
             Buffer.BlockCopy(raw, 0, obj.IsPaceDetected, 0, raw.Length);
 
@@ -168,17 +168,18 @@ namespace ECG
     /// </summary>
     public sealed class DataStoreFunctions : FunctionsBase<long, ECGWaveData, DataStoreInput, DataStoreOutput, Empty>
     {
-        public override void ConcurrentReader(ref long key, ref DataStoreInput a, ref ECGWaveData value, ref DataStoreOutput dst)
+        public override bool ConcurrentReader(ref long key, ref DataStoreInput a, ref ECGWaveData value, ref DataStoreOutput dst, ref ReadInfo readInfo)
         {
-            SingleReader(ref key, ref a, ref value, ref dst);
+            return SingleReader(ref key, ref a, ref value, ref dst, ref readInfo);
         }
 
         /// <summary>
         /// The output wraps the stored object itself and does not build a new ECGWaveData.
         /// </summary>
-        public override void SingleReader(ref long key, ref DataStoreInput a, ref ECGWaveData value, ref DataStoreOutput dst)
+        public override bool SingleReader(ref long key, ref DataStoreInput a, ref ECGWaveData value, ref DataStoreOutput dst, ref ReadInfo readInfo)
         {
             dst = new DataStoreOutput { data = value };
+            return true;
         }
     }
 
@@ -282,7 +283,7 @@ namespace ECG
 
             // The counter only advances when the upsert succeeds, so a failed write is retried
             // under the same key.
-            if (_session.Upsert(Interlocked.Read(ref _latestKey), wave) == Status.OK)
+            if (_session.Upsert(Interlocked.Read(ref _latestKey), wave).IsCompletedSuccessfully)
             {
                 {
                     long old = Interlocked.Read(ref _oldestKey);
@@ -321,7 +322,7 @@ namespace ECG
             // 가장 처음 데이터의 시간을 읽어옴
             (Status status, DataStoreOutput output) = _session.Read(_oldestKey + wavePick);
 
-            if (status == Status.NOTFOUND)
+            if (status.NotFound)
             {
                 return (status, new DateTime());
             }
@@ -353,7 +354,7 @@ namespace ECG
                 (Status status, DataStoreOutput read) = _session.Read(page);
 
                 // 데이터를 읽지 못했을 경우
-                if (status != Status.OK)
+                if (!status.Found)
                 {
                     // On a failed read the samples copied so far are returned, so the result can
                     // be shorter than count.
@@ -383,7 +384,7 @@ namespace ECG
                 }
             }
 
-            return (Status.OK, firstTime, waves);
+            return (Status.CreateFound(), firstTime, waves);
         }
 
         /// <summary>
@@ -396,7 +397,7 @@ namespace ECG
             List<ECGWaveData> dataList = new List<ECGWaveData>();
             (Status status, DataStoreOutput output) = _session.Read(_oldestKey);
 
-            if (status == Status.OK)
+            if (status.Found)
             {
                 TimeSpan timeSpan = time - output.data.TimeStamp;
 
@@ -418,7 +419,7 @@ namespace ECG
 
                         // Deleted or missing keys are filled with an invalid-data record, so the
                         // list keeps its length.
-                        dataList.Add((status == Status.OK) ? output.data : new ECGWaveInvalidData());
+                        dataList.Add((status.Found) ? output.data : new ECGWaveInvalidData());
                     }
                 }
             }
@@ -445,7 +446,7 @@ namespace ECG
                 (Status status, DataStoreOutput read) = _session.Read(page);
 
                 // 데이터를 읽지 못했을 경우
-                if (status != Status.OK)
+                if (!status.Found)
                 {
                     bool[] arr = new bool[doneCell];
 
@@ -489,7 +490,7 @@ namespace ECG
         {
             (Status status, DataStoreOutput output) = _session.Read(_oldestKey + startPoint / 500);
 
-            if (status == Status.NOTFOUND)
+            if (status.NotFound)
             {
                 // A SeqNo of -1 marks a record that was not found.
                 return (status, new DateTime(), -1);
@@ -508,7 +509,8 @@ namespace ECG
             long lastKey = Interlocked.Read(ref _latestKey) - 1;
             (Status status, DataStoreOutput output) = _session.Read(lastKey);
 
-            return output.data.TimeStamp;
+            // An empty store has no last record: its time is the earliest possible.
+            return status.Found ? output.data.TimeStamp : DateTime.MinValue;
         }
 
         public void Clear()

@@ -70,17 +70,18 @@ namespace ECG
         /// Both read paths hand back the stored value object itself, so a change to output.data
         /// changes it too.
         /// </summary>
-        public override void ConcurrentReader(ref long key, ref EventStoreInput a, ref ECGEventData value, ref EventStoreOutput dst)
+        public override bool ConcurrentReader(ref long key, ref EventStoreInput a, ref ECGEventData value, ref EventStoreOutput dst, ref ReadInfo readInfo)
         {
-            SingleReader(ref key, ref a, ref value, ref dst);
+            return SingleReader(ref key, ref a, ref value, ref dst, ref readInfo);
         }
 
-        public override void SingleReader(ref long key, ref EventStoreInput a, ref ECGEventData value, ref EventStoreOutput dst)
+        public override bool SingleReader(ref long key, ref EventStoreInput a, ref ECGEventData value, ref EventStoreOutput dst, ref ReadInfo readInfo)
         {
             dst = new EventStoreOutput
             {
                 data = value,
             };
+            return true;
         }
     }
 
@@ -233,7 +234,7 @@ namespace ECG
             // in the keys.
             var stat = _session.Upsert(Interlocked.Read(ref _latestKey), input);
 
-            if (stat == Status.OK)
+            if (stat.IsCompletedSuccessfully)
             {
                 Interlocked.Increment(ref _latestKey);
 
@@ -251,7 +252,7 @@ namespace ECG
             // sequence stay the same.
             var (stat, output) = _session.Read(key);
 
-            if (stat == Status.OK)
+            if (stat.Found)
             {
                 output.data.UserEvent = eventData;
 
@@ -263,7 +264,7 @@ namespace ECG
         {
             var (stat, _) = _session.Read(key);
 
-            if (stat == Status.OK)
+            if (stat.Found)
             {
                 _session.Delete(key);
             }
@@ -288,7 +289,7 @@ namespace ECG
                 {
                     var (stat, output) = _session.Read(i);
 
-                    if (stat == Status.OK)
+                    if (stat.Found)
                     {
                         if (output.data.TimeStamp < crtTime - upperSpan)
                         {
@@ -296,7 +297,7 @@ namespace ECG
 
                             // A failed delete stops the whole pass so the next write can try
                             // again.
-                            if (stat == Status.OK) continue;
+                            if (stat.IsCompletedSuccessfully) continue;
                             else return;
                         }
                         else
@@ -304,7 +305,7 @@ namespace ECG
                             _oldestKey = i;
                         }
                     }
-                    else if (stat == Status.ERROR)
+                    else if (stat.IsFaulted)
                     {
                         return;
                     }
@@ -330,7 +331,7 @@ namespace ECG
                 {
                     var (stat, output) = _session.Read(i);
 
-                    if (stat == Status.OK)
+                    if (stat.Found)
                     {
                         // Deleted or pruned keys do not read OK and are skipped.
                         if (startTime <= output.data.TimeStamp && output.data.TimeStamp <= finTime)
@@ -340,7 +341,7 @@ namespace ECG
                             list.Add(output.data);
                         }
                     }
-                    else if (stat == Status.ERROR)
+                    else if (stat.IsFaulted)
                     {
                         return;
                     }
@@ -366,7 +367,7 @@ namespace ECG
                 {
                     var (stat, output) = _session.Read(i);
 
-                    if (stat == Status.OK)
+                    if (stat.Found)
                     {
                         if (startSeqNo <= output.data.SeqNo && output.data.SeqNo < endSeqNo)
                         {
@@ -374,7 +375,7 @@ namespace ECG
                             list.Add(output.data);
                         }
                     }
-                    else if (stat == Status.ERROR)
+                    else if (stat.IsFaulted)
                     {
                         return;
                     }
@@ -399,7 +400,7 @@ namespace ECG
                 {
                     var (stat, output) = _session.Read(i);
 
-                    if (stat == Status.OK)
+                    if (stat.Found)
                     {
                         if (startTime <= output.data.TimeStamp && output.data.TimeStamp <= finTime)
                         {
@@ -409,7 +410,7 @@ namespace ECG
                             }
                         }
                     }
-                    else if (stat == Status.ERROR)
+                    else if (stat.IsFaulted)
                     {
                         return;
                     }
@@ -418,7 +419,7 @@ namespace ECG
         }
 
         /// <summary>
-        /// This is the only query that ignores Status.ERROR and goes on to the next key.
+        /// This is the only query that ignores a faulted status (IsFaulted) and goes on to the next key.
         /// </summary>
         public void GetEvents(Func<int, bool> predicate, DateTime from, DateTime to, out List<ECGEventLabel> list)
         {
@@ -430,7 +431,7 @@ namespace ECG
                 {
                     var (stat, output) = _session.Read(i);
 
-                    if (stat == Status.OK)
+                    if (stat.Found)
                     {
                         if (predicate(output.data.ArrythmiaEvent) && from <= output.data.TimeStamp && output.data.TimeStamp <= to)
                         {

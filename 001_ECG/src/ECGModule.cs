@@ -63,7 +63,14 @@ namespace ECG
                 // is picked again, unless demo mode is on.
                 ClearSelection();
 
+                // The stores are opened afresh, so a Load after Unload finds them usable again.
+                DStore.Reset();
+
+                EStore.Reset();
+
                 EStore.SetVetMode(isVet);
+
+                Dispatcher.SetVetAlgorithm(isVet);
 
                 // Handlers are connected before the timer starts, so no data is dispatched with
                 // nobody listening.

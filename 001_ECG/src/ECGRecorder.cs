@@ -237,7 +237,7 @@ namespace ECG
                 LPFilter = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
                 MuscleFilter = Properties.Settings.Default.filterMuscle == 1
             };
-            var filter = new DspFilter500Hz();
+            var filter = new DSP500();
             int c = 0;
             foreach (var item in waveList)
             {
@@ -404,7 +404,7 @@ namespace ECG
                 LPFilter = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
                 MuscleFilter = Properties.Settings.Default.filterMuscle == 1
             };
-            var filter = new DspFilter500Hz();
+            var filter = new DSP500();
             filter.SingleChannel(waveData, settings);
             return waveData;
         }

@@ -137,9 +137,9 @@ namespace ECG
         /// </summary>
         public void Merge(int invokeCount, bool paceDetected)
         {
-            // Maps the chunk's end position onto a 20-sample pace bin, e.g. invokeCount 7 with 500
-            // samples gives (40 % 500) / 20 = 2. On the last chunk the modulo wraps to bin 0.
-            int idx = ((invokeCount + 1) * 5 % SampleCount) / 20;
+            // Maps the chunk's start position onto a 20-sample pace bin, e.g. invokeCount 7 with
+            // 500 samples gives (35 % 500) / 20 = 1, the bin of samples 20 to 39.
+            int idx = (invokeCount * 5 % SampleCount) / 20;
 
             IsPaceDetected[idx] = paceDetected;
         }

@@ -91,8 +91,8 @@ namespace ECG.FileFormat
             _writer.WriteElementString("Weight", _patientInfo.Weight.ToString());
             _writer.WriteElementString("WeightUnit", "kg");
             _writer.WriteStartElement("Smoke");
-            // Only the Smoke value counts as "Yes"; every other value writes "No".
-            _writer.WriteElementString("Smoking", _patientInfo.Smoke == SmokeEnum.Smoke ? "Yes" : "No");
+            // Only the Smoker value counts as "Yes"; every other value writes "No".
+            _writer.WriteElementString("Smoking", _patientInfo.Smoke == SmokeEnum.Smoker ? "Yes" : "No");
             _writer.WriteEndElement();
             _writer.WriteElementString("Department", _patientInfo.Department);
             _writer.WriteElementString("RoomNumber", _patientInfo.RoomNum);

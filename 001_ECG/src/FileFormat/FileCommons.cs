@@ -212,11 +212,18 @@ namespace ECG.FileFormat
         }
 
         /// <summary>
-        /// This reads and rewrites the Patient section, so it applies to human files. StudyUId is
-        /// reset to empty.
+        /// This reads and rewrites the Pet section of a vet file and the Patient section of a
+        /// human file. StudyUId is reset to empty.
         /// </summary>
         public void UpdateDoctorComment(string comment)
         {
+            if (IsVet())
+            {
+                var pet = GetPetInfo();
+                pet.Comment = comment ?? "";
+                SetPetInfo(pet, null);
+                return;
+            }
             var info = GetPatientInfo();
             info.Comment = comment ?? "";
             SetPatientInfo(info, null);
@@ -686,8 +693,8 @@ namespace ECG.FileFormat
         }
 
         /// <summary>
-        /// Hospital, Doctor and Location are read in that order. A missing key stops there, and any
-        /// fields not yet read become empty strings.
+        /// Hospital, Doctor, Location and DeviceID are read in that order. A missing key stops
+        /// there, and any fields not yet read become empty strings.
         /// </summary>
         public HospitalInfo GetHospitalInfo()
         {
@@ -705,8 +712,8 @@ namespace ECG.FileFormat
                 jsonValue = (JsonElement)(dic["Location"]);
                 info.Location = jsonValue.GetString();
 
-                // DeviceID is always this fixed text and is never read from the header.
-                info.DeviceID = "P1xxxxxx";
+                jsonValue = (JsonElement)(dic["DeviceID"]);
+                info.DeviceID = jsonValue.GetString();
             }
             catch(Exception)
             {

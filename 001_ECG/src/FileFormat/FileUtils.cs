@@ -143,14 +143,14 @@ namespace ECG.FileFormat
                         resting.UpdateDoctorComment(comment);
                         // File.OpenWrite does not truncate, so if the new content is shorter than
                         // the old, trailing bytes of the old file remain.
-                        resting.WriteStream(File.OpenWrite(filePath), false);
+                        resting.WriteStream(File.OpenWrite(filePath), resting.IsVet());
                     }
                     else
                     {
                         var longterm = new LongtermFile();
                         longterm.ReadStream(fs);
                         longterm.UpdateDoctorComment(comment);
-                        longterm.WriteStream(File.OpenWrite(filePath), false);
+                        longterm.WriteStream(File.OpenWrite(filePath), longterm.IsVet());
                     }
                 }
             }
@@ -183,13 +183,13 @@ namespace ECG.FileFormat
                     // the setting must hold a valid member.
                     convertTo = (FileFormatEnum)Properties.Settings.Default.gdtFormat;
                     break;
-                case 3: // KOSMOS
+                case 3: // Web server (KOSMOS XML)
                     convertTo = FileFormatEnum.HDD_KOSMOS;
                     break;
-                case 4: // WEBEMR
+                case 4: // EMR/HIS
                     convertTo = (FileFormatEnum)Properties.Settings.Default.emrFormat;
                     break;
-                case 5: // XMLCLOUD
+                case 5: // OpenCardio IQ (XMLCLOUD)
                     convertTo = FileFormatEnum.HDD_XMLCLOUD;
                     break;
                 default: // FileServer
@@ -204,7 +204,7 @@ namespace ECG.FileFormat
             var failedConversion = 0; // 完全変換できないファイル数, 記録時間が最短(10秒)より長いファイルが対象
             foreach (var item in list)
             {
-                if (item.Period > StudyEndTimeEnum.S10)
+                if (item.Period > RecordPeriodEnum.Q10Sec)
                 {
                     // DICOM counts as lossy only with the GSPS image format; KOSMOS and MFER count
                     // for every long recording.
@@ -550,8 +550,8 @@ namespace ECG.FileFormat
                         {
                             resting.UpdatePetInfo(info);
                         }
-                        // Pet files are written with isPet set so the pet layout is kept.
-                        resting.WriteStream(File.OpenWrite(filePath), isPet: true);
+                        // Pet files are written with isVet set so the pet layout is kept.
+                        resting.WriteStream(File.OpenWrite(filePath), isVet: true);
                     }
                     else
                     {
@@ -565,7 +565,7 @@ namespace ECG.FileFormat
                         {
                             longterm.UpdatePetInfo(info);
                         }
-                        longterm.WriteStream(File.OpenWrite(filePath), isPet: true);
+                        longterm.WriteStream(File.OpenWrite(filePath), isVet: true);
                     }
                 }
             }
@@ -624,7 +624,7 @@ namespace ECG.FileFormat
         public static void ReanalysisFile(FileListItem item, PetInfo info, AnalysisSettings aSettings,
                                             FilterSettings fSettings, int longtermLead)
         {
-            // Pet overload: same order as the patient one, but the file is written with isPet set.
+            // Pet overload: same order as the patient one, but the file is written with isVet set.
             try
             {
                 using (var fs = File.OpenRead(item.FileName))
@@ -637,7 +637,7 @@ namespace ECG.FileFormat
                         resting.ReadStream(fs);
                         resting.UpdatePetInfo(info);
                         resting.Reanalysis(aSettings);
-                        resting.WriteStream(File.OpenWrite(item.FileName), isPet: true);
+                        resting.WriteStream(File.OpenWrite(item.FileName), isVet: true);
                     }
                     else
                     {
@@ -645,7 +645,7 @@ namespace ECG.FileFormat
                         longterm.ReadStream(fs);
                         longterm.UpdatePetInfo(info);
                         longterm.Reanalysis(fSettings, longtermLead);
-                        longterm.WriteStream(File.OpenWrite(item.FileName), isPet: true);
+                        longterm.WriteStream(File.OpenWrite(item.FileName), isVet: true);
                     }
                 }
             }

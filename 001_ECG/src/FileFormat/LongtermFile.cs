@@ -1,4 +1,4 @@
-using Crc32NET;
+using Force.Crc32;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -474,7 +474,7 @@ namespace ECG.FileFormat
 			int[] targetWave = new int[singleChannelLength];
 			Array.Copy(Wave, lead * singleChannelLength, targetWave, 0, singleChannelLength);
 
-			var filter = new ECG.BAL.DspFilter500Hz();
+			var filter = new ECG.BAL.DSP500();
 			filter.SingleChannel(targetWave, settings);
 
 			return targetWave;
@@ -494,7 +494,7 @@ namespace ECG.FileFormat
             }
 			Array.Copy(Wave, lead * singleChannelLength + pos, targetWave, 0, length);
 
-			var filter = new ECG.BAL.DspFilter500Hz();
+			var filter = new ECG.BAL.DSP500();
 			filter.SingleChannel(targetWave, settings);
 
 			return targetWave;

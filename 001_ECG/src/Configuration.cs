@@ -30,18 +30,24 @@ namespace ECG
             }
             catch (Exception e)
             {
-                var exception = e as JsonException;
-                {
-                    new MessageWindow
-                    {
-                        Topmost = true,
-                        Title = "ERROR",
-                        Image = MessageBoxImage.Error,
-                        Button = MessageWindowButton.OK,
-                        Message = String.Format("Path: {0}, Line: {1}", exception?.Path, exception?.LineNumber)
-                    }.Show();
-                }
+                ShowLoadError(e as JsonException);
             }
+        }
+
+        /// <summary>
+        /// The error window is built in its own method, so an import that succeeds never loads the
+        /// window classes.
+        /// </summary>
+        private static void ShowLoadError(JsonException exception)
+        {
+            new MessageWindow
+            {
+                Topmost = true,
+                Title = "ERROR",
+                Image = MessageBoxImage.Error,
+                Button = MessageWindowButton.OK,
+                Message = String.Format("Path: {0}, Line: {1}", exception?.Path, exception?.LineNumber)
+            }.Show();
         }
 
         /// <summary>

@@ -23,6 +23,7 @@ namespace ZALRINIX.Tests
             Root = Path.Combine(Path.GetTempPath(), "zalrinix-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
         }
 
         public static string NewFolder()

@@ -1,16 +1,18 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 
 namespace CommonLibs
 {
     /// <summary>
-    /// A periodic timer whose ticks never overlap: a tick that comes while the last one still runs is skipped.
+    /// A periodic timer on its own thread: ticks never overlap, and a late tick is made up at once, so the
+    /// average rate stays one tick per Interval.
     /// </summary>
     public class MultimediaTimer
     {
-        private Timer _timer = null;
+        private Thread _thread = null;
 
-        private int _running = 0;
+        private volatile bool _running = false;
 
         /// <summary>
         /// Period in milliseconds.
@@ -27,33 +29,35 @@ namespace CommonLibs
         public void Start()
         {
             Stop();
-            _timer = new Timer(Tick, null, Interval, Interval);
+            _running = true;
+            _thread = new Thread(Run) { IsBackground = true, Priority = ThreadPriority.Highest };
+            _thread.Start();
         }
 
         public void Stop()
         {
-            if (_timer != null)
+            _running = false;
+            if (_thread != null && _thread != Thread.CurrentThread)
             {
-                using (var done = new ManualResetEvent(false))
-                {
-                    _timer.Dispose(done);
-                    done.WaitOne();
-                }
-                _timer = null;
+                _thread.Join();
             }
+            _thread = null;
         }
 
-        private void Tick(object state)
+        private void Run()
         {
-            if (Interlocked.Exchange(ref _running, 1) == 0)
+            var clock = Stopwatch.StartNew();
+            long ticks = 0;
+            while (_running)
             {
-                try
+                long wait = ++ticks * Interval - clock.ElapsedMilliseconds;
+                if (wait > 0)
+                {
+                    Thread.Sleep((int)wait);
+                }
+                if (_running)
                 {
                     Elapsed?.Invoke(this, EventArgs.Empty);
-                }
-                finally
-                {
-                    Volatile.Write(ref _running, 0);
                 }
             }
         }

@@ -104,22 +104,31 @@ namespace ECG
                 var waitWnd = new ProgressWindow { Title = Properties.Resources.RECORD, Message = Properties.Resources.PLEASEWAIT};
                 waitWnd.Show();
 
-                string filename = Utils.GetStudyFilePath(_patientKey, _studyType);
-                // The study file is written before old files are removed and before the study is
-                // registered, so the free-space check sees the new file's size.
-                await MakeRecordFile(filename, isVet);
-                await RemoveOldFiles(filename);
-                MakeStudyRecord(filename);
-
-                // The booking is cleared only after the record exists; if any step throws, the
-                // booking stays set and the wait window stays open.
-                Interlocked.Exchange(ref _isBooked, 0);
+                await SaveRecord(isVet);
 
                 waitWnd.Close();
 
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Builds the booked study from the stored data: the study file, then room on the disk, then
+        /// the study record. It is apart from DoJob so that the recording needs no window.
+        /// </summary>
+        internal async Task SaveRecord(bool isVet)
+        {
+            string filename = Utils.GetStudyFilePath(_patientKey, _studyType);
+            // The study file is written before old files are removed and before the study is
+            // registered, so the free-space check sees the new file's size.
+            await MakeRecordFile(filename, isVet);
+            await RemoveOldFiles(filename);
+            MakeStudyRecord(filename);
+
+            // The booking is cleared only after the record exists; if any step throws, the
+            // booking stays set and the wait window stays open.
+            Interlocked.Exchange(ref _isBooked, 0);
         }
 
         private async Task RemoveOldFiles(string path)

@@ -93,7 +93,7 @@ namespace ECG
             return (RemovedPorts.Count > 0 || AddedPorts.Count > 0);
         }
 
-        private bool IsValidPort(string port)
+        internal bool IsValidPort(string port)
         {
             if (string.IsNullOrEmpty(port)) return false;
             using (SerialPort serialPort = new SerialPort

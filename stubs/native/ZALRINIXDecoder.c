@@ -10,19 +10,18 @@
  *
  * tZALRINIXStreamInfo, C# side (namespace ECG), must be exactly:
  *
- *   [StructLayout(LayoutKind.Sequential)]
+ *   [StructLayout(LayoutKind.Sequential, Pack = 1)]
  *   public struct tZALRINIXStreamInfo
  *   {
  *       [MarshalAs(UnmanagedType.ByValArray, SizeConst = 19)]
  *       public byte[] stream;   // offset  0, 19 bytes: payload after the 0x81 header (in)
  *       public byte flag1;      // offset 19, 1 byte  (out)
  *       public byte flag2;      // offset 20, 1 byte  (out)
- *                               // offset 21, 1 byte padding (ushort alignment)
  *       [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
- *       public ushort[] lead;   // offset 22, 8 x 2 bytes (out): 14-bit codes 0..16383,
- *                               //   offset binary (8192 = 0 uV, 1 code = 1 uV),
+ *       public UInt16[] lead;   // offset 21, 8 x 2 bytes, no padding (out): 14-bit codes
+ *                               //   0..16383, offset binary (8192 = 0 uV, 1 code = 1 uV),
  *                               //   order I, II, V1, V2, V3, V4, V5, V6
- *   }                           // size 38 bytes, alignment 2
+ *   }                           // size 37 bytes (Pack = 1)
  *
  * Packet (19 payload bytes after 0x81): the 16-byte plaintext
  *   P[0] = flag1, P[1] = flag2,
@@ -39,7 +38,7 @@
 #include <string.h>
 #include <stddef.h>
 
-typedef struct
+typedef struct __attribute__((packed))
 {
     uint8_t stream[19];
     uint8_t flag1;
@@ -49,8 +48,8 @@ typedef struct
 
 _Static_assert(offsetof(tZALRINIXStreamInfo, flag1) == 19, "flag1 offset");
 _Static_assert(offsetof(tZALRINIXStreamInfo, flag2) == 20, "flag2 offset");
-_Static_assert(offsetof(tZALRINIXStreamInfo, lead) == 22, "lead offset");
-_Static_assert(sizeof(tZALRINIXStreamInfo) == 38, "struct size");
+_Static_assert(offsetof(tZALRINIXStreamInfo, lead) == 21, "lead offset");
+_Static_assert(sizeof(tZALRINIXStreamInfo) == 37, "struct size");
 
 void ProcessZALRINIXStream(tZALRINIXStreamInfo *info)
 {
@@ -88,7 +87,8 @@ void ProcessZALRINIXStream(tZALRINIXStreamInfo *info)
         }
         for (int l = 0; l < 4; l++)
         {
-            info->lead[g * 4 + l] = (uint16_t)((v >> (42 - 14 * l)) & 0x3FFF);
+            uint16_t code = (uint16_t)((v >> (42 - 14 * l)) & 0x3FFF);
+            memcpy(&info->lead[g * 4 + l], &code, sizeof(code)); /* unaligned in the packed struct */
         }
     }
 }

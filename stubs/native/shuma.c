@@ -52,7 +52,8 @@
  *         10 Samp uV (<= 0), 11 Sdur ms, 12 QRSamp uV (peak to peak), 13 QRSdur ms, 14 Tamp uV,
  *         15 STamp uV (J point), 16 ST60amp uV (J+60 ms), 17 ST80amp uV (J+80 ms), 18 QTCint ms,
  *         19 Pon, 20 Poff, 21 QRSon, 22 QRSoff, 23 Toff (samples from Start; 0 when no P / T)
- *         Amplitudes are of the median beat against the 10 ms before QRS onset.
+ *         Amplitudes are of the median beat against its baseline (the flattest 10 ms in the
+ *         80 ms before QRS onset).
  *   @600  Int16 QRSon[66]    per beat, samples into the 10 s; first m used
  *   @732  Int16 QRSoff[66]
  *   @864  Int16 PBeatnum[66] P waves per beat (0 or 1)

@@ -47,14 +47,22 @@ namespace ZALRINIX.Tests
         [Fact]
         public void LiveAcquisitionFromModule()
         {
-            using var device = DeviceStandIn.Module("--hr 75 --version 3.7 --start-after 1");
+            using var device = DeviceStandIn.Module("--hr 75 --version 3.7 --start-after 1 --pace");
+            Settings.Default.waveCalFactor = 0;
             Load();
+            ECGModule.Dispatcher.IsEnabledPacemaker = true;
             Settings.Default.selectedPort = device.Port;
 
             Assert.True(TestEnvironment.WaitFor(() => _started && _qrs > 5 && Math.Abs(_heartRate - 75) <= 3, 30000), $"HR {_heartRate}, QRS {_qrs}, start {_started}");
             Assert.Equal("3.7", ECGModule.GetP1Version());
             Assert.Equal(0, _leadStatus);
             Assert.True(_waves > 100);
+
+            // The module flags a pace 25 samples before each R peak: the flag lands in that sample's 20-sample bin.
+            var second = ECGModule.DStore.GetWaveData(ECGModule.DStore.GetLastTimeStamp().AddSeconds(-3), 3).First(w => Array.IndexOf(w.Values[1], w.Values[1].Max()) >= 25);
+            int peak = Array.IndexOf(second.Values[1], second.Values[1].Max());
+            Assert.True(second.IsPaceDetected[(peak - 25) / 20]);
+            ECGModule.Dispatcher.IsEnabledPacemaker = false;
 
             using var leadOff = DeviceStandIn.Module("--lead-off 0x105");
             Settings.Default.selectedPort = leadOff.Port;

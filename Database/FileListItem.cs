@@ -29,7 +29,20 @@ namespace Database
     {
     }
 
-    public class StudyCollection : ObservableCollection<FileListItem>
+    /// <summary>
+    /// A study of one patient as the study list and the review page show it.
+    /// </summary>
+    public class StudyListItem
+    {
+        public int Id { get; set; }
+        public string RecordTime { get; set; }
+        public DateTime CreationTime { get; set; }
+        public RecordPeriodEnum Period { get; set; }
+        public string FileName { get; set; }
+        public bool IsChecked { get; set; }
+    }
+
+    public class StudyCollection : ObservableCollection<StudyListItem>
     {
     }
 }

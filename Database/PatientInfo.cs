@@ -32,6 +32,25 @@ namespace Database
         public DateTime RegisterDate { get; set; }
 
         /// <summary>
+        /// A copy of this patient.
+        /// </summary>
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        /// <summary>
+        /// Copies every value of this patient into the given one.
+        /// </summary>
+        public void CopyTo(PatientInfo target)
+        {
+            foreach (var property in typeof(PatientInfo).GetProperties())
+            {
+                property.SetValue(target, property.GetValue(this));
+            }
+        }
+
+        /// <summary>
         /// The age handed to the interpretation engine: whole years.
         /// </summary>
         public static ushort GetAgeLevelForShuma(int age, AgeEnum unit)

@@ -34,5 +34,24 @@ namespace Database
         public string Comment { get; set; }
         public string History { get; set; }
         public DateTime RegisterDate { get; set; }
+
+        /// <summary>
+        /// A copy of this pet.
+        /// </summary>
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        /// <summary>
+        /// Copies every value of this pet into the given one.
+        /// </summary>
+        public void CopyTo(PetInfo target)
+        {
+            foreach (var property in typeof(PetInfo).GetProperties())
+            {
+                property.SetValue(target, property.GetValue(this));
+            }
+        }
     }
 }

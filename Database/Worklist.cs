@@ -26,4 +26,27 @@ namespace Database
         public double Height { get; set; }
         public double Weight { get; set; }
     }
+
+    /// <summary>
+    /// An order for a pet's study, as the vet worklist's PACS query writes it.
+    /// </summary>
+    public class PetWorklist
+    {
+        public int Id { get; set; }
+        public StudyEnum Type { get; set; }
+        public DateTime ScheduleTime { get; set; }
+        public string AccessNum { get; set; }
+        public string StudyUId { get; set; }
+        public string StudyDescription { get; set; }
+        public string Physician { get; set; }
+        public string PetId { get; set; }
+        public string Name { get; set; }
+        public string Client { get; set; }
+        public DateTime Birthday { get; set; }
+        public int Age { get; set; }
+        public AgeEnum AgeUnit { get; set; }
+        public GenderEnum Gender { get; set; }
+        public double Height { get; set; }
+        public double Weight { get; set; }
+    }
 }

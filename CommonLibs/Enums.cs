@@ -24,11 +24,16 @@ namespace CommonLibs
         WORKLIST = ECG,
     }
 
+    /// <summary>
+    /// Unit of an age, in the order of the age unit combo.
+    /// </summary>
     public enum AgeEnum
     {
         Year = 0,
         YEAR = Year,
         Age = Year,
+        Week = 1,
+        Day = 2,
     }
 
     public enum GenderEnum
@@ -99,31 +104,53 @@ namespace CommonLibs
         Smoker = 1,
     }
 
+    /// <summary>
+    /// Species of a pet, in the order of the species combo (Unknown, Others, Canine, Feline).
+    /// </summary>
     public enum SpeciesEnum
     {
-        Dog = 0,
-        Cat = 1,
-        Horse = 2,
+        Unknown = 0,
+        Others = 1,
+        Dog = 2,
+        Cat = 3,
+        Horse = 4,
     }
 
     public enum NeuteredEnum
     {
+        Unknown = 0,
+        Yes = 1,
+        No = 2,
     }
 
     public enum PetBodyTypeEnum
     {
+        Unknown = 0,
+        Small = 1,
+        Medium = 2,
+        Large = 3,
     }
 
     public enum BreedsEnum
     {
     }
 
+    /// <summary>
+    /// Unit of heights (generalHeightUnit).
+    /// </summary>
     public enum HeightEnum
     {
+        Centimeter = 0,
+        Feet = 1,
     }
 
+    /// <summary>
+    /// Unit of weights (generalWeightUnit).
+    /// </summary>
     public enum WeightEnum
     {
+        Kilogram = 0,
+        Pound = 1,
     }
 
     public enum UserRoleEnum
@@ -133,6 +160,36 @@ namespace CommonLibs
         ADMIN = Admin,
         Doctor = 1,
         User = 2,
+        SuperUser = 3,
+        DEVELOPER = 4,
+        Technologist = 5,
+        ServiceEngineer = 6,
+        TechnicalEngineer = 7,
+        Chief = 8,
+        SubChief = 9,
+        Restricted1 = 10,
+        Restricted2 = 11,
+    }
+
+    /// <summary>
+    /// Parts of a person's name: DICOM names are written Family^Given.
+    /// </summary>
+    public enum NameEnum
+    {
+        Last = 0,
+        FAMILY = Last,
+        First = 1,
+        GIVEN = First,
+    }
+
+    /// <summary>
+    /// How long a new user account stays valid, in the order of the period combo.
+    /// </summary>
+    public enum ValidityPeriodEnum
+    {
+        Month3 = 0,
+        Month6 = 1,
+        Year1 = 2,
     }
 
     /// <summary>
@@ -250,12 +307,53 @@ namespace CommonLibs
     }
 
     /// <summary>
-    /// The file server setting's connections that open a session: 2 GDT, 4 EMR/HIS.
+    /// Why a study is sent: right after its recording (a failed one stays in the retry queue as a saved study, Status 11 to 20)
+    /// or on the user's request (Status 21 and up).
     /// </summary>
-    public enum FileServerConn
+    public enum StudySendTriggerEnum
     {
-        GD3 = 2,
-        PEBC = 4,
+        AutomaticAfterAcquisition = 1,
+        AUTO_TRIGGER = AutomaticAfterAcquisition,
+        AUTO_TRIGGER_KEY = AutomaticAfterAcquisition,
+        AutoKey = AutomaticAfterAcquisition,
+        QuickKey = AutomaticAfterAcquisition,
+        AUTO_DIRECTLY = AutomaticAfterAcquisition,
+        BATCH_AUTOEXPORT = AutomaticAfterAcquisition,
+        Manual = 2,
+        MANUAL = Manual,
+        SendByManual = Manual,
+        _StudyNoteAfterExport = Manual,
+    }
+
+    /// <summary>
+    /// The file server setting (fileServer): where studies are sent and worklists come from.
+    /// </summary>
+    public enum FileformatType
+    {
+        NO_SERVER = 0,
+        PACS_SERVER = 1,
+        GDT_SERVER = 2,
+        WEB_SERVER = 3,
+        EMR_HIS_SERVER = 4,
+        OPEN_CARDIO_IQ_SERVER = 5,
+    }
+
+    /// <summary>
+    /// The file export setting (fileExport): to the file server, or to the export folder in the export format.
+    /// </summary>
+    public enum DataTransferType
+    {
+        Export_Server = 0,
+        Export_USB = 1,
+    }
+
+    /// <summary>
+    /// Colour order of DICOM images (fileDicomRGB).
+    /// </summary>
+    public enum DicomColorFormat
+    {
+        COLOR_RGB = 0,
+        COLOR_BGR = 1,
     }
 }
 

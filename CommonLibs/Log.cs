@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace CommonLibs
 {
@@ -19,6 +21,24 @@ namespace CommonLibs
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                 File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
             }
+        }
+
+        /// <summary>
+        /// Copies the log file into the folder, unless cancelled first.
+        /// </summary>
+        public static Task ExportLog(string folder, CancellationToken token)
+        {
+            return Task.Run(() =>
+            {
+                Directory.CreateDirectory(folder);
+                lock (_lock)
+                {
+                    if (File.Exists(FilePath))
+                    {
+                        File.Copy(FilePath, Path.Combine(folder, Path.GetFileName(FilePath)), true);
+                    }
+                }
+            }, token);
         }
     }
 }

@@ -219,7 +219,7 @@ namespace CommonLibs
 
         public static string SpeciesLabelFrom(SpeciesEnum species)
         {
-            return LabelAt((int)species, "Canine", "Feline", "Equine");
+            return LabelAt((int)species, "Unknown", "Others", "Canine", "Feline", "Equine");
         }
 
         public static string BodyTypeLabelFrom(PetBodyTypeEnum bodyType)

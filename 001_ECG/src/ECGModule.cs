@@ -184,7 +184,7 @@ namespace ECG
         /// </summary>
         public static async Task GdtSessionOpen(int dateformat)
         {
-            if (Properties.Settings.Default.fileServer == (int)FileServerConn.GD3)
+            if (Properties.Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
             {
                 GDTSession.AutoMode = Properties.Settings.Default.gdtWorkType == 0 ? true : false;
                 GDTSession.RemoteId = Properties.Settings.Default.gdtEMRShort;
@@ -202,7 +202,7 @@ namespace ECG
 
         public static async Task<bool> GdtSessionFetchRecord()
         {
-            if (Properties.Settings.Default.fileServer != (int)FileServerConn.GD3) return false;
+            if (Properties.Settings.Default.fileServer != (int)FileformatType.GDT_SERVER) return false;
 
             // Records are fetched on request only when work type is 1.
             if (Properties.Settings.Default.gdtWorkType == 1)
@@ -224,7 +224,7 @@ namespace ECG
         /// </summary>
         public static void OCXWorklistSessionOpen()
         {
-            if (Properties.Settings.Default.fileServer == (int)FileServerConn.PEBC)
+            if (Properties.Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
             {
                 if (Properties.Settings.Default.bwcUse)
                 {

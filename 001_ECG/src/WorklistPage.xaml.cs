@@ -22,7 +22,7 @@ using GDT;
 
 namespace ECG
 {
-	public class WorklistPage : Page, IPrintMenu
+	public partial class WorklistPage : Page, IPrintMenu
 	{
 		private enum ResourceEnum
 		{

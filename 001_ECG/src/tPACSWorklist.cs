@@ -69,4 +69,29 @@ namespace ECG
         [MarshalAs(UnmanagedType.LPStr)]
         public string time;
     }
+
+    /// <summary>
+    /// The patient and study of a study stored to PACS (StorePACSStudy): name as DICOM PN, birth and date as
+    /// yyyyMMdd, time as HHmmss, gender as "M", "F" or "O".
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+    public struct tPACSStudyInfo
+    {
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string id;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string name;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string birth;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string gender;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string accessNo;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string date;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string time;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public string description;
+    }
 }

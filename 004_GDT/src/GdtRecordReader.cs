@@ -24,7 +24,7 @@ namespace GDT
                     // of the block's Lines.
                     if(line.IsBlock())
                     {
-                        GdtBlock block = new GdtBlock();
+                        GdtBlock block = new GdtBlock(GdtDefines.GetBlockId(line.Content));
                         if (block.Load(reader))
                         {
                             Lines.Add(block);

@@ -432,11 +432,11 @@ namespace ECG.FileFormat
         {
             Settings.Default.fileServer = (int)FileformatType.NO_SERVER;
             Settings.Default.fileExport = (int)DataTransferType.Export_Server;
-            Settings.Default.fileExportFormat = (int)ExportFileformatType.PDF;
+            Settings.Default.fileExportFormat = (int)FileFormatEnum.HDD_KOSMOS;
             Settings.Default.fileExportPath = null;
             Settings.Default.fileDeleteAfterExportServer = false;
             Settings.Default.fileDicomRGB = (int)DicomColorFormat.COLOR_RGB;
-            Settings.Default.fileDicomImageFormat = (int)DicomImageFormat.IMAGE_RAW;
+            Settings.Default.fileDicomImageFormat = (int)DicomImageFormatEnum.Raw;
             // Window width 256 and center 128 are stored as strings, the same type the text boxes
             // hold.
             Settings.Default.fileDicomWindowWidth = "256";

@@ -1,6 +1,4 @@
 using CommonLibs;
-using Database.QUERY;
-using ECG.Instrument;
 using ECG.Properties;
 using System;
 using System.Linq;

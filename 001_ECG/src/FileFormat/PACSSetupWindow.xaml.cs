@@ -1,6 +1,5 @@
 using CommonLibs;
-using CommonLibs.Model;
-using ECGModule;
+using static ECG.ECGModule;
 using System;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;

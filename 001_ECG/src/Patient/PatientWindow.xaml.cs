@@ -340,7 +340,7 @@ namespace ECG.Patient
 
         private void FillInTheFormHeight()
         {
-            if (Settings.Default.generalHeightUnit == (int)HeightUnitEnum.Feet)
+            if (Settings.Default.generalHeightUnit == (int)HeightEnum.Feet)
             {
                 if (_patient.Height > -1)
                 {
@@ -375,7 +375,7 @@ namespace ECG.Patient
 
             textBoxWeight.Text = (_patient.Weight > -1) ? weight : "";
 
-            if (Settings.Default.generalWeightUnit == (int)WeightUnitEnum.Pound)
+            if (Settings.Default.generalWeightUnit == (int)WeightEnum.Pound)
             {
                 if (_patient.Weight > -1)
                 {
@@ -407,7 +407,7 @@ namespace ECG.Patient
             SetHeightBoxVisibility();
             textBoxWeight.Clear();
 
-            if (Settings.Default.generalWeightUnit == (int)WeightUnitEnum.Pound)
+            if (Settings.Default.generalWeightUnit == (int)WeightEnum.Pound)
             {
                 weightUnitLabel.Content = "lbs";
             }
@@ -429,7 +429,7 @@ namespace ECG.Patient
 
         private void SetHeightBoxVisibility()
         {
-            if (Settings.Default.generalHeightUnit == (int)HeightUnitEnum.Feet)
+            if (Settings.Default.generalHeightUnit == (int)HeightEnum.Feet)
             {
                 heightUnitLabel2.Content = "inch";
 
@@ -527,7 +527,7 @@ namespace ECG.Patient
             double height = -1;
             try
             {
-                if (Settings.Default.generalHeightUnit == (int)HeightUnitEnum.Feet)
+                if (Settings.Default.generalHeightUnit == (int)HeightEnum.Feet)
                 {
                     var feet = textBoxHeightFt.Text.Length > 0 ? int.Parse(textBoxHeightFt.Text) : 0;
                     var inch = textBoxHeightInch.Text.Length > 0 ? double.Parse(textBoxHeightInch.Text) : 0;
@@ -563,7 +563,7 @@ namespace ECG.Patient
             {
                 var weight = textBoxWeight.Text.Length > 0 ? double.Parse(textBoxWeight.Text) : -1;
 
-                if (Settings.Default.generalWeightUnit == (int)WeightUnitEnum.Pound && weight != -1)
+                if (Settings.Default.generalWeightUnit == (int)WeightEnum.Pound && weight != -1)
                 {
                     return CommonLibs.Utils.pound2kg(weight);
                 }
@@ -708,7 +708,7 @@ namespace ECG.Patient
                     return false;
 
                 var num = double.Parse(str);
-                if (Settings.Default.generalWeightUnit == (int)WeightUnitEnum.Kilogram)
+                if (Settings.Default.generalWeightUnit == (int)WeightEnum.Kilogram)
                 {
                     if (num < 0 || num > 500)
                         return false;

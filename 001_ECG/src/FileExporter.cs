@@ -1,0 +1,252 @@
+using CommonLibs;
+using Database;
+using ECG.FileFormat;
+using ECG.Properties;
+using GDT;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ECG
+{
+    /// <summary>
+    /// Sends study files to the export target of the settings: the export folder (fileExport, or no file server),
+    /// PACS, GDT, the web server or the EMR/HIS share (fileServer). Each item's result is raised with
+    /// SendStatusHandler and kept in the study's Status, so that failed studies wait in the retry queue.
+    /// </summary>
+    public class FileExporter
+    {
+        public delegate void StudySendStatus(FileListItem item, StudyStatusEnum status);
+
+        public event StudySendStatus SendStatusHandler;
+
+        public FileCollection FileList { get; set; }
+
+        /// <summary>
+        /// Kept as an object, so that sending without a retry queue loads no screen type.
+        /// </summary>
+        private object _retryQueue;
+
+        public RetryQueueControl RetryQueueControl
+        {
+            get { return (RetryQueueControl)_retryQueue; }
+            set { _retryQueue = value; }
+        }
+
+        [DllImport("PACS.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int StorePACSStudy(ref tPACSServerInfo serverInfo, ref tPACSStudyInfo study, short[] wave, int channels, int samples, int sampling);
+
+        /// <summary>
+        /// Sends every file of FileList in the background; the task ends when all are sent or have failed.
+        /// </summary>
+        public Task Start(StudySendTriggerEnum trigger, bool isVet = false)
+        {
+            var files = FileList.ToList();
+            return Task.Run(() =>
+            {
+                foreach (var item in files)
+                {
+                    StudyStatusEnum status;
+                    try
+                    {
+                        status = Send(item, isVet);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Write($"Export of {item.FileName} failed: {ex.Message}");
+                        status = StudyStatusEnum.ABORTED;
+                    }
+                    // A failed study stays in the retry queue: 11 to 20 after a recording, 21 and up on request.
+                    item.SendStatus = status == StudyStatusEnum.COMPLETED ? 0 : (int)trigger * 10 + 1;
+                    ECGModule.DB.UpdateRecord(new Study { PatientKey = item.Key, RecordFile = item.FileName, RecordTime = item.CreationTime, AccessNum = item.AccessNumber, Status = item.SendStatus });
+                    SendStatusHandler?.Invoke(item, status);
+                }
+                if (_retryQueue != null)
+                {
+                    UpdateRetryQueue();
+                }
+            });
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void UpdateRetryQueue()
+        {
+            RetryQueueControl.Dispatcher.Invoke(RetryQueueControl.UpdateStatus);
+        }
+
+        private static StudyStatusEnum Send(FileListItem item, bool isVet)
+        {
+            var settings = Settings.Default;
+            var server = settings.fileExport == (int)DataTransferType.Export_USB ? FileformatType.NO_SERVER : (FileformatType)settings.fileServer;
+            switch (server)
+            {
+                case FileformatType.NO_SERVER:
+                    Convert(item.FileName, settings.fileExportPath, (FileFormatEnum)settings.fileExportFormat);
+                    return StudyStatusEnum.COMPLETED;
+                case FileformatType.PACS_SERVER:
+                    return StoreToPACS(item.FileName);
+                case FileformatType.GDT_SERVER:
+                    return SendToGDT(item.FileName, isVet);
+                case FileformatType.WEB_SERVER:
+                    return UploadToWebServer(item.FileName);
+                case FileformatType.EMR_HIS_SERVER:
+                    var emr = new SmbFileContainer(settings.emrIP + settings.emrSharedFolder, settings.emrID, AES256.Instance.DecryptText(settings.emrPassword));
+                    return CopyConverted(item.FileName, (FileFormatEnum)settings.emrFormat, emr.CopyFile);
+                default:
+                    // OpenCardio IQ has no send path.
+                    return StudyStatusEnum.ABORTED;
+            }
+        }
+
+        private static FileCommons Open(string path)
+        {
+            using (var fs = File.OpenRead(path))
+            {
+                FileCommons file = FileCommons.ReadHeader(fs) == StudyEnum.Resting ? new RestingFile() : new LongtermFile();
+                fs.Position = 0;
+                file.ReadStream(fs);
+                return file;
+            }
+        }
+
+        /// <summary>
+        /// Writes the study into the folder in the format: XML through the study's ConvertXML, MFER through OBFWriter
+        /// (resting studies), the study file itself where the code has no writer for the format.
+        /// </summary>
+        private static string Convert(string path, string folder, FileFormatEnum format)
+        {
+            Directory.CreateDirectory(folder);
+            var name = Path.Combine(folder, Path.GetFileNameWithoutExtension(path));
+            var file = Open(path);
+            if (format == FileFormatEnum.HDD_KOSMOS || format == FileFormatEnum.HDD_XMLCLOUD)
+            {
+                bool done = file is RestingFile resting ? resting.ConvertXML(name + ".xml") : ((LongtermFile)file).ConvertXML(name + ".xml");
+                return done ? name + ".xml" : throw new IOException("XML conversion failed");
+            }
+            if (format == FileFormatEnum.HDD_MFER && file is RestingFile rest)
+            {
+                new OBFWriter { TargetPath = name + ".mwf" }.WriteFrom(rest);
+                return name + ".mwf";
+            }
+            var copy = Path.Combine(folder, Path.GetFileName(path));
+            File.Copy(path, copy, true);
+            return copy;
+        }
+
+        /// <summary>
+        /// Converts the study into a temporary folder and hands the result on to a copy.
+        /// </summary>
+        private static StudyStatusEnum CopyConverted(string path, FileFormatEnum format, Func<string, CancellationToken, StudyStatusEnum> copy)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try
+            {
+                return copy(Convert(path, folder, format), CancellationToken.None);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// A result record (6310) for the patient of the study, with the study file as its annex.
+        /// </summary>
+        private static StudyStatusEnum SendToGDT(string path, bool isVet)
+        {
+            var settings = Settings.Default;
+            var file = Open(path);
+            var record = new GdtRecordWriter();
+            record.SetRecordType(GDT_RECORD_ID.TRANSMISSION_EXAM_DATA);
+            record.SetRecordHeader(settings.gdtEMRShort, settings.gdtDeviceShort);
+            if (isVet)
+            {
+                var pet = file.GetPetInfo();
+                record.SetPatient(pet.PetId, pet.Name, pet.Client, pet.Birthday, (DateFormatEnum)settings.gdtDate, (int)pet.Gender);
+            }
+            else
+            {
+                var patient = file.GetPatientInfo();
+                record.SetPatient(patient.PatientId, patient.FirstName, patient.LastName, patient.Birthday, (DateFormatEnum)settings.gdtDate, (int)patient.Gender);
+            }
+            var annex = Path.GetFileName(path);
+            File.Copy(path, Path.Combine(Path.GetTempPath(), annex), true);
+            record.AddAnnexFile(annex, Path.GetExtension(annex));
+            return ECGModule.GDTSession.SendRecord(record, CancellationToken.None);
+        }
+
+        /// <summary>
+        /// PUTs the study, converted to the web server's XML, under the shared folder of the URL, with Basic auth
+        /// as the web server setup checks it.
+        /// </summary>
+        private static StudyStatusEnum UploadToWebServer(string path)
+        {
+            var settings = Settings.Default;
+            return CopyConverted(path, FileFormatEnum.HDD_KOSMOS, (converted, token) =>
+            {
+                var url = settings.webServerURL.TrimEnd('/') + "/" + settings.webServerSharedFolder?.Trim('/') + "/" + Path.GetFileName(converted);
+                using (var client = new HttpClient())
+                using (var request = new HttpRequestMessage(HttpMethod.Put, url) { Content = new ByteArrayContent(File.ReadAllBytes(converted)) })
+                {
+                    var credentials = settings.webServerID + ":" + AES256.Instance.DecryptText(settings.webServerPassword);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
+                    using (var response = client.SendAsync(request, token).Result)
+                    {
+                        return response.IsSuccessStatusCode ? StudyStatusEnum.COMPLETED : StudyStatusEnum.ABORTED;
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// A C-STORE of the study's patient, study and waveform to the PACS store, tried again as the retry settings say.
+        /// </summary>
+        private static StudyStatusEnum StoreToPACS(string path)
+        {
+            var settings = Settings.Default;
+            var file = Open(path);
+            var wave = file.GetWaveData();
+            var patient = file.IsVet() ? null : file.GetPatientInfo();
+            var pet = file.IsVet() ? file.GetPetInfo() : null;
+            var time = File.GetCreationTime(path);
+            var server = new tPACSServerInfo
+            {
+                ownAE = settings.pacsDeviceAETitle,
+                peerAE = settings.pacsStoreAETitle,
+                peerIP = settings.pacsStoreIP,
+                peerPort = int.Parse(settings.pacsStorePort),
+            };
+            var study = new tPACSStudyInfo
+            {
+                id = patient?.PatientId ?? pet.PetId,
+                name = patient != null ? patient.LastName + "^" + patient.FirstName : pet.Name + "^" + pet.Client,
+                birth = (patient?.Birthday ?? pet.Birthday).ToString("yyyyMMdd"),
+                gender = (patient?.Gender ?? pet.Gender) == GenderEnum.Male ? "M" : (patient?.Gender ?? pet.Gender) == GenderEnum.Female ? "F" : "O",
+                accessNo = patient?.AccessNum ?? pet.AccessNum,
+                date = time.ToString("yyyyMMdd"),
+                time = time.ToString("HHmmss"),
+                description = Path.GetFileName(path),
+            };
+            var samples = Array.ConvertAll(file.Wave, v => (short)Math.Clamp(v, short.MinValue, short.MaxValue));
+            int channels = Math.Max(1, wave.Channels);
+            for (int attempt = 0; ; attempt++)
+            {
+                if (StorePACSStudy(ref server, ref study, samples, channels, samples.Length / channels, wave.Sampling) == 0)
+                {
+                    return StudyStatusEnum.COMPLETED;
+                }
+                if (attempt >= settings.pacsStoreRetryCount)
+                {
+                    return StudyStatusEnum.ABORTED;
+                }
+                Thread.Sleep(settings.pacsStoreRetryInterval * 1000);
+            }
+        }
+    }
+}

@@ -253,6 +253,7 @@ namespace CommonLibs
     public enum MessageWindowButton
     {
         OK,
+        Ok = OK,
         OKCancel,
         Cancel,
         YesNo,
@@ -364,5 +365,101 @@ namespace CommonLibs
     /// </summary>
     public enum DicomCharsetEnum
     {
+    }
+}
+
+namespace CommonLibs
+{
+    /// <summary>
+    /// Paper speed of the waves, in the order of the live page's speed list.
+    /// </summary>
+    public enum PaperSpeedEnum
+    {
+        Speed_25mm = 0,
+        Speed_50mm = 1,
+        Speed50mm = Speed_50mm,
+        mmSec50 = Speed_50mm,
+    }
+
+    /// <summary>
+    /// Signal gain of the waves, in the order of the live page's gain list; auto gain fits the trace to its row.
+    /// </summary>
+    public enum SignalGainEnum
+    {
+        G5mm = 0,
+        Gain10mm = 1,
+        Gain_10 = Gain10mm,
+        G20mm = 2,
+        G40mm = 3,
+        GainAuto = 4,
+        AGC = GainAuto,
+    }
+
+    public enum LeadStatusEnum
+    {
+        None = 0,
+        Ok = 1,
+        Normal = Ok,
+        Saturation = 2,
+        LeadFault = 3,
+    }
+
+    /// <summary>
+    /// Electrodes in the order of the lead-off bits the module reports.
+    /// </summary>
+    public enum LeadPositionEnum
+    {
+        RA,
+        LL,
+        LA,
+        V1,
+        V2,
+        V3,
+        V4,
+        V5,
+        V6,
+    }
+
+    /// <summary>
+    /// Electrode labels of the generalLeadNotation setting: AHA (American) or IEC (European).
+    /// </summary>
+    public enum LeadNotationEnum
+    {
+        AHA = 0,
+        Am = AHA,
+        CEI = 1,
+        Ha = CEI,
+    }
+
+    /// <summary>
+    /// Resting print forms (formRecord, formRecordVet).
+    /// </summary>
+    public enum RecordForm
+    {
+        Ch3Rhythm1,
+        Ch3Rhythm3,
+        Ch6Rhythm1,
+        Ch6Map,
+        Ch12Rhythm,
+        VetCh3Rhythm1,
+        VetCh3Rhythm3,
+        VetCh7,
+        VetCh7Map,
+    }
+
+    /// <summary>
+    /// Page shown after a recording (generalAutoReturn).
+    /// </summary>
+    public enum AutoReturnEnum
+    {
+        OFF = 0,
+        WORKLIST = 1,
+        REVIEW = 2,
+    }
+
+    public enum FilterMuscleEnum
+    {
+        OFF_Muscle = 0,
+        ON_Muscle = 1,
     }
 }

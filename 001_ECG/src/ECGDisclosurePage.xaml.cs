@@ -91,7 +91,7 @@ namespace ECG
 
             (FASTER.core.Status status, DateTime firstTimeStamp) = ECGModule.DStore.GetFirstTimeStamp();
             // Left blank when the store gives no first stamp.
-            dateTimeLabel.Text = status == FASTER.core.Status.OK ? firstTimeStamp.ToString() : null;
+            dateTimeLabel.Text = status.Found ? firstTimeStamp.ToString() : null;
 
             UnitGrid = Utils.GetUnitGrid(VisualTreeHelper.GetDpi(this));
             ECGModule.Dispatcher.DispatchWaveData += OnWaveData;
@@ -286,7 +286,7 @@ namespace ECG
         private void AddLatestWaveControl()
         {
             (FASTER.core.Status status, DateTime firstTimeStamp) = ECGModule.DStore.GetFirstTimeStamp();
-            dateTimeLabel.Text = status == FASTER.core.Status.OK ? firstTimeStamp.ToString() : null;
+            dateTimeLabel.Text = status.Found ? firstTimeStamp.ToString() : null;
             if (_lastControl == null)
             {
                 AddNewWaveControl(0, 4);
@@ -413,7 +413,7 @@ namespace ECG
             (FASTER.core.Status statusTo, _, _) = ECGModule.DStore.GetTimeStamp(_startInData + regionInData);
             // Save is offered only when stored timestamps exist both at the span start and one
             // span length later.
-            autoButton.IsEnabled = statusFrom == FASTER.core.Status.OK && statusTo == FASTER.core.Status.OK;
+            autoButton.IsEnabled = statusFrom.Found && statusTo.Found;
         }
         private void ClearSelectionRegion()
         {
@@ -441,7 +441,7 @@ namespace ECG
         }
         private void CloseAnimation_Completed(object sender, EventArgs e)
         {
-            sidePanelColumn.Width = new GridLength(_sidePanelWidthTarget, GridUnitType.Star);
+            sidePanelColumn.Width = new GridLength(_sidePanelWidthTarget, GridUnitType.Pixel);
             _viewWidth = ActualWidth - 20 - sidePanelColumn.Width.Value;
             ArrangeWaveControls();
             UpdateArrhythmiaEventGrid();
@@ -544,7 +544,7 @@ namespace ECG
                 }
                 else if (_quickKey == QuickKeyEnum.F10)
                 {
-                    // do nothing
+                    _quickKey = QuickKeyEnum.NONE;
                 }
                 else
                 {
@@ -627,7 +627,7 @@ namespace ECG
             UpdateUserEventGrid();
             disclosureView.ScrollToBottom();
             (FASTER.core.Status status, DateTime firstTimeStamp) = ECGModule.DStore.GetFirstTimeStamp();
-            dateTimeLabel.Text = status == FASTER.core.Status.OK ? firstTimeStamp.ToString() : null;
+            dateTimeLabel.Text = status.Found ? firstTimeStamp.ToString() : null;
         }
         private void liveButton_Checked(object sender, RoutedEventArgs e)
         {

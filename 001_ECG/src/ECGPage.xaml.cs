@@ -13,8 +13,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using ECG.BarcodeReader;
-using ZALRINIX21BR;
 
 namespace ECG
 {
@@ -466,7 +464,10 @@ namespace ECG
                     return;
                 }
                 if (_quickKey == QuickKeyEnum.F10) // F10=QuickStore
+                {
+                    _quickKey = QuickKeyEnum.NONE;
                     return;
+                }
 
                 if (Settings.Default.recordPreview == true)
                 {
@@ -529,7 +530,7 @@ namespace ECG
             }
             else
             {
-                if (Settings.Default.fileExport == ((int)FileExportEnum.EXPORT))
+                if (Settings.Default.fileExport == ((int)DataTransferType.Export_USB))
                 {
                     // With fileExport set to EXPORT, a successful send deletes the study only on
                     // the F11 path. Otherwise deletion follows fileDeleteAfterExportServer.

@@ -17,7 +17,7 @@ namespace ECG
         public Database.PatientInfo Patient { get; set; }
         public Database.FileListItem File { get; set; }
         public int StudyId { get; set; }
-        public enum RunMode { Batch, Single }
+        public enum RunMode { Batch, Single, File = Single }
         public RunMode Execute { get; set; }
 
         List<RenderTargetBitmap> _previewBitmap;

@@ -163,5 +163,13 @@ namespace ECG
                 Settings.Default.Save();
             }
         }
+
+        /// <summary>
+        /// Saves the ECG settings, for the desktop pages that edit them.
+        /// </summary>
+        public static void Save()
+        {
+            Settings.Default.Save();
+        }
     }
 }

@@ -124,6 +124,26 @@ namespace ECG
                 DrawSTMapLine();
         }
 
+        /// <summary>
+        /// Draws one arc band per lead inside the ring between radius 33 and 75 of its map (limb leads in the
+        /// first, chest leads in the second): positive values grow inward from the outer edge and the rest
+        /// grow outward from the inner edge.
+        /// </summary>
+        private void DrawSTMapRectangle()
+        {
+            for (int i = 0; i < 12; ++i)
+            {
+                _grids[i / 6].Children.Remove(_arcList[i]);
+                double thickness = Math.Min(Math.Abs(_STamp[i] / 100.0), 6.0) * 42.0 / 6.0;
+                double rad = _STamp[i] > 0 ? 75.0 - thickness / 2.0 : 33.0 + thickness / 2.0;
+                Matrix rMatrix = new Matrix(rad, 0, 0, rad, 117, 118);
+                Point p1 = new Point(Math.Cos(_arcAngle[i, 0]), Math.Sin(_arcAngle[i, 0])) * rMatrix;
+                Point p2 = new Point(Math.Cos(_arcAngle[i, 1]), Math.Sin(_arcAngle[i, 1])) * rMatrix;
+                _arcList[i] = MakeArcSegment(p1, p2, rad, thickness, _STamp[i] < 0);
+                _grids[i / 6].Children.Add(_arcList[i]);
+            }
+        }
+
         private Path MakeArcSegment(Point start, Point end, double radius, double thickness, bool neg)
         {
             StreamGeometry geometry = new StreamGeometry();

@@ -3,7 +3,6 @@ using Database;
 using ECG.FileFormat;
 using ECG.Patient;
 using ECG.Print;
-using ECG.RetryQueue;
 using FASTER.core;
 using System;
 using System.Collections.Generic;
@@ -119,7 +118,7 @@ namespace ECG
             petControl.ClearDisclosure += NewDisclosure;
 
             (var status, var dtime) = ECGModule.DStore.GetFirstTimeStamp();
-            dateTimeLabel.Text = (status == Status.OK) ? dtime.ToString() : null;
+            dateTimeLabel.Text = (status.Found) ? dtime.ToString() : null;
             UnitGrid = Utils.GetUnitGrid(VisualTreeHelper.GetDpi(this));
 
             // イベント登録
@@ -354,7 +353,7 @@ namespace ECG
         private void AddLatestWaveControl()
         {
             (var status, var dtime) = ECGModule.DStore.GetFirstTimeStamp();
-            dateTimeLabel.Text = (status == Status.OK) ? dtime.ToString() : null;
+            dateTimeLabel.Text = (status.Found) ? dtime.ToString() : null;
 
             if (_lastControl == null)
             {
@@ -367,7 +366,7 @@ namespace ECG
                 // next row is added.
                 if (_hasRoomInLastControl)
                 {
-                    int[] data = ECGModule.DStore.GetWaveData(_channelNo, _lastDataPosition, _dataCountInRow).data;
+                    int[] data = ECGModule.DStore.GetWaveData(_channelNo, _lastDataPosition, _dataCountInRow).Item3;
                     var (_, stamp, key) = ECGModule.DStore.GetTimeStamp(_lastDataPosition);
                     ECGModule.EStore.GetEvents(key, data.Length, out List<ECGEventData> events);
                     _lastControl.DrawData(data, false);
@@ -524,7 +523,7 @@ namespace ECG
             var (status_from, _, _) = ECGModule.DStore.GetTimeStamp(_startInData);
             // The end check uses Start + span, which is one sample past End.
             var (status_to, _, _) = ECGModule.DStore.GetTimeStamp(_startInData + selectedSpan);
-            autoButton.IsEnabled = (status_from == Status.OK && status_to == Status.OK);
+            autoButton.IsEnabled = (status_from.Found && status_to.Found);
         }
 
         private void ClearSelectionRegion()
@@ -559,7 +558,7 @@ namespace ECG
         {
             // Layout is recomputed only after the animation ends, when the column has its final
             // width.
-            sidePanelColumn.Width = new GridLength(_sidePanelWidthTarget, GridUnitType.Star);
+            sidePanelColumn.Width = new GridLength(_sidePanelWidthTarget, GridUnitType.Pixel);
             _viewWidth = ActualWidth - 20 - sidePanelColumn.Width.Value;
             ArrangeWaveControls();
             UpdateArrhythmiaEventGrid();
@@ -613,7 +612,7 @@ namespace ECG
             // The result comes back through Recorder.RecordCompleted and is handled in
             // OnRecordCompleted.
             ECGModule.Recorder.Booking(Pet, startTime, _region, WorkOrder);
-            await ECGModule.Recorder.DoJob();
+            await ECGModule.Recorder.DoJob(null, true);
         }
 
         /// <summary>
@@ -665,12 +664,13 @@ namespace ECG
                         // OnExportStatus.
                         FileExporter exporter = new FileExporter { FileList = list, RetryQueueControl = retryQueue };
                         exporter.SendStatusHandler += OnExportStatus;
-                        exporter.Start(StudySendTriggerEnum.AUTO_DIRECTLY);
+                        exporter.Start(StudySendTriggerEnum.AUTO_DIRECTLY, true);
                     }
                 }
                 else if (_quickKey == QuickKeyEnum.F10)
                 {
                     // F10 only records: no preview, print or export.
+                    _quickKey = QuickKeyEnum.NONE;
                     return;
                 }
                 else
@@ -774,7 +774,7 @@ namespace ECG
             UpdateUserEventGrid();
             disclosureView.ScrollToBottom();
             (var status, var dtime) = ECGModule.DStore.GetFirstTimeStamp();
-            dateTimeLabel.Text = (status == Status.OK) ? dtime.ToString() : null;
+            dateTimeLabel.Text = (status.Found) ? dtime.ToString() : null;
         }
 
         private void liveButton_Checked(object sender, RoutedEventArgs e)

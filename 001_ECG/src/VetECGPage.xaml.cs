@@ -577,7 +577,7 @@ namespace ECG
                 }
                 else if (_quickKey == QuickKeyEnum.F10)
                 {
-                    ;
+                    _quickKey = QuickKeyEnum.NONE;
                 }
                 else
                 {

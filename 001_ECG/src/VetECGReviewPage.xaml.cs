@@ -405,13 +405,13 @@ namespace ECG
             // With only one study there is nothing to compare.
             if (Collection.Count == 1) compareButton.IsEnabled = false;
 
-            // Comparison starts on only when more than one study was selected and the first
-            // selected study is a resting one.
+            // Comparison starts on only when the second selected study, which file2ComboBox holds,
+            // and the first are both resting ones.
             if (SelectedFileList.Count == 1) compareButton.IsChecked = false;
             else
             {
-                var secondStudy = SelectedFileList.ElementAt(0);
-                compareButton.IsChecked = secondStudy.Period == RecordPeriodEnum.Q10Sec;
+                var secondStudy = SelectedFileList.ElementAt(1);
+                compareButton.IsChecked = secondStudy.Period == RecordPeriodEnum.Q10Sec && SelectedFileList.ElementAt(0).Period == RecordPeriodEnum.Q10Sec;
             }
 
             // When comparison is off, the second view row is collapsed to zero height and only the
@@ -892,7 +892,7 @@ namespace ECG
                     Ramp = (int)param.M_Ramp[i],
                     Rdur = (int)param.M_Rdur[i],
                     Samp = (int)param.M_Samp[i],
-                    Sdur = (int)param.M_QRSdur[i],
+                    Sdur = (int)param.M_Sdur[i],
                     QRSdur = (int)param.M_QRSdur[i],
                     QRSamp = (int)param.M_QRSamp[i],
                     Tamp = (int)param.M_Tamp[i],
@@ -923,7 +923,7 @@ namespace ECG
                 LogVLF = param.logVLF,
                 LogLF = param.logLF,
                 LogHF = param.logHF,
-                NormLF = param.normHF,
+                NormLF = param.normLF,
                 NormHF = param.normHF,
                 RatioLFHF = param.ratioLF_HF,
                 RRInterval = param.RRinterval,
@@ -1064,10 +1064,19 @@ namespace ECG
                     Tag = 0, // arrhythmia
                     Index = arrEvents.Index[i],
                     Time = string.Format("{0:D02}:{1:D02}", time / 60, time % 60),
-                    Event = Utils.DiagnosisLabelFrom((ArrhythmiaEnum)arrEvents.Code[i]),
+                    Event = Utils.DiagnosisLabelFrom((ArrhythmiaEnumVet)arrEvents.Code[i]),
                 });
             }
             SetEventsToDataGrid(arrhythmiaEventGrid, labels);
+
+            var usrEvents = file.GetUserEvent();
+            var usrLabels = new List<ReviewEventLabel>();
+            for (int i = 0; i < usrEvents.Count; i++)
+            {
+                var time = usrEvents.Index[i] / 500;
+                usrLabels.Add(new ReviewEventLabel() { Tag = 1, Index = usrEvents.Index[i], Time = string.Format("{0:D02}:{1:D02}", time / 60, time % 60), Event = usrEvents.Comment[i] });
+            }
+            SetEventsToDataGrid(userEventGrid, usrLabels);
         }
 
         private void SetEventsToDataGrid(DataGrid grid, IEnumerable<ReviewEventLabel> source)
@@ -1131,7 +1140,7 @@ namespace ECG
             for (int viewNo = 0; viewNo < 2; viewNo++)
             {
                 var file = _studyFiles[viewNo] as FileFormat.RestingFile;
-                if (file != null)
+                if (file != null && ViewMode != VetECGReviewMode.SevenChannel)
                 {
                     _viewGrids[viewNo][4].Children.Clear();
                     _viewGrids[viewNo][4].Children.Add(NewWaveControl(index: _lead, zeroPointOffsetY: 29, rrHeight: 5, file: file, dataMode: DataMode.Full, guideMode: GuideSettings.Single));
@@ -1400,7 +1409,7 @@ namespace ECG
                 var arrGrids = new Grid[] { view1Wave1Grid, view1Wave2Grid, view1Wave0Grid };
                 foreach (var grid in arrGrids)
                 {
-                    foreach (WaveControl ctrl in grid.Children)
+                    foreach (var ctrl in grid.Children.OfType<WaveControl>())
                     {
                         // Converts the event's absolute sample index to one relative to the
                         // visible window. For example, an event at sample 30000 with the window

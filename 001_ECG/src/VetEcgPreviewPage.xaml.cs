@@ -16,7 +16,6 @@ using Database;
 using ECG.Print;
 using ECG.FileFormat;
 using ECG.Patient;
-using ECG.Views;
 using ECG.Properties;
 
 namespace ECG

@@ -8,8 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
-using Database.EntityClass;
-using Database.DBUtil;
 using System.Threading;
 using ECG.Properties;
 

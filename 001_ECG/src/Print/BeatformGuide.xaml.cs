@@ -234,12 +234,12 @@ namespace ECG.Print
 			return new BitmapImage(new Uri("../Resources/DiagHeartImage/" + fileName + ".png", UriKind.Relative));
 		}
 
-		private Print.WaveControl GetGuideWave(short code)
+		private WaveControl GetGuideWave(short code)
 		{
 			var data = GetWaveFrom(code);
 
 			// The trace gets the same one-square cell that UnitGrid exposes to the bindings.
-			var wave = new Print.WaveControl(_unitGrid, 1d)
+			var wave = new WaveControl(_unitGrid, 1d)
 			{
 				Guide = GuideSettings.None,
 				ZeroPoint = new Point(0d, 4d),

@@ -67,7 +67,7 @@ namespace ZALRINIX.Desktop
                 this.SetHotlineReadOnly(true);
                 // Saving happens only on locking; each edit has already reached ECGSettings
                 // through TextChanged.
-                Settings.Default.Save();
+                ECGSettings.Save();
             }
         }
         private void HotlineBox_TextChanged(object sender, TextChangedEventArgs e)

@@ -427,7 +427,7 @@ namespace ZALRINIX.Desktop
 
         private void DeleteCurrentRecord(FileListItem item)
         {
-            if(ECGSettings.FileDeleteAfterExportServer == true && ECGSettings.FileExport == (int)ECGFileType.UploadToServer)
+            if(ECGSettings.FileDeleteAfterExportServer == true && ECGSettings.FileExport == (int)DataTransferType.Export_Server)
             {
                 List<Study> list = new List<Study>();
                 list.Add(new Study()

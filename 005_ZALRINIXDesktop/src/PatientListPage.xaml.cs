@@ -1,9 +1,7 @@
 using Database;
-using ECG.EKGTest;
 using ECG.FileFormat;
 using ECG.Patient;
 using ECG.Print;
-using ECG.Setttings;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,7 +18,6 @@ using System.Threading.Tasks;
 using System.Security.Permissions;
 using Microsoft.Win32;
 using ECG;
-using UserManagement;
 
 namespace ZALRINIX.Desktop
 {

@@ -236,7 +236,7 @@ namespace ZALRINIX.Desktop
             // Order matters here. Settings are persisted first, then the worklist is reset, and
             // only then is the configuration file built and saved, so the log shows what was
             // accepted.
-            Properties.Settings.Default.Save();
+            ECGSettings.Save();
             ResetWorklist();
             ConfigurationFile config = new ConfigurationFile();
             config.Save();            

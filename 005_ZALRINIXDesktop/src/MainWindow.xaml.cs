@@ -41,6 +41,7 @@ namespace ZALRINIX.Desktop
         private readonly DispatcherTimer _timer = new DispatcherTimer();
         private readonly ECGPageAnnuciator _ecgAnnuciator = new ECGPageAnnuciator();
         private readonly ECGReviewAnnuciator _ecgReviewAnnuciator = new ECGReviewAnnuciator();
+        private readonly VetECGReviewAnnuciator _vetECGReviewAnnuciator = new VetECGReviewAnnuciator();
 
         public double ScaleX
         {
@@ -97,7 +98,7 @@ namespace ZALRINIX.Desktop
 
         public MainWindow()
         {
-            ECGModule.Load(false);
+            ECGModule.Load(App.IsVet);
 
             // The scale is set before InitializeComponent, so the values are already in place when
             // the visual tree is built.
@@ -203,6 +204,11 @@ namespace ZALRINIX.Desktop
 
         public void ECGViewSelectionHandler(ECGViewMode viewMode, WorklistItem order)
         {
+            if (App.IsVet)
+            {
+                VetECGViewSelectionHandler(viewMode, null);
+                return;
+            }
             annucicator.Navigate(_ecgAnnuciator);
             _ecgViewMode = viewMode;
 
@@ -240,6 +246,98 @@ namespace ZALRINIX.Desktop
 
             // This re-enables the annunciator buttons, which the preview page turns off.
             _ecgAnnuciator.SetButtonEnabled(true);
+        }
+
+        /// <summary>
+        /// The vet twins of the ECG and disclosure pages, for the pet of the module.
+        /// </summary>
+        private void VetECGViewSelectionHandler(ECGViewMode viewMode, PetWorklistItem order)
+        {
+            annucicator.Navigate(_ecgAnnuciator);
+            _ecgViewMode = viewMode;
+            _ecgAnnuciator.SetButtonStatus(viewMode != ECGViewMode.DisclosureMode, viewMode == ECGViewMode.DisclosureMode);
+            if (viewMode == ECGViewMode.DisclosureMode)
+            {
+                var disclosurePage = new VetDisclosurePage { Pet = ECGModule.Pet, WorkOrder = order };
+                disclosurePage.SetEnable += SetPrintMenuEnable;
+                disclosurePage.PreviewHandler += GotoVetECGPreviewPage;
+                disclosurePage.retryQueue.PageOpened += GotoRetryQueuePage;
+                mainFrame.Navigate(disclosurePage);
+            }
+            else
+            {
+                var ecgPage = new VetECGPage { Pet = ECGModule.Pet, WorkOrder = order };
+                ecgPage.SetEnable += SetPrintMenuEnable;
+                ecgPage.RecordingHandler += RecordingStatus;
+                ecgPage.PreviewHandler += GotoVetECGPreviewPage;
+                ecgPage.WorklistHandler += GotoWorklistPage;
+                ecgPage.ReviewHandler += GotoVetECGReviewPage;
+                ecgPage.retryQueue.PageOpened += GotoRetryQueuePage;
+                mainFrame.Navigate(ecgPage);
+            }
+            _ecgAnnuciator.SetButtonEnabled(true);
+        }
+
+        private void GotoVetExaminationPage(PetInfo info, PetWorklistItem order)
+        {
+            ECGModule.DStore.Clear();
+            ECGModule.EStore.Clear();
+            ECGModule.Pet = info;
+
+            VetECGViewSelectionHandler(ECGViewMode.ECGMode, order);
+            UncheckedMenuWithout(TBEcg);
+        }
+
+        private void GotoVetECGReviewPage(PetInfo info, Study study)
+        {
+            ECGModule.Pet = info;
+            annucicator.Navigate(_vetECGReviewAnnuciator);
+            _vetECGReviewAnnuciator.SetButtonStatus(VetECGReviewMode.SevenChannel);
+
+            var page = new VetECGReviewPage
+            {
+                Annuciator = _vetECGReviewAnnuciator,
+                ViewMode = VetECGReviewMode.SevenChannel,
+                Pet = info,
+                Collection = ECGModule.DB.ReadStudyCollection(info.Key, ECGSettings.DateFormat),
+                SelectedFileList = new List<StudyListItem> { new StudyListItem { Id = study.Id, Period = study.Period, FileName = study.RecordFile } }
+            };
+            page.SetEnable += SetPrintMenuEnable;
+            page.retryQueue.PageOpened += GotoRetryQueuePage;
+            mainFrame.Navigate(page);
+            UncheckedMenuWithout(null);
+        }
+
+        private void GotoVetECGPreviewPage(PetInfo info, FileListItem file, int studyId, VetECGPreviewPage.RunMode mode)
+        {
+            if (!File.Exists(file.FileName))
+                return;
+
+            BackupMenuStatus(TBEcg);
+            _checked[1] = true;
+
+            var page = new VetECGPreviewPage
+            {
+                Pet = info,
+                File = file,
+                StudyId = studyId,
+                Enabled = _enabled,
+                Checked = _checked,
+                PrevPage = mainFrame.Content,
+                Execute = mode
+            };
+            page.GoBack += GoBack;
+            page.SetEnable += SetPrintMenuEnable;
+            page.retryQueue.PageOpened += GotoRetryQueuePage;
+            if (studyId > 0)
+            {
+                page.WorklistHandler += GotoWorklistPage;
+                page.ReviewHandler += GotoVetECGReviewPage;
+            }
+            mainFrame.Navigate(page);
+
+            AllMenuDisableWithout(TBPrintSetup);
+            _ecgAnnuciator.SetButtonEnabled(false);
         }
 
         private void GotoExaminationPage(PatientInfo info, WorklistItem order = null)
@@ -615,6 +713,16 @@ namespace ZALRINIX.Desktop
                     mainFrame.Navigate(filePage);
                     break;
 
+                case "TBWorklist" when App.IsVet:
+                    var vetWorklistPage = new VetWorklistPage();
+                    vetWorklistPage.SetEnable += SetPrintMenuEnable;
+                    vetWorklistPage.ExamRequired += GotoVetExaminationPage;
+                    vetWorklistPage.retryQueue.PageOpened += GotoRetryQueuePage;
+
+                    annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.WORKLIST));
+                    mainFrame.Navigate(vetWorklistPage);
+                    break;
+
                 case "TBWorklist":
                     var worklistPage = new WorklistPage();
                     worklistPage.SetEnable += SetPrintMenuEnable;
@@ -630,6 +738,21 @@ namespace ZALRINIX.Desktop
                     // not replace the page in mainFrame.
                     b.IsChecked = false;
                     (mainFrame.Content as IPrintMenu).PrintMenuSelected();
+                    break;
+
+                case "TBPrintSetup" when App.IsVet:
+                    var vetPrintSetupPage = new VetPrintSetupPage
+                    {
+                        Enabled = _enabled,
+                        Checked = _checked,
+                        PrevPage = _prevPage
+                    };
+                    vetPrintSetupPage.GoBack += GoBack;
+                    vetPrintSetupPage.SetEnable += SetPrintMenuEnable;
+
+                    annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.PRINTFORM));
+                    mainFrame.Navigate(vetPrintSetupPage);
+                    AllMenuDisableWithout(b);
                     break;
 
                 case "TBPrintSetup":
@@ -853,7 +976,7 @@ namespace ZALRINIX.Desktop
         {
             // The retry queue has no menu button of its own, so every button is cleared and Print
             // is turned off.
-            var retryQueuePage = new RetryQueuePage(false);
+            var retryQueuePage = new RetryQueuePage(App.IsVet);
             foreach (var button in _menuButtons)
                 button.IsChecked = false;
 

@@ -25,10 +25,10 @@ namespace ZALRINIX.Desktop
         /// <summary>
         /// Sub-pages are created once and reused, so switching tabs keeps edits made on other tabs.
         /// </summary>
-        private ECG.ECGSetupPage _ecgSetupPage = new ECG.ECGSetupPage(false);
-        private ECG.FileFormat.FileSetupPage _fileSetupPage = new ECG.FileFormat.FileSetupPage(false);
-        private SystemSetupPage _systemSetupPage = new SystemSetupPage(false);
-        private ServiceSetupPage _serviceSetupPage = new ServiceSetupPage(false);
+        private ECG.ECGSetupPage _ecgSetupPage = new ECG.ECGSetupPage(App.IsVet);
+        private ECG.FileFormat.FileSetupPage _fileSetupPage = new ECG.FileFormat.FileSetupPage(App.IsVet);
+        private SystemSetupPage _systemSetupPage = new SystemSetupPage(App.IsVet);
+        private ServiceSetupPage _serviceSetupPage = new ServiceSetupPage(App.IsVet);
         
         private int _backupFileServerSettnig;
 

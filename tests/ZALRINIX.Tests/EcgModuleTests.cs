@@ -258,6 +258,12 @@ namespace ZALRINIX.Tests
             Assert.True(TestEnvironment.WaitFor(() => ECGModule.DStore.GetSize() > 2));
             var pet = new PetInfo { Key = 601, PetId = "V-601", Name = "Bella", Client = "Cho", Age = 3, Species = SpeciesEnum.Cat };
 
+            // the module's events are the vet analysis's codes, named as such
+            var first = ECGModule.DStore.GetFirstTimeStamp().Item2;
+            ECGModule.EStore.Write((int)ArrhythmiaEnumVet.VT, ECGModule.DStore.GetWaveData(first, 1)[0]);
+            ECGModule.EStore.GetEvents(code => code > 1 && code != (int)ArrhythmiaEnum.USR, first, DateTime.Now, out var events);
+            Assert.Equal(Utils.DiagnosisLabelFrom(ArrhythmiaEnumVet.VT), Assert.Single(events).Event);
+
             Record(pet, DateTime.Now, RecordPeriodEnum.Q1Min, isVet: true);
 
             var study = Assert.Single(SecureSQLite3Interface.GetInstance().ReadStudyCollection(601, DateFormatEnum.YYYYMMDD));

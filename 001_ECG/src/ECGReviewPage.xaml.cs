@@ -681,23 +681,20 @@ namespace ECG
             _commentBoxes[viewNo].Text = file.GetPatientInfo().Comment;
         }
 
+        /// <summary>
+        /// Shows a view's resting or long-term parameter panel and hides the other.
+        /// </summary>
+        private void ShowParameterPanels(int viewNo, bool resting)
+        {
+            var restingPanels = viewNo == 0 ? new UIElement[] { restingParamLabel1, restingParam1 } : new UIElement[] { restingParamLabel2, restingParam2 };
+            var longtermPanels = viewNo == 0 ? new UIElement[] { longtermParamLabel1, longtermParam1 } : new UIElement[] { longtermParamLabel2, longtermParam2 };
+            foreach (var panel in restingPanels) panel.Visibility = resting ? Visibility.Visible : Visibility.Collapsed;
+            foreach (var panel in longtermPanels) panel.Visibility = resting ? Visibility.Collapsed : Visibility.Visible;
+        }
+
         private void ShowParameter(FileFormat.ECGDiagnosis diagnosis, int viewNo)
         {
-            switch (viewNo)
-            {
-                case 0:
-                    restingParamLabel1.Visibility = Visibility.Collapsed;
-                    restingParam1.Visibility = Visibility.Collapsed;
-                    longtermParamLabel1.Visibility = Visibility.Visible;
-                    longtermParam1.Visibility = Visibility.Visible;
-                    break;
-                case 1:
-                    restingParamLabel2.Visibility = Visibility.Collapsed;
-                    restingParam2.Visibility = Visibility.Collapsed;
-                    longtermParamLabel2.Visibility = Visibility.Visible;
-                    longtermParam2.Visibility = Visibility.Visible;
-                    break;
-            }
+            ShowParameterPanels(viewNo, false);
 
             // Long-term values go in slots 6 and 7 of _paramLabels.
             _paramLabels[viewNo][6].Content = $"{diagnosis.HeartRate} bpm";
@@ -706,21 +703,7 @@ namespace ECG
 
         private void ShowParameter(FileFormat.RhythmParameter rParam, FileFormat.MorphologyParameter mParam, int viewNo)
         {
-            switch (viewNo)
-            {
-                case 0:
-                    restingParamLabel1.Visibility = Visibility.Visible;
-                    restingParam1.Visibility = Visibility.Visible;
-                    longtermParamLabel1.Visibility = Visibility.Collapsed;
-                    longtermParam1.Visibility = Visibility.Collapsed;
-                    break;
-                case 1:
-                    restingParamLabel2.Visibility = Visibility.Visible;
-                    restingParam2.Visibility = Visibility.Visible;
-                    longtermParamLabel2.Visibility = Visibility.Collapsed;
-                    longtermParam2.Visibility = Visibility.Collapsed;
-                    break;
-            }
+            ShowParameterPanels(viewNo, true);
 
             _paramLabels[viewNo][0].Content = $"{rParam.HeartRate} bpm";
             _paramLabels[viewNo][1].Content = $"{rParam.R_PRint} ms";

@@ -36,15 +36,10 @@
 #include <sys/wait.h>
 #include <unistd.h>
 
+#include "pacs.h"
+
 extern char **environ;
 
-typedef struct
-{
-    const char *ownAE;
-    const char *peerAE;
-    const char *peerIP;
-    int peerPort;
-} tPACSServerInfo;
 
 typedef struct
 {
@@ -103,7 +98,7 @@ static int wait_exit(pid_t pid)
     return WIFEXITED(status) ? WEXITSTATUS(status) : -1;
 }
 
-static int run(char *const argv[])
+int pacs_run(char *const argv[])
 {
     return wait_exit(spawn(argv, -1));
 }
@@ -119,7 +114,7 @@ int RunDcmEcho(const char *ownAE, const char *ip, int port, const char *peerAE)
     snprintf(portText, sizeof portText, "%d", port);
     char *argv[] = { "echoscu", "-aet", (char *)str(ownAE), "-aec", (char *)str(peerAE),
                      "-to", "5", "-ta", "5", "-td", "5", (char *)str(ip), portText, NULL };
-    return run(argv) == 0 ? 0 : 1;
+    return pacs_run(argv) == 0 ? 0 : 1;
 }
 
 /* The attributes read from a response, in the order of tPACSWorklist's fields. */
@@ -246,7 +241,7 @@ int QueryPACSWorklist(const char *rcsid, tPACSServerInfo *server, tPACSSearchInf
                      "-k", "StudyInstanceUID=", "-k", "ReferringPhysicianName=", "-k", "RequestedProcedureDescription=",
                      "-k", "ScheduledProcedureStepSequence[0].ScheduledProcedureStepStartTime=",
                      (char *)str(server->peerIP), port, NULL };
-    int rc = run(argv);
+    int rc = pacs_run(argv);
     for (int i = 0; i < 5; i++)
         free(keys[i]);
     /* findscu exits with 2 when the association fails (peer not reached, or it refused us). */

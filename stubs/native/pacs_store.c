@@ -10,24 +10,13 @@
  *       0 = stored, 1 = the peer was not reached or refused the object, 3 = the object could not be made.
  */
 #define _GNU_SOURCE
-#include <fcntl.h>
-#include <spawn.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/time.h>
-#include <sys/wait.h>
 #include <unistd.h>
 
-extern char **environ;
-
-typedef struct
-{
-    const char *ownAE;
-    const char *peerAE;
-    const char *peerIP;
-    int peerPort;
-} tPACSServerInfo;
+#include "pacs.h"
 
 typedef struct
 {
@@ -40,23 +29,6 @@ typedef struct
     const char *time;
     const char *description;
 } tPACSStudyInfo;
-
-/* Runs argv with its output on /dev/null; the exit code, or -1. */
-static int run(char *const argv[])
-{
-    posix_spawn_file_actions_t fa;
-    pid_t pid;
-    int status;
-    posix_spawn_file_actions_init(&fa);
-    posix_spawn_file_actions_addopen(&fa, 0, "/dev/null", O_RDONLY, 0);
-    posix_spawn_file_actions_addopen(&fa, 1, "/dev/null", O_WRONLY, 0);
-    posix_spawn_file_actions_addopen(&fa, 2, "/dev/null", O_WRONLY, 0);
-    int rc = posix_spawnp(&pid, argv[0], &fa, NULL, argv, environ);
-    posix_spawn_file_actions_destroy(&fa);
-    if (rc != 0 || waitpid(pid, &status, 0) < 0 || !WIFEXITED(status))
-        return -1;
-    return WEXITSTATUS(status);
-}
 
 /* A dump value: brackets and line ends would end it early, so they become spaces. */
 static void value(FILE *f, const char *tag, const char *vr, const char *text)
@@ -117,12 +89,12 @@ int StorePACSStudy(tPACSServerInfo *server, tPACSStudyInfo *study, const short *
 
     char *make[] = {"dump2dcm", "-q", dump, dcm, NULL};
     int result = 3;
-    if (run(make) == 0)
+    if (pacs_run(make) == 0)
     {
         snprintf(port, sizeof port, "%d", server->peerPort);
         char *store[] = {"storescu", "-q", "-to", "10", "-aet", (char *)server->ownAE, "-aec", (char *)server->peerAE,
                          (char *)server->peerIP, port, dcm, NULL};
-        result = run(store) == 0 ? 0 : 1;
+        result = pacs_run(store) == 0 ? 0 : 1;
     }
     unlink(dump);
     unlink(data);

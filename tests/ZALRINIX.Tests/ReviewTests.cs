@@ -40,20 +40,10 @@ namespace ZALRINIX.Tests
             return path;
         }
 
-        static T Read<T>(string path) where T : FileCommons, new()
-        {
-            var file = new T();
-            using (var stream = File.OpenRead(path))
-            {
-                Assert.True(file.ReadStream(stream));
-            }
-            return file;
-        }
-
         [Fact]
         public void RestingStudyGivesTheGridsTwelveLeadsAndStatements()
         {
-            var file = Read<RestingFile>(StudyFileTests.WriteResting(TestEnvironment.NewFolder()));
+            var file = StudyFileTests.Read<RestingFile>(StudyFileTests.WriteResting(TestEnvironment.NewFolder()));
 
             var morphology = file.GetMorphologyParameter();
             Assert.Equal(Enumerable.Range(0, 12).Select(Utils.LeadLabel), morphology.Ch);
@@ -65,7 +55,7 @@ namespace ZALRINIX.Tests
         [Fact]
         public void LongtermStudyGivesTheHumanDiagnosesHrvAndEventLists()
         {
-            var file = Read<LongtermFile>(WriteLongterm());
+            var file = StudyFileTests.Read<LongtermFile>(WriteLongterm());
 
             var diagnosis = file.GetECGDiagnosis();
             Assert.Equal(new[] { "Premature ventricular contraction", "Bigeminy" }, diagnosis.NameCode.Select(code => Utils.DiagnosisLabelFrom((ArrhythmiaEnum)code)));
@@ -80,7 +70,7 @@ namespace ZALRINIX.Tests
         [Fact]
         public void LongtermPageHoldsItsWindowOfWavesAndEvents()
         {
-            var file = Read<LongtermFile>(WriteLongterm());
+            var file = StudyFileTests.Read<LongtermFile>(WriteLongterm());
 
             // A 10 s page from 25 s: the events of seconds 26 to 35, rebased to the page.
             var arrhythmia = file.GetArrythmiaEvent(25, 10);
@@ -99,7 +89,7 @@ namespace ZALRINIX.Tests
             {
                 FileUtils.UpdateDoctorComment(path, "sinus rhythm");
 
-                FileCommons file = path.EndsWith(".ekgx") ? Read<RestingFile>(path) : Read<LongtermFile>(path);
+                FileCommons file = path.EndsWith(".ekgx") ? StudyFileTests.Read<RestingFile>(path) : StudyFileTests.Read<LongtermFile>(path);
                 Assert.False(file.IsVet());
                 Assert.Equal(("Berg", "sinus rhythm"), (file.GetPatientInfo().LastName, file.GetPatientInfo().Comment));
             }

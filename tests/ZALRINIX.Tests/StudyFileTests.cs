@@ -78,7 +78,7 @@ namespace ZALRINIX.Tests
             return path;
         }
 
-        static T Read<T>(string path) where T : FileCommons, new()
+        internal static T Read<T>(string path) where T : FileCommons, new()
         {
             var file = new T();
             using (var stream = File.OpenRead(path))

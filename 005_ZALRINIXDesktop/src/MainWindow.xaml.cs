@@ -737,7 +737,7 @@ namespace ZALRINIX.Desktop
                     // Print, Help, Minimize, Lock and Logout uncheck themselves because they do
                     // not replace the page in mainFrame.
                     b.IsChecked = false;
-                    (mainFrame.Content as IPrintMenu).PrintMenuSelected();
+                    (mainFrame.Content as IPrintMenu)?.PrintMenuSelected();
                     break;
 
                 case "TBPrintSetup" when App.IsVet:

@@ -91,12 +91,12 @@ namespace ZALRINIX.Desktop
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            Process.Start(e.Uri.AbsoluteUri);
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
         }
 
         private void Hyperlink_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            Process.Start((sender as Hyperlink).NavigateUri.AbsoluteUri);
+            Process.Start(new ProcessStartInfo((sender as Hyperlink).NavigateUri.AbsoluteUri) { UseShellExecute = true });
         }
 
         private void InitializeTheme()

@@ -26,6 +26,8 @@ namespace ZALRINIX.Desktop
                 {
                     var pw = new ECG.PasswordWindow();
                     pw.RealPassword = ECG.ECGModule.User.Password;
+                    // Owned by the lock screen, so that the prompt shows above this topmost window.
+                    pw.Owner = this;
                     // Blocks until the prompt closes; on a wrong or cancelled entry the lock
                     // screen stays up.
                     pw.ShowDialog();
@@ -47,6 +49,14 @@ namespace ZALRINIX.Desktop
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
             Window_UserEvent();
+        }
+
+        /// <summary>
+        /// Only the password hides the lock screen: closing it is refused.
+        /// </summary>
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = true;
         }
     }
 }

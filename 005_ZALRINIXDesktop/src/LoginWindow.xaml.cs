@@ -17,6 +17,11 @@ namespace ZALRINIX.Desktop
         public delegate void LoginHandler(bool enterOrLeave);
         public event LoginHandler Selected;
 
+        /// <summary>
+        /// Set by logging in and by the exit button, the only ways that close the window.
+        /// </summary>
+        private bool _closable;
+
         public LoginWindow()
         {
             InitializeScale();
@@ -229,6 +234,7 @@ namespace ZALRINIX.Desktop
             ECGModule.User = user;
             user.LockCount = 0;
             ECGModule.DB.UpdateRecord(user);
+            _closable = true;
             LoginHandler loginHandler = Selected;
             if (loginHandler != null)
                 loginHandler(true);
@@ -237,6 +243,7 @@ namespace ZALRINIX.Desktop
 
         private void exitButton_Click(object sender, RoutedEventArgs e)
         {
+            _closable = true;
             LoginHandler loginHandler = Selected;
             if (loginHandler != null)
                 loginHandler(false);
@@ -247,6 +254,11 @@ namespace ZALRINIX.Desktop
         {
             if (e.Key == Key.Return)
                 loginButton_Click(sender, null);
+        }
+
+        private void loginWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = !_closable;
         }
 
         private void loginWindow_Loaded(object sender, RoutedEventArgs e)

@@ -347,6 +347,9 @@ namespace ZALRINIX.Desktop
             ECGModule.DStore.Clear();
             ECGModule.EStore.Clear();
             ECGModule.Patient = info;
+            // In vet mode the exam starts with no pet chosen, so that the vet page asks for one.
+            if (App.IsVet)
+                ECGModule.Pet = new PetInfo();
 
             ECGViewSelectionHandler(ECGViewMode.ECGMode, order);
             // Navigation here does not go through Menu_Click, so the ECG button is highlighted by
@@ -749,6 +752,7 @@ namespace ZALRINIX.Desktop
                     };
                     vetPrintSetupPage.GoBack += GoBack;
                     vetPrintSetupPage.SetEnable += SetPrintMenuEnable;
+                    vetPrintSetupPage.retryQueue.PageOpened += GotoRetryQueuePage;
 
                     annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.PRINTFORM));
                     mainFrame.Navigate(vetPrintSetupPage);
@@ -764,6 +768,7 @@ namespace ZALRINIX.Desktop
                     };
                     printSetupPage.GoBack += GoBack;
                     printSetupPage.SetEnable += SetPrintMenuEnable;
+                    printSetupPage.retryQueue.PageOpened += GotoRetryQueuePage;
 
                     annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.PRINTFORM));
                     mainFrame.Navigate(printSetupPage);
@@ -782,6 +787,7 @@ namespace ZALRINIX.Desktop
                     };
                     setupPage.GoBack += GoBack;
                     setupPage.SetEnable += SetPrintMenuEnable;
+                    setupPage.retryQueue.PageOpened += GotoRetryQueuePage;
 
                     annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.SETUP));
                     mainFrame.Navigate(setupPage);
@@ -804,7 +810,7 @@ namespace ZALRINIX.Desktop
                         {
                             // If no program can open the PDF, Process.Start throws and an
                             // information message is shown instead.
-                            Process.Start(path);
+                            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
                         }
                         catch (Exception)
                         {
@@ -1132,32 +1138,37 @@ namespace ZALRINIX.Desktop
                 if (_ecgViewMode == ECGViewMode.ECGMode)
                 {
                     var page = mainFrame.Content as ECGPage;
+                    var vetPage = mainFrame.Content as VetECGPage;
                     switch (e.Key)
                     {
-                        case Key.F8: page?.ProcessF8Key(); break;
-                        case Key.F9: page?.ProcessF9Key(); break;
-                        case Key.F10: page?.ProcessF10Key(); break;
-                        case Key.F11: page?.ProcessF11Key(); break;
-                        case Key.F12: page?.ProcessF12Key(); break;
+                        case Key.F8: page?.ProcessF8Key(); vetPage?.ProcessF8Key(); break;
+                        case Key.F9: page?.ProcessF9Key(); vetPage?.ProcessF9Key(); break;
+                        case Key.F10: page?.ProcessF10Key(); vetPage?.ProcessF10Key(); break;
+                        case Key.F11: page?.ProcessF11Key(); vetPage?.ProcessF11Key(); break;
+                        case Key.F12: page?.ProcessF12Key(); vetPage?.ProcessF12Key(); break;
                         // WPF reports F10 as Key.System and puts the real key in SystemKey, so F10
                         // is checked in both places.
                         case Key.System:
                             if (e.SystemKey == Key.F10)
+                            {
                                 page?.ProcessF10Key();
+                                vetPage?.ProcessF10Key();
+                            }
                             break;
                         default: break;
                     }
                 }
                 else
                 {
+                    var vetPage = mainFrame.Content as VetDisclosurePage;
                     switch (e.Key)
                     {
-                        case Key.F8:    (mainFrame.Content as DisclosurePage)?.ProcessF8Key();  break;
-                        case Key.F9:    (mainFrame.Content as DisclosurePage)?.ProcessF9Key();  break;
-                        case Key.F10:   (mainFrame.Content as DisclosurePage)?.ProcessF10Key(); break;
-                        case Key.F11:   (mainFrame.Content as DisclosurePage)?.ProcessF11Key(); break;
-                        case Key.F12:   (mainFrame.Content as DisclosurePage)?.ProcessF12Key(); break;
-                        case Key.System: if (e.SystemKey == Key.F10) (mainFrame.Content as DisclosurePage)?.ProcessF10Key(); break;
+                        case Key.F8:    (mainFrame.Content as DisclosurePage)?.ProcessF8Key();  vetPage?.ProcessF8Key();  break;
+                        case Key.F9:    (mainFrame.Content as DisclosurePage)?.ProcessF9Key();  vetPage?.ProcessF9Key();  break;
+                        case Key.F10:   (mainFrame.Content as DisclosurePage)?.ProcessF10Key(); vetPage?.ProcessF10Key(); break;
+                        case Key.F11:   (mainFrame.Content as DisclosurePage)?.ProcessF11Key(); vetPage?.ProcessF11Key(); break;
+                        case Key.F12:   (mainFrame.Content as DisclosurePage)?.ProcessF12Key(); vetPage?.ProcessF12Key(); break;
+                        case Key.System: if (e.SystemKey == Key.F10) { (mainFrame.Content as DisclosurePage)?.ProcessF10Key(); vetPage?.ProcessF10Key(); } break;
                         default: break;
                     }
                 }

@@ -1,6 +1,7 @@
 using CommonLibs;
 using Database;
 using ECG.FileFormat;
+using ECG.Print;
 using ECG.Properties;
 using GDT;
 using System;
@@ -42,6 +43,9 @@ namespace ECG
         [DllImport("PACS.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int StorePACSStudy(ref tPACSServerInfo serverInfo, ref tPACSStudyInfo study, short[] wave, int channels, int samples, int sampling);
 
+        [DllImport("PACS.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int WriteDicomStudy(string path, ref tPACSStudyInfo study, short[] wave, int channels, int samples, int sampling);
+
         /// <summary>
         /// Sends every file of FileList in the background; the task ends when all are sent or have failed.
         /// </summary>
@@ -62,10 +66,12 @@ namespace ECG
                         Log.Write($"Export of {item.FileName} failed: {ex.Message}");
                         status = StudyStatusEnum.ABORTED;
                     }
-                    // A failed study stays in the retry queue: 11 to 20 after a recording, 21 and up on request.
-                    item.SendStatus = status == StudyStatusEnum.COMPLETED ? 0 : (int)trigger * 10 + 1;
-                    ECGModule.DB.UpdateRecord(new Study { PatientKey = item.Key, RecordFile = item.FileName, RecordTime = item.CreationTime, AccessNum = item.AccessNumber, Status = item.SendStatus });
+                    // A failed study stays in the retry queue: 11 to 20 after a recording, 21 and up on request. The item
+                    // keeps the status it came with until the handlers have run: the retry queue reads it to decide on deleting.
+                    int sendStatus = status == StudyStatusEnum.COMPLETED ? 0 : (int)trigger * 10 + 1;
+                    ECGModule.DB.UpdateRecord(new Study { PatientKey = item.Key, RecordFile = item.FileName, RecordTime = item.CreationTime, AccessNum = item.AccessNumber, Status = sendStatus });
                     SendStatusHandler?.Invoke(item, status);
+                    item.SendStatus = sendStatus;
                 }
                 if (_retryQueue != null)
                 {
@@ -106,18 +112,13 @@ namespace ECG
 
         private static FileCommons Open(string path)
         {
-            using (var fs = File.OpenRead(path))
-            {
-                FileCommons file = FileCommons.ReadHeader(fs) == StudyEnum.Resting ? new RestingFile() : new LongtermFile();
-                fs.Position = 0;
-                file.ReadStream(fs);
-                return file;
-            }
+            return PrintService.ReadStudy(path) ?? throw new IOException($"{path} not read");
         }
 
         /// <summary>
         /// Writes the study into the folder in the format: XML through the study's ConvertXML, MFER through OBFWriter
-        /// (resting studies), the study file itself where the code has no writer for the format.
+        /// (resting studies), DICOM as the waveform object that the PACS store sends, the study file itself where the
+        /// code has no writer for the format.
         /// </summary>
         private static string Convert(string path, string folder, FileFormatEnum format)
         {
@@ -133,6 +134,11 @@ namespace ECG
             {
                 new OBFWriter { TargetPath = name + ".mwf" }.WriteFrom(rest);
                 return name + ".mwf";
+            }
+            if (format == FileFormatEnum.HDD_DICOM)
+            {
+                var (study, samples, channels, sampling) = DicomStudy(file, path);
+                return WriteDicomStudy(name + ".dcm", ref study, samples, channels, samples.Length / channels, sampling) == 0 ? name + ".dcm" : throw new IOException("DICOM conversion failed");
             }
             var copy = Path.Combine(folder, Path.GetFileName(path));
             File.Copy(path, copy, true);
@@ -156,7 +162,7 @@ namespace ECG
         }
 
         /// <summary>
-        /// A result record (6310) for the patient of the study, with the study file as its annex.
+        /// A result record (6310) for the patient of the study, with the study in gdtFormat as its annex.
         /// </summary>
         private static StudyStatusEnum SendToGDT(string path, bool isVet)
         {
@@ -175,8 +181,8 @@ namespace ECG
                 var patient = file.GetPatientInfo();
                 record.SetPatient(patient.PatientId, patient.FirstName, patient.LastName, patient.Birthday, (DateFormatEnum)settings.gdtDate, (int)patient.Gender);
             }
-            var annex = Path.GetFileName(path);
-            File.Copy(path, Path.Combine(Path.GetTempPath(), annex), true);
+            // The session sends annexes from the temporary folder and deletes them there.
+            var annex = Path.GetFileName(Convert(path, Path.GetTempPath(), (FileFormatEnum)settings.gdtFormat));
             record.AddAnnexFile(annex, Path.GetExtension(annex));
             return ECGModule.GDTSession.SendRecord(record, CancellationToken.None);
         }
@@ -210,11 +216,6 @@ namespace ECG
         private static StudyStatusEnum StoreToPACS(string path)
         {
             var settings = Settings.Default;
-            var file = Open(path);
-            var wave = file.GetWaveData();
-            var patient = file.IsVet() ? null : file.GetPatientInfo();
-            var pet = file.IsVet() ? file.GetPetInfo() : null;
-            var time = File.GetCreationTime(path);
             var server = new tPACSServerInfo
             {
                 ownAE = settings.pacsDeviceAETitle,
@@ -222,6 +223,30 @@ namespace ECG
                 peerIP = settings.pacsStoreIP,
                 peerPort = int.Parse(settings.pacsStorePort),
             };
+            var (study, samples, channels, sampling) = DicomStudy(Open(path), path);
+            for (int attempt = 0; ; attempt++)
+            {
+                if (StorePACSStudy(ref server, ref study, samples, channels, samples.Length / channels, sampling) == 0)
+                {
+                    return StudyStatusEnum.COMPLETED;
+                }
+                if (attempt >= settings.pacsStoreRetryCount)
+                {
+                    return StudyStatusEnum.ABORTED;
+                }
+                Thread.Sleep(settings.pacsStoreRetryInterval * 1000);
+            }
+        }
+
+        /// <summary>
+        /// The study's patient (or pet), study and waveform as PACS.dll makes its DICOM waveform object of them.
+        /// </summary>
+        private static (tPACSStudyInfo, short[], int, int) DicomStudy(FileCommons file, string path)
+        {
+            var wave = file.GetWaveData();
+            var patient = file.IsVet() ? null : file.GetPatientInfo();
+            var pet = file.IsVet() ? file.GetPetInfo() : null;
+            var time = File.GetCreationTime(path);
             var study = new tPACSStudyInfo
             {
                 id = patient?.PatientId ?? pet.PetId,
@@ -234,19 +259,7 @@ namespace ECG
                 description = Path.GetFileName(path),
             };
             var samples = Array.ConvertAll(file.Wave, v => (short)Math.Clamp(v, short.MinValue, short.MaxValue));
-            int channels = Math.Max(1, wave.Channels);
-            for (int attempt = 0; ; attempt++)
-            {
-                if (StorePACSStudy(ref server, ref study, samples, channels, samples.Length / channels, wave.Sampling) == 0)
-                {
-                    return StudyStatusEnum.COMPLETED;
-                }
-                if (attempt >= settings.pacsStoreRetryCount)
-                {
-                    return StudyStatusEnum.ABORTED;
-                }
-                Thread.Sleep(settings.pacsStoreRetryInterval * 1000);
-            }
+            return (study, samples, Math.Max(1, wave.Channels), wave.Sampling);
         }
     }
 }

@@ -3,11 +3,16 @@
  * with pacs.c). It makes a plain DICOM waveform object of the study with dcmtk's dump2dcm and sends it
  * to the store SCP with storescu (Debian package dcmtk), both started with an argument vector (no shell).
  *
- * Export (cdecl), called by FileExporter (001_ECG/src/FileExporter.cs):
+ * Exports (cdecl), called by FileExporter (001_ECG/src/FileExporter.cs); wave holds `channels` runs of
+ * `samples` values back to back (as the study file keeps them):
+ *   int WriteDicomStudy(const char *path, tPACSStudyInfo *study, const short *wave,
+ *                       int channels, int samples, int sampling);
+ *       writes the study's waveform object (patient, study, waveform) as a DICOM file at path
+ *       (the export of a study in DICOM format); 0 = written, 3 = the object could not be made.
  *   int StorePACSStudy(tPACSServerInfo *server, tPACSStudyInfo *study, const short *wave,
  *                      int channels, int samples, int sampling);
- *       wave holds `channels` runs of `samples` values back to back (as the study file keeps them);
- *       0 = stored, 1 = the peer was not reached or refused the object, 3 = the object could not be made.
+ *       the same object, sent to the store SCP; 0 = stored, 1 = the peer was not reached or refused
+ *       the object, 3 = the object could not be made.
  */
 #define _GNU_SOURCE
 #include <stdio.h>
@@ -39,15 +44,14 @@ static void value(FILE *f, const char *tag, const char *vr, const char *text)
     fputs("]\n", f);
 }
 
-int StorePACSStudy(tPACSServerInfo *server, tPACSStudyInfo *study, const short *wave, int channels, int samples, int sampling)
+int WriteDicomStudy(const char *path, tPACSStudyInfo *study, const short *wave, int channels, int samples, int sampling)
 {
     char dir[] = "/tmp/pacs-storeXXXXXX";
-    char dump[64], data[64], dcm[64], uid[3][64], port[16], rate[16];
+    char dump[64], data[64], uid[3][64], rate[16];
     if (!mkdtemp(dir) || channels <= 0 || samples <= 0)
         return 3;
     snprintf(dump, sizeof dump, "%s/study.dump", dir);
     snprintf(data, sizeof data, "%s/wave.raw", dir);
-    snprintf(dcm, sizeof dcm, "%s/study.dcm", dir);
     struct timeval now;
     gettimeofday(&now, NULL);
     for (int i = 0; i < 3; i++)
@@ -87,18 +91,29 @@ int StorePACSStudy(tPACSServerInfo *server, tPACSStudyInfo *study, const short *
     fputs("(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n", f);
     fclose(f);
 
-    char *make[] = {"dump2dcm", "-q", dump, dcm, NULL};
-    int result = 3;
-    if (pacs_run(make) == 0)
+    char *make[] = {"dump2dcm", "-q", dump, (char *)path, NULL};
+    int result = pacs_run(make) == 0 ? 0 : 3;
+    unlink(dump);
+    unlink(data);
+    rmdir(dir);
+    return result;
+}
+
+int StorePACSStudy(tPACSServerInfo *server, tPACSStudyInfo *study, const short *wave, int channels, int samples, int sampling)
+{
+    char dcm[] = "/tmp/pacs-storeXXXXXX.dcm", port[16];
+    int fd = mkstemps(dcm, 4);
+    if (fd < 0)
+        return 3;
+    close(fd);
+    int result = WriteDicomStudy(dcm, study, wave, channels, samples, sampling);
+    if (result == 0)
     {
         snprintf(port, sizeof port, "%d", server->peerPort);
         char *store[] = {"storescu", "-q", "-to", "10", "-aet", (char *)server->ownAE, "-aec", (char *)server->peerAE,
                          (char *)server->peerIP, port, dcm, NULL};
         result = pacs_run(store) == 0 ? 0 : 1;
     }
-    unlink(dump);
-    unlink(data);
     unlink(dcm);
-    rmdir(dir);
     return result;
 }

@@ -78,10 +78,15 @@ namespace ZALRINIX.Tests
             Assert.Equal("P-7", XDocument.Load(Path.Combine(folder, "first.xml")).Descendants("PatientInfo").Elements("Id").Single().Value);
             Assert.True(File.Exists(Path.Combine(folder, "second.xml")));
 
-            // a format the code has no writer for gets the study file itself
+            // DICOM gives the waveform object that the PACS store sends
             Settings.Default.fileExportFormat = (int)FileFormatEnum.HDD_DICOM;
             Export(StudySendTriggerEnum.Manual, Study("third"));
-            Assert.True(File.Exists(Path.Combine(folder, "third.ekgx")));
+            using var dump = Process.Start(new ProcessStartInfo("dcmdump", $"\"{Path.Combine(folder, "third.dcm")}\"") { RedirectStandardOutput = true });
+            var text = dump.StandardOutput.ReadToEnd();
+            dump.WaitForExit();
+            Assert.Equal(0, dump.ExitCode);
+            Assert.Contains("(0010,0010) PN [Berg^Anna]", text);
+            Assert.Contains("(5400,1010) OW", text);
         }
 
         [Fact]
@@ -93,6 +98,7 @@ namespace ZALRINIX.Tests
             Settings.Default.gdtEMRShort = "PRAX";
             Settings.Default.gdtDeviceShort = "EKG1";
             Settings.Default.gdtWorkType = 1;
+            Settings.Default.gdtFormat = (int)FileFormatEnum.HDD_KOSMOS;
             await ECGModule.GdtSessionOpen(0);
             try
             {
@@ -102,8 +108,10 @@ namespace ZALRINIX.Tests
                 record.ParseRecord(DateFormatEnum.DDMMYYYY);
                 Assert.Equal(GDT_RECORD_ID.TRANSMISSION_EXAM_DATA, record.Id);
                 Assert.Equal("P-7", record.PatientId);
-                Assert.Equal("gdt.ekgx", record.FindBlock(GDT_BLOCK_ID.OBJ_ANNEX).FindLine(GDT_FIELD_ID.FIELD_ARCHIVE_PATH).Content);
-                Assert.True(File.Exists(Path.Combine(folder, "gdt.ekgx")));
+                var annex = record.FindBlock(GDT_BLOCK_ID.OBJ_ANNEX);
+                Assert.Equal("gdt.xml", annex.FindLine(GDT_FIELD_ID.FIELD_ARCHIVE_PATH).Content);
+                Assert.Equal("XML", annex.FindLine(GDT_FIELD_ID.FIELD_ARCHIVE_FORMAT).Content);
+                Assert.Equal("P-7", XDocument.Load(Path.Combine(folder, "gdt.xml")).Descendants("PatientInfo").Elements("Id").Single().Value);
             }
             finally
             {
@@ -148,10 +156,15 @@ namespace ZALRINIX.Tests
                 var row = ECGModule.DB.ReadPatientStudyRecord("AND (Status > 0)", 0, 76).Tables[0].Rows.Cast<System.Data.DataRow>().Single(r => (string)r["RecordFile"] == item.FileName);
                 Assert.True(Convert.ToInt32(row["Status"]) > 20);
 
+                // the retry queue's handler decides on deleting by the status the study was queued with
                 Settings.Default.webServerPassword = AES256.Instance.EncryptText("PW");
-                Assert.Equal(StudyStatusEnum.COMPLETED, Assert.Single(Export(StudySendTriggerEnum.Manual, item)));
+                var seen = new List<(StudyStatusEnum, int)>();
+                var resend = new FileExporter { FileList = new FileCollection { item } };
+                resend.SendStatusHandler += (sent, status) => seen.Add((status, sent.SendStatus));
+                resend.Start(StudySendTriggerEnum.Manual).Wait();
+                Assert.Equal((StudyStatusEnum.COMPLETED, Convert.ToInt32(row["Status"])), Assert.Single(seen));
                 Assert.True(File.Exists(Path.Combine(root, "studies", "web.xml")));
-                Assert.Equal(queued, ECGModule.DB.ReadRecordCountFrom("StudyTable", "WHERE Status > 0"));
+                Assert.Equal(0, ECGModule.DB.ReadOldestStudy().Single(s => s.RecordFile == item.FileName).Status);
             }
             finally
             {

@@ -155,7 +155,7 @@ namespace ECG.Print
             }
             catch (Exception ex)
             {
-                Log.Write($"Study {fileName} not read for printing: {ex.Message}");
+                Log.Write($"Study {fileName} not read: {ex.Message}");
             }
             return null;
         }

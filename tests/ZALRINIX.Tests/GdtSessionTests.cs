@@ -1,6 +1,12 @@
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using CommonLibs;
+using Database;
+using ECG;
+using ECG.FileFormat;
+using ECG.Properties;
 using GDT;
 using Xunit;
 
@@ -95,6 +101,60 @@ namespace ZALRINIX.Tests
             {
                 await session.Close();
                 Database.SecureSQLite3Interface.GetInstance().DeleteRecords(new() { new() { PatientId = "4711", Type = StudyEnum.ECG, ScheduleTime = System.DateTime.Now } });
+            }
+        }
+
+        [Fact]
+        public async Task EmrExportAndGdtOrdersGoThroughAnSmbShareWithItsLogin()
+        {
+            // Debian's smbd serves the share on 127.0.0.1:445 (SMBLibrary's client has no other port) to the user root with
+            // password "pw", kept in the test's own password database.
+            var root = TestEnvironment.NewFolder();
+            var share = Directory.CreateDirectory(Path.Combine(root, "share", "emr")).Parent.FullName;
+            var conf = Path.Combine(root, "smb.conf");
+            File.WriteAllText(conf, "[global]\ninterfaces = 127.0.0.1\nbind interfaces only = yes\nsmb ports = 445\ndisable netbios = yes\n" +
+                $"passdb backend = tdbsam:{root}/passdb.tdb\nprivate dir = {root}\nlock directory = {root}\nstate directory = {root}\n" +
+                $"cache directory = {root}\npid directory = {root}\nncalrpc dir = {root}/ncalrpc\nlog file = {root}/log\n[zalrinix]\npath = {share}\nread only = no\n");
+            using (var smbpasswd = Process.Start(new ProcessStartInfo("smbpasswd", $"-c {conf} -s -a root") { RedirectStandardInput = true, RedirectStandardOutput = true }))
+            {
+                smbpasswd.StandardInput.Write("pw\npw\n");
+                smbpasswd.StandardInput.Close();
+                smbpasswd.WaitForExit();
+            }
+            using var smbd = Process.Start("smbd", $"-F --no-process-group -s {conf}");
+            var session = Session(@"\\127.0.0.1\zalrinix", true);
+            try
+            {
+                Assert.True(TestEnvironment.WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", 445); return true; } catch { return false; } }));
+                Settings.Default.fileServer = (int)FileformatType.EMR_HIS_SERVER;
+                Settings.Default.fileExport = (int)DataTransferType.Export_Server;
+                Settings.Default.emrIP = @"\\127.0.0.1";
+                Settings.Default.emrSharedFolder = @"\zalrinix\emr";
+                Settings.Default.emrID = "root";
+                Settings.Default.emrPassword = AES256.Instance.EncryptText("pw");
+                Settings.Default.emrFormat = (int)FileFormatEnum.HDD_KOSMOS;
+                // the EMR setup's Verify
+                Assert.False(await new SmbFileContainer(Settings.Default.emrIP + Settings.Default.emrSharedFolder, "root", "wrong").IsValidConnectionAsync());
+
+                var study = StudyFileTests.WriteResting(TestEnvironment.NewFolder());
+                var exporter = new FileExporter { FileList = new FileCollection { new FileListItem { FileName = study } } };
+                var sent = StudyStatusEnum.ABORTED;
+                exporter.SendStatusHandler += (item, status) => sent = status;
+                await exporter.Start(StudySendTriggerEnum.Manual);
+                Assert.Equal(StudyStatusEnum.COMPLETED, sent);
+                Assert.True(File.Exists(Path.Combine(share, "emr", Path.GetFileNameWithoutExtension(study) + ".xml")));
+
+                Assert.True(await session.Open("root", "pw"));
+                Drop(share, "EKG1PRAX.031", "6302");
+                Assert.True(TestEnvironment.WaitFor(() => !File.Exists(Path.Combine(share, "EKG1PRAX.031"))));
+                Assert.Single(TestEnvironment.Rows("SELECT * FROM WorklistTable WHERE PatientId='4711' AND AccessNum='31'"));
+            }
+            finally
+            {
+                await session.Close();
+                SecureSQLite3Interface.GetInstance().DeleteRecords(new() { new() { PatientId = "4711", Type = StudyEnum.ECG, ScheduleTime = System.DateTime.Now } });
+                smbd.Kill(true);
+                smbd.WaitForExit();
             }
         }
 

@@ -18,8 +18,8 @@ namespace ECG
 {
     /// <summary>
     /// Sends study files to the export target of the settings: the export folder (fileExport, or no file server),
-    /// PACS, GDT, the web server or the EMR/HIS share (fileServer). Each item's result is raised with
-    /// SendStatusHandler and kept in the study's Status, so that failed studies wait in the retry queue.
+    /// PACS, GDT, the web server, the EMR/HIS share or the OpenCardio IQ server (fileServer). Each item's result is
+    /// raised with SendStatusHandler and kept in the study's Status, so that failed studies wait in the retry queue.
     /// </summary>
     public class FileExporter
     {
@@ -100,12 +100,13 @@ namespace ECG
                 case FileformatType.GDT_SERVER:
                     return SendToGDT(item.FileName, isVet);
                 case FileformatType.WEB_SERVER:
-                    return UploadToWebServer(item.FileName);
+                    return Upload(item.FileName, settings.webServerURL, settings.webServerSharedFolder, settings.webServerID, AES256.Instance.DecryptText(settings.webServerPassword), FileFormatEnum.HDD_KOSMOS);
                 case FileformatType.EMR_HIS_SERVER:
                     var emr = new SmbFileContainer(settings.emrIP + settings.emrSharedFolder, settings.emrID, AES256.Instance.DecryptText(settings.emrPassword));
                     return CopyConverted(item.FileName, (FileFormatEnum)settings.emrFormat, emr.CopyFile);
+                case FileformatType.OPEN_CARDIO_IQ_SERVER:
+                    return Upload(item.FileName, settings.bimServerAddr, settings.bimHospitalCode + "/" + settings.bimGatewayId, settings.bimClientId, settings.bimSecret, FileFormatEnum.HDD_XMLCLOUD);
                 default:
-                    // OpenCardio IQ has no send path.
                     return StudyStatusEnum.ABORTED;
             }
         }
@@ -188,19 +189,18 @@ namespace ECG
         }
 
         /// <summary>
-        /// PUTs the study, converted to the web server's XML, under the shared folder of the URL, with Basic auth
-        /// as the web server setup checks it.
+        /// PUTs the study, converted to the format, under the folder of the URL, with Basic auth as the web server
+        /// setup checks it (the web server and the OpenCardio IQ server).
         /// </summary>
-        private static StudyStatusEnum UploadToWebServer(string path)
+        private static StudyStatusEnum Upload(string path, string url, string folder, string id, string password, FileFormatEnum format)
         {
-            var settings = Settings.Default;
-            return CopyConverted(path, FileFormatEnum.HDD_KOSMOS, (converted, token) =>
+            return CopyConverted(path, format, (converted, token) =>
             {
-                var url = settings.webServerURL.TrimEnd('/') + "/" + settings.webServerSharedFolder?.Trim('/') + "/" + Path.GetFileName(converted);
+                var target = url.TrimEnd('/') + "/" + folder?.Trim('/') + "/" + Path.GetFileName(converted);
                 using (var client = new HttpClient())
-                using (var request = new HttpRequestMessage(HttpMethod.Put, url) { Content = new ByteArrayContent(File.ReadAllBytes(converted)) })
+                using (var request = new HttpRequestMessage(HttpMethod.Put, target) { Content = new ByteArrayContent(File.ReadAllBytes(converted)) })
                 {
-                    var credentials = settings.webServerID + ":" + AES256.Instance.DecryptText(settings.webServerPassword);
+                    var credentials = id + ":" + password;
                     request.Headers.Authorization = new AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
                     using (var response = client.SendAsync(request, token).Result)
                     {

@@ -66,6 +66,25 @@ namespace ZALRINIX.Tests
             return process;
         }
 
+        /// <summary>
+        /// Runs the test with the web server stand-in on 127.0.0.1 (Basic auth user and password), given its root folder and URL.
+        /// </summary>
+        static void WithWebServer(string user, string password, Action<string, string> test)
+        {
+            var root = TestEnvironment.NewFolder();
+            int port = FreePort();
+            var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/web-server/web_server.py"));
+            using var server = Run("python3", $"\"{script}\" --port {port} --root \"{root}\" --user {user} --password {password}", port);
+            try
+            {
+                test(root, $"http://127.0.0.1:{port}/");
+            }
+            finally
+            {
+                server.Kill();
+            }
+        }
+
         [Fact]
         public void ExportsStudiesToTheFolderInTheFormatOfTheSetting()
         {
@@ -137,14 +156,10 @@ namespace ZALRINIX.Tests
         [Fact]
         public void FailedUploadWaitsInTheRetryQueueUntilSentAgain()
         {
-            var root = TestEnvironment.NewFolder();
-            int port = FreePort();
-            var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/web-server/web_server.py"));
-            using var server = Run("python3", $"\"{script}\" --port {port} --root \"{root}\" --user ID --password PW", port);
-            try
+            WithWebServer("ID", "PW", (root, url) =>
             {
                 Target(FileformatType.WEB_SERVER);
-                Settings.Default.webServerURL = $"http://127.0.0.1:{port}/";
+                Settings.Default.webServerURL = url;
                 Settings.Default.webServerSharedFolder = "studies";
                 Settings.Default.webServerID = "ID";
                 Settings.Default.webServerPassword = AES256.Instance.EncryptText("wrong");
@@ -165,11 +180,26 @@ namespace ZALRINIX.Tests
                 Assert.Equal((StudyStatusEnum.COMPLETED, Convert.ToInt32(row["Status"])), Assert.Single(seen));
                 Assert.True(File.Exists(Path.Combine(root, "studies", "web.xml")));
                 Assert.Equal(0, ECGModule.DB.ReadOldestStudy().Single(s => s.RecordFile == item.FileName).Status);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void UploadsTheStudyToTheOpenCardioIqServerWithItsClientIdAndSecret()
+        {
+            WithWebServer("client", "secret", (root, url) =>
             {
-                server.Kill();
-            }
+                Target(FileformatType.OPEN_CARDIO_IQ_SERVER);
+                Settings.Default.bimServerAddr = url;
+                Settings.Default.bimHospitalCode = "H1";
+                Settings.Default.bimGatewayId = "G1";
+                Settings.Default.bimClientId = "client";
+                Settings.Default.bimSecret = "secret";
+                var item = Study("cardio");
+
+                Assert.Equal(StudyStatusEnum.COMPLETED, Assert.Single(Export(StudySendTriggerEnum.Manual, item)));
+                Assert.Equal("P-7", XDocument.Load(Path.Combine(root, "H1", "G1", "cardio.xml")).Descendants("PatientInfo").Elements("Id").Single().Value);
+                Assert.Equal(0, ECGModule.DB.ReadOldestStudy().Single(s => s.RecordFile == item.FileName).Status);
+            });
         }
 
         [Fact]

@@ -139,10 +139,37 @@ namespace CommonLibs
         }
 
         /// <summary>
+        /// Runs the conversation on a task of its own and waits for it: an interrupt of the calling thread (the GDT
+        /// session's Close) does not cut it short, as it does not cut short a plain folder's file calls. The thread waits
+        /// on until the conversation has ended, then takes the interrupt again for its next wait or sleep.
+        /// </summary>
+        private T Share<T>(Func<ISMBFileStore, string, T> job)
+        {
+            var conversation = Task.Run(() => Converse(job));
+            bool interrupted = false;
+            while (!conversation.IsCompleted)
+            {
+                try
+                {
+                    ((IAsyncResult)conversation).AsyncWaitHandle.WaitOne();
+                }
+                catch (ThreadInterruptedException)
+                {
+                    interrupted = true;
+                }
+            }
+            if (interrupted)
+            {
+                Thread.CurrentThread.Interrupt();
+            }
+            return conversation.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
         /// Connects to the host, logs in with the ID and password, connects the share and runs the job on it with the
         /// folder's path inside the share; a failed step throws.
         /// </summary>
-        private T Share<T>(Func<ISMBFileStore, string, T> job)
+        private T Converse<T>(Func<ISMBFileStore, string, T> job)
         {
             var parts = NetworkPath.Substring(2).TrimEnd('\\').Split('\\', 3);
             var client = new SMB2Client();

@@ -123,6 +123,8 @@ namespace ZALRINIX.Tests
             }
             using var smbd = Process.Start("smbd", $"-F --no-process-group -s {conf}");
             var session = Session(@"\\127.0.0.1\zalrinix", true);
+            // polling without a pause, so that Close comes in the middle of a fetch
+            session.CycleTime = 0;
             try
             {
                 Assert.True(TestEnvironment.WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", 445); return true; } catch { return false; } }));
@@ -156,6 +158,7 @@ namespace ZALRINIX.Tests
                 smbd.Kill(true);
                 smbd.WaitForExit();
             }
+            Assert.False(session.IsWorking);
         }
 
         [Fact]

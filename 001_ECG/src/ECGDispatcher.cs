@@ -83,7 +83,7 @@ namespace ECG
 
         /// <summary>
         /// Lead and saturation are overwritten each call, but the user event flag only latches on;
-        /// Dispatching clears it after the event is stored.
+        /// Dispatching clears it when it takes the event to be stored.
         /// </summary>
         public void AcquireStatus(ushort lead, byte saturation, bool evnt)
         {
@@ -197,18 +197,21 @@ namespace ECG
 
                 DispatchDisclosureData?.Invoke(clone);
 
-                if (_event)
+                bool userEvent;
+
+                lock (_locker)
+                {
+                    // Read and cleared under the lock because AcquireStatus sets this flag from another
+                    // caller.
+                    userEvent = _event;
+                    _event = false;
+                }
+
+                if (userEvent)
                 {
                     ECGModule.EStore.Write((int)CommonLibs.ArrhythmiaEnum.USR, clone);
 
                     NotifyUserEvent?.Invoke();
-
-                    lock (_locker)
-                    {
-                        // Cleared under the lock because AcquireStatus sets this flag from another
-                        // caller.
-                        _event = false;
-                    }
                 }
             }
 

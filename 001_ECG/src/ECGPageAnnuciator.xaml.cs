@@ -55,9 +55,9 @@ namespace ECG
             // it, so it is re-checked and no event is raised.
             if (channelView.IsChecked == true)
             {
-                // The stored flags are not updated here, so a later SetButtonEnabled(true)
-                // restores the last state set through SetButtonStatus, not the last click.
-                disclosureView.IsChecked = false;
+                // The stored flags are updated here, so a later SetButtonEnabled(true)
+                // restores the last click.
+                SetButtonStatus(true, false);
                 // The other button is unchecked before subscribers are told, so the view change
                 // never shows two buttons checked at once.
                 ECGViewSelected?.Invoke(ECGViewMode.ChannelView);
@@ -72,7 +72,7 @@ namespace ECG
         {
             if (disclosureView.IsChecked == true)
             {
-                channelView.IsChecked = false;
+                SetButtonStatus(false, true);
                 ECGViewSelected?.Invoke(ECGViewMode.DisclosureView);
             }
             else

@@ -598,7 +598,7 @@ namespace ECG
     }
 
     /// <summary>
-    /// Every value is copied verbatim, including Secret, so it appears in plain text in any
+    /// Every value is copied verbatim, including Secret, which is left out of JSON
     /// serialization of this object.
     /// </summary>
     public class POpenCARDIOSettings
@@ -607,6 +607,7 @@ namespace ECG
         public string HospitalCode { get; set; }
         public string GatewayId { get; set; }
         public string ClientId { get; set; }
+        [JsonIgnore]
         public string Secret { get; set; }
 
         public void Save()

@@ -124,15 +124,9 @@ namespace ECG.FileFormat
 
         public void SaveToFile(string filePath)
         {
-            try
-            {
-                ResizeData();                
-                string jsonString = JsonSerializer.Serialize(this);
-                File.WriteAllText(filePath, jsonString);
-            }
-            catch (Exception)
-            {
-            }
+            ResizeData();                
+            string jsonString = JsonSerializer.Serialize(this);
+            File.WriteAllText(filePath, jsonString);
         }
 
         private void ResizeData()

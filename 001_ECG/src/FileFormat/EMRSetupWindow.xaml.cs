@@ -45,6 +45,7 @@ namespace ECG.FileFormat
         {
             if (e.Key == Key.Escape)
             {
+                RestoreSettings();
                 Close();
             }
         }

@@ -301,7 +301,9 @@ namespace ECG.FileFormat
             {
                 if (JsonHeader.ContainsKey(kPatient))
                 {
-                    JsonElement jsonPatientElement = (JsonElement)JsonHeader[kPatient];
+                    JsonElement jsonPatientElement = JsonHeader[kPatient] is JsonPatient typedPatient
+                        ? JsonSerializer.SerializeToElement(typedPatient)
+                        : (JsonElement)JsonHeader[kPatient];
                     var dic = JsonSerializer.Deserialize<Dictionary<string, object>>(jsonPatientElement.ToString());
                     foreach (var item in dic)
                     {

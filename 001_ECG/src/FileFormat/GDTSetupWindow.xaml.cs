@@ -57,6 +57,7 @@ namespace ECG.FileFormat
         {
             if (e.Key == Key.Escape)
             {
+                RestoreSettings();
                 Close();
             }
         }
@@ -120,7 +121,7 @@ namespace ECG.FileFormat
 
         private void SetUserRestriction()
         {
-            if (ECGModule.User.Role == UserRoleEnum.DEVELOPER || ECGModule.User.Role == UserRoleEnum.ADMIN)
+            if (ECGModule.User.Role != UserRoleEnum.DEVELOPER && ECGModule.User.Role != UserRoleEnum.ADMIN)
             {                
                 gridPanel.IsEnabled = false;
                 DefaultButton.IsEnabled = false;

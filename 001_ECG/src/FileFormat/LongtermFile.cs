@@ -144,19 +144,19 @@ namespace ECG.FileFormat
 		
 		/// <summary>
 		/// These replace the dictionary entry itself. After reanalysis of a human patient the
-		/// result is null, so kResult1ch then maps to null.
+		/// result is null, so kResult1ch then holds a JSON null element.
 		/// </summary>
 		private void UpdateBEVResult1ch(BEVResult1ch result1ch)
 		{
-			DiagnosisInfo[kResult1ch] = result1ch;
+			DiagnosisInfo[kResult1ch] = JsonSerializer.SerializeToElement(result1ch);
 		}
 		private void UpdateECGDiagnosis(ECGDiagnosis diagnosis)
 		{
-			DiagnosisInfo[kECGDiagnosis] = diagnosis;
+			DiagnosisInfo[kECGDiagnosis] = JsonSerializer.SerializeToElement(diagnosis);
 		}
 		private void UpdateHRVParameter(HRVParameter parameter)
 		{
-			DiagnosisInfo[kHRVParameter] = parameter;
+			DiagnosisInfo[kHRVParameter] = JsonSerializer.SerializeToElement(parameter);
 		}
 		
 		/// <summary>

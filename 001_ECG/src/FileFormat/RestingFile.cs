@@ -173,9 +173,11 @@ namespace ECG.FileFormat
         {
             // Puts in a fresh object before copying. This also covers the case where the entry
             // holds a JsonElement after ParseDiagnosisInfo, which the cast in SetRhythmParameter
-            // would turn into null.
+            // would turn into null. The copy is then kept as a JsonElement, as ParseDiagnosisInfo
+            // leaves it, so the Get* methods read it.
             DiagnosisInfo[kRhythmParameter] = new RhythmParameter();
             SetRhythmParameter(parameter);
+            DiagnosisInfo[kRhythmParameter] = JsonSerializer.SerializeToElement(DiagnosisInfo[kRhythmParameter]);
         }
 
         public void SetMorphologyParameter(MorphologyParameter parameter)
@@ -210,6 +212,7 @@ namespace ECG.FileFormat
         {
             DiagnosisInfo[kMorphologyParameter] = new MorphologyParameter();
             SetMorphologyParameter(parameter);
+            DiagnosisInfo[kMorphologyParameter] = JsonSerializer.SerializeToElement(DiagnosisInfo[kMorphologyParameter]);
         }
 
         public void SetDiagnosisName(DiagnosisName name)
@@ -224,6 +227,7 @@ namespace ECG.FileFormat
         {
             DiagnosisInfo[kDiagnosisName] = new DiagnosisName();
             SetDiagnosisName(name);
+            DiagnosisInfo[kDiagnosisName] = JsonSerializer.SerializeToElement(DiagnosisInfo[kDiagnosisName]);
         }
         /// <summary>
         /// Takes 10 seconds at 500 samples per second, starting offset seconds into each list. Each

@@ -280,7 +280,7 @@ namespace ECG.FileFormat
             targetBytes = System.Text.Encoding.UTF8.GetBytes(ECGSettings.MaskingHospital ? hospital.Hospital.GetMaskedString() : hospital.Hospital);
             // Each hospital field has a fixed slot with a length byte at its start. The caps are
             // meant to keep the text inside that slot.
-            targetLength = Math.Min(30, targetBytes.Length);
+            targetLength = Math.Min(29, targetBytes.Length);
             Buffer.BlockCopy(targetBytes, 0, param, 120 + 1, targetLength);
             param[120] = (byte)targetLength;
 
@@ -410,7 +410,7 @@ namespace ECG.FileFormat
             if (pat.History != null)
             {
                 targetBytes = System.Text.Encoding.UTF8.GetBytes(pat.History);
-                Buffer.BlockCopy(targetBytes, 0, param, 9002, targetBytes.Length);
+                Buffer.BlockCopy(targetBytes, 0, param, 9002, Math.Min(10000 - 9002, targetBytes.Length));
             }
         }
 

@@ -331,8 +331,16 @@ namespace ECG.FileFormat
         /// </summary>
         private void OpenSettingsFile(string filename)
         {
-            var settings = System.IO.File.ReadAllText(filename);
-            _serviceSettings = (OpenCardioIQSettings)JsonSerializer.Deserialize(settings, typeof(OpenCardioIQSettings));
+            try
+            {
+                var settings = System.IO.File.ReadAllText(filename);
+                _serviceSettings = (OpenCardioIQSettings)JsonSerializer.Deserialize(settings, typeof(OpenCardioIQSettings));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message);
+                return;
+            }
             if (_serviceSettings != null)
             {
                 ServerAddr.Content = _serviceSettings.EndPoint;

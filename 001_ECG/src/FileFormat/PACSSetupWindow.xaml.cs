@@ -107,7 +107,10 @@ namespace ECG.FileFormat
         private void PACSSetupWindow_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Escape)
+            {
+                RestoreSettings();
                 Close();
+            }
         }
 
 
@@ -426,7 +429,7 @@ namespace ECG.FileFormat
 
         /// <summary>
         /// Fields are checked in a fixed order, and only the first failure is reported. The port
-        /// must be digits that fit in an int, because int.Parse is used here and again in EchoTest.
+        /// must be digits that fit in an int, because it is parsed as an int here and again in EchoTest.
         /// A port of "0" counts as missing.
         /// </summary>
         private bool CheckNetworkSettings(string ownTitle, string aeTitle, string ip, string port)
@@ -446,7 +449,7 @@ namespace ECG.FileFormat
                 ShowWarning(Properties.Resources.CHECKIP);
                 return false;
             }
-            else if (port == "" || int.Parse(port) == 0)
+            else if (port == "" || !int.TryParse(port, out int portNumber) || portNumber == 0)
             {
                 ShowWarning(Properties.Resources.CHECKPORT);
                 return false;

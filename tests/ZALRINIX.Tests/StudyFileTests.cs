@@ -218,6 +218,14 @@ namespace ZALRINIX.Tests
                 Assert.Equal(10000, bytes.Length);
                 Assert.Equal(Force.Crc32.Crc32Algorithm.Compute(bytes).ToString(), lead.Element("CRC32").Value);
             }
+
+            // a study from a version before 1.0.2 has no raw data: its raw leads are written empty
+            file.RawWave = null;
+            file.RawPaceMaker = null;
+            Assert.True(file.ConvertXML(xmlPath));
+            var rawLeads = XDocument.Load(xmlPath).Descendants("WaveRawData").Descendants("Lead").ToList();
+            Assert.Equal(12, rawLeads.Count);
+            Assert.All(rawLeads, lead => Assert.Equal("", lead.Element("ECGData").Value));
         }
 
         [Fact]

@@ -1127,7 +1127,7 @@ namespace ECG.FileFormat
         /// <summary>
         /// This element always lists the same fixed filter settings and muscle filter "Off",
         /// whatever SetFilter was given. Samples come from the map set by SetRawLeadData, not from
-        /// the filtered map.
+        /// the filtered map; without that map the leads are written empty.
         /// </summary>
         void WriteRawWaveData(int sampleCount, int leadCount, bool isVet)
         {
@@ -1142,7 +1142,7 @@ namespace ECG.FileFormat
             _writer.WriteElementString("PacemakerPosition", _rawPacemakerData != null && _rawPacemakerData.Length != 0 ? string.Join(",", _rawPacemakerData) : "");
             for (int i = 0; i < leadCount; i++)
             {
-                WriteLeadData(_rawLeadDataMap, i, false, isVet);
+                WriteLeadData(_rawLeadDataMap, i, _rawLeadDataMap == null, isVet);
             }
             _writer.WriteEndElement();
         }

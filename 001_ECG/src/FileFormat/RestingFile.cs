@@ -435,8 +435,10 @@ namespace ECG.FileFormat
             composer.SetFilter(GetFilter());
             composer.SetPacemakerData(GetPacemakerPositonData(PaceMaker));
             composer.SetLeadData(GetLeadData(Wave, 10));
-            composer.SetRawPacemakerData(GetPacemakerPositonData(RawPaceMaker));
-            composer.SetRawLeadData(GetLeadData(RawWave, 12));
+            if (RawPaceMaker != null)
+                composer.SetRawPacemakerData(GetPacemakerPositonData(RawPaceMaker));
+            if (RawWave != null)
+                composer.SetRawLeadData(GetLeadData(RawWave, 12));
             return composer.MakeRestingXML(isVet);
         }
         public override void ReadAdditionalWaveData(BinaryReader reader)
@@ -486,7 +488,7 @@ namespace ECG.FileFormat
         public void SetRawPaceMakers(List<bool[]> list, int offset = 0)
         {
             int idx = 0;
-            int num = list.Count;
+            int num = list.Count - offset;
             // Assumes every row has 25 flags. A longer row overruns the buffer, and a shorter one
             // leaves zero bytes at the end.
             RawPaceMaker = new byte[num * 25];

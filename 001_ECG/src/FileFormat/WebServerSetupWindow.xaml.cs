@@ -37,6 +37,7 @@ namespace ECG.FileFormat
         {
             if (e.Key == Key.Escape)
             {
+                RestoreSettings();
                 Close();
             }
         }

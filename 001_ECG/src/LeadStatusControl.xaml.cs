@@ -103,6 +103,9 @@ namespace ECG
             {
                 Dispatcher.Invoke(() =>
                 {
+                    if (status != LeadStatusEnum.Saturation && status != LeadStatusEnum.LeadFault)
+                        return;
+
                     // The control then shows None until Status is set again, even if the fault
                     // continues.
                     BkImage.ImageSource = Resources["NoneIcon"] as ImageSource;

@@ -252,7 +252,8 @@ namespace ECG
             // Uses the same order rule: No for sets declared after Cancel, otherwise Cancel. Only
             // the Cancel outcome should cancel Cts, so keep both halves of this rule in step.
             Result = _button > MessageWindowButton.Cancel ? MessageBoxResult.No : MessageBoxResult.Cancel;
-            Cts?.Cancel();
+            if (Result == MessageBoxResult.Cancel)
+                Cts?.Cancel();
             Close();
         }
 

@@ -511,10 +511,9 @@ namespace ECG.Patient
 
         private DateTime GetBirthDateFromForm()
         {
-            // A cleared date picker returns DateTime.Now rather than null. In
-            // CheckModificationOfMandatory, comparing that value with a stored birthday almost
-            // always differs, so a record with no birthday is reported as a mandatory change.
-            return (pickerBirthday.SelectedDate == null) ? DateTime.Now : (DateTime)pickerBirthday.SelectedDate;
+            // A cleared date picker reads as the stored birthday of an existing record, so
+            // CheckModificationOfMandatory sees no change there, and as today for a new one.
+            return (pickerBirthday.SelectedDate == null) ? (_isNew ? DateTime.Now : _patient.Birthday) : (DateTime)pickerBirthday.SelectedDate;
         }
 
         private int GetAgeFromForm()

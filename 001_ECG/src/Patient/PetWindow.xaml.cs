@@ -465,10 +465,10 @@ namespace ECG.Patient
         }
 
         /// <summary>
-        /// An empty picker reads as today, so a record saved without a birth date gets the current
-        /// date as Birthday.
+        /// An empty picker reads as the stored birth date of an existing record, or as today for a
+        /// new one, so a new record saved without a birth date gets the current date as Birthday.
         /// </summary>
-        private DateTime GetBirthDateFromForm() => pickerBirthday.SelectedDate != null ? pickerBirthday.SelectedDate.Value : DateTime.Now;
+        private DateTime GetBirthDateFromForm() => pickerBirthday.SelectedDate != null ? pickerBirthday.SelectedDate.Value : !_isNew ? _pet.Birthday : DateTime.Now;
         private int GetAgeFromForm() => textBoxAge.Text.Length > 0 ? int.Parse(textBoxAge.Text) : -1;
         /// <summary>
         /// Parsing errors leave -1, so text that cannot be read is saved as "not set" instead of

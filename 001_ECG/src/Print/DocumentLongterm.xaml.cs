@@ -405,6 +405,9 @@ namespace ECG.Print
             // offset을 index로 바꿈.
             var offsetQon = Qon.Select(x => x.i).ToArray();
             var offsetQoff = Qoff.Select(x => x.i).ToArray();
+            // A strip without a Q offset has no pair to mark; a pair that began earlier still has one.
+            if (offsetQoff.Length == 0)
+                return;
 
             // The index span covering both lists keeps Qon1 and Qoff1 aligned pair by pair.
             var offsetAll = offsetQon.Union(offsetQoff).ToArray();

@@ -241,7 +241,10 @@ namespace ECG.Print
             // printerName stores an index into InstalledPrinters, not a name, because the combo
             // box binds it to SelectedIndex. The index changes meaning if printers are added or
             // removed between sessions.
-            var printer = System.Drawing.Printing.PrinterSettings.InstalledPrinters[Settings.Default.printerName];
+            var printers = System.Drawing.Printing.PrinterSettings.InstalledPrinters;
+            if (Settings.Default.printerName < 0 || Settings.Default.printerName >= printers.Count)
+                return;
+            var printer = printers[Settings.Default.printerName];
             OpenPrinterPropertiesDialog(printer);
         }
 

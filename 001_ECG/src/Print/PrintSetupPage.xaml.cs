@@ -319,7 +319,7 @@ namespace ECG.Print
             IntPtr hPrinter,
             [MarshalAs(UnmanagedType.LPWStr)] string pDeviceName,
             IntPtr pDevModeOutput,
-            ref IntPtr pDevModeInput,
+            IntPtr pDevModeInput,
             int fMode);
 
         private void OpenPrinterPropertiesDialog(string printerName)
@@ -350,7 +350,7 @@ namespace ECG.Print
                     IntPtr.Zero,
                     printQueue.Name,
                     p,
-                    ref p,
+                    p,
                     14); //DM_IN_BUFFER | DM_IN_PROMPT | DM_OUT_BUFFER
 
                 // Free runs only when the call above does not throw. An exception leaves the

@@ -239,8 +239,13 @@ namespace ECG.Print
             PropertiesButton.IsChecked = false;
             // printerName is stored as an index into InstalledPrinters, not a name; if printers
             // were added or removed since it was saved, the index can point at a different printer
-            // or fall outside the collection and throw here, since this handler has no try block.
-            var item = System.Drawing.Printing.PrinterSettings.InstalledPrinters[(int)Properties.Settings.Default.printerName];
+            // or fall outside the collection, in which case no dialog is opened.
+            var printerIndex = (int)Properties.Settings.Default.printerName;
+            if (printerIndex < 0 || printerIndex >= System.Drawing.Printing.PrinterSettings.InstalledPrinters.Count)
+            {
+                return;
+            }
+            var item = System.Drawing.Printing.PrinterSettings.InstalledPrinters[printerIndex];
             OpenPrinterPropertiesDialog(item);
         }
 
@@ -325,7 +330,7 @@ namespace ECG.Print
             }
         }
         [System.Runtime.InteropServices.DllImport("winspool.Drv", EntryPoint = "DocumentPropertiesW", SetLastError = true, ExactSpelling = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
-        private static extern int DocumentProperties(IntPtr hwnd, IntPtr hPrinter, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string pDeviceName, IntPtr pDevModeOutput, ref IntPtr pDevModeInput, int fMode);
+        private static extern int DocumentProperties(IntPtr hwnd, IntPtr hPrinter, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string pDeviceName, IntPtr pDevModeOutput, IntPtr pDevModeInput, int fMode);
         private void OpenPrinterPropertiesDialog(string printerName)
         {
             try
@@ -344,7 +349,7 @@ namespace ECG.Print
                 // Passing the same pointer as input and output lets the driver dialog edit the
                 // DEVMODE in place; the result stays in the pinned buffer and is not written back
                 // to the print ticket or to settings.
-                DocumentProperties(((System.Windows.Interop.HwndSource)PresentationSource.FromVisual(this)).Handle, IntPtr.Zero, printQueue.Name, pDevModeInput, ref pDevModeInput, 14);
+                DocumentProperties(((System.Windows.Interop.HwndSource)PresentationSource.FromVisual(this)).Handle, IntPtr.Zero, printQueue.Name, pDevModeInput, pDevModeInput, 14);
 
                 // If DocumentProperties or anything before it throws, control jumps to the empty
                 // catch and this Free is skipped, leaving the buffer pinned.

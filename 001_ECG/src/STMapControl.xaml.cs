@@ -53,9 +53,9 @@ namespace ECG
             get { return _STamp; }
             set
             {
-                _STamp = value;
-                // aVR is drawn as -aVR at +30 degrees, so its sign is flipped in place inside the
-                // caller's array. Assigning the same array twice flips it back.
+                _STamp = (short[])value.Clone();
+                // aVR is drawn as -aVR at +30 degrees, so its sign is flipped in a copy of the
+                // caller's array.
                 _STamp[3] *= -1;
                 lblI.Content = String.Format("0\nI\n({0})", _STamp[0] / 100.0);
                 lblII.Content = String.Format("+60\nII\n({0})", _STamp[1] / 100.0);
@@ -233,9 +233,9 @@ namespace ECG
             StreamGeometry geometry = new StreamGeometry();
             using (StreamGeometryContext ctx = geometry.Open())
             {
-                // A figure is drawn only if the first point after reordering is valid; otherwise
+                // A figure is drawn only if at least one point is valid; otherwise
                 // the path stays empty.
-                if (pts[0].IsValid)
+                if (pts.Any(p => p.IsValid))
                 {
                     ctx.BeginFigure(start, true, true);
                     ctx.ArcTo(end, new Size(radius, radius), 0, false, SweepDirection.Clockwise, true, false);

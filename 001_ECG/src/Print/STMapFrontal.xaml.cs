@@ -6,15 +6,15 @@ namespace ECG.Print
     public partial class STMapFrontal
     {
         /// <summary>
-        /// Holds the caller's array itself, not a copy; the setter negates element 3 in place, so
-        /// the caller's aVR value changes too and setting the same array twice flips it back.
+        /// Holds a copy of the caller's array, whose element 3 the setter negates, so the caller's
+        /// aVR value stays as it is.
         /// </summary>
         private short[] _STamp;
         public short[] STamp
         {
             get { return _STamp; }
             set { 
-                this._STamp = value;
+                this._STamp = (short[])value.Clone();
                 this._STamp[3] *= -1;
 
                 // Values are hundredths, so 125 shows as 1.25; every later step reads _STamp, so

@@ -6,7 +6,7 @@ namespace ECG.Print
     public partial class STMapPrecordial
     {
         /// <summary>
-        /// Holds the caller's array itself; the setter negates element 3 in place, even though this
+        /// Holds a copy of the caller's array; the setter negates its element 3, even though this
         /// map uses only elements 6 to 11.
         /// </summary>
         private short[] _STamp;
@@ -14,7 +14,7 @@ namespace ECG.Print
         {
             get { return _STamp; }
             set { 
-                this._STamp = value;
+                this._STamp = (short[])value.Clone();
                 this._STamp[3] *= -1;
 
                 // Elements 6 to 11 are V1 to V6 in hundredths, so the array must hold at least 12

@@ -347,10 +347,18 @@ namespace ECG
 
                     // The erase runs on a pool thread so the progress window stays responsive.
                     // EraseAllData therefore must not touch page controls.
-                    await Task.Run(() =>
+                    string eraseError = null;
+                    try
                     {
-                        EraseAllData();
-                    });
+                        await Task.Run(() =>
+                        {
+                            EraseAllData();
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        eraseError = ex.Message;
+                    }
 
                     // Closed only after the await, so the window stays up for the whole erase. The
                     // confirmation dialog follows it.
@@ -358,9 +366,9 @@ namespace ECG
 
                     var mw2 = new MessageWindow();
                     mw2.Title = Properties.Resources.ERASEDATA;
-                    mw2.Image = MessageBoxImage.Warning;
+                    mw2.Image = eraseError == null ? MessageBoxImage.Warning : MessageBoxImage.Error;
                     mw2.Button = MessageWindowButton.OK;
-                    mw2.Message = Properties.Resources.DATAGONE;
+                    mw2.Message = eraseError == null ? Properties.Resources.DATAGONE : eraseError;
                     mw2.ShowDialog();
                 }
             }
@@ -648,20 +656,27 @@ namespace ECG
 
             // The record path is built under the current user's roaming ApplicationData folder, so
             // it differs per Windows account.
-            var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\BIONET\ZALRINIX\RECORD";
+            var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\FENMETRA\ZALRINIX\RECORD";
 
             // A missing record folder throws DirectoryNotFoundException. That exception is
             // swallowed, so an erase on a machine without recordings still reaches the store
             // resets.
+            Exception deleteError = null;
             try
             {
                 DirectoryInfo di = new DirectoryInfo(path);
                 di.Delete(true);
             }
-            catch { }
+            catch (DirectoryNotFoundException) { }
+            catch (Exception ex) { deleteError = ex; }
 
             ECGModule.EStore.Reset();
             ECGModule.DStore.Reset();
+            if (deleteError != null)
+            {
+                Log.Write("Failed to delete record files: " + deleteError.Message);
+                throw new IOException(deleteError.Message, deleteError);
+            }
             Log.Write("Deleted all database and record files");   
         }
 

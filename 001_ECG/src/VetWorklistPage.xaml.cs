@@ -3,6 +3,7 @@ using CommonLibs;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
@@ -696,9 +697,13 @@ namespace ECG
         public static void PACSWorklistCallbackFunc(ref tPACSWorklist item)
         {
             // Insert 
-            DateTime birthDate = DateTime.ParseExact(item.birth, "yyyyMMdd", null);
-            TimeSpan called    = DateTime.Now.Date - birthDate;
-            int      age       = called.Days / 365;
+            DateTime birthDate;
+            int      age       = 0;
+            if (DateTime.TryParseExact(item.birth, "yyyyMMdd", null, DateTimeStyles.None, out birthDate))
+            {
+                TimeSpan called    = DateTime.Now.Date - birthDate;
+                age                = called.Days / 365;
+            }
 
             PetWorklist worklist = new PetWorklist
             {
@@ -718,7 +723,11 @@ namespace ECG
                 Weight       = 0.0,
                 Height       = 0.0
             };
-            worklist.ScheduleTime += DateTime.ParseExact(item.time, "HHmmss", null).TimeOfDay;
+            DateTime timeOfDay;
+            if (DateTime.TryParseExact(item.time, new[] { "HHmmss", "HHmmss.FFFFFF" }, null, DateTimeStyles.None, out timeOfDay))
+            {
+                worklist.ScheduleTime += timeOfDay.TimeOfDay;
+            }
 
             Database.SecureSQLite3Interface db = Database.SecureSQLite3Interface.GetInstance();
             db.CreateRecord(worklist);

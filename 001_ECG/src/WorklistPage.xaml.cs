@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -776,7 +777,7 @@ namespace ECG
 			try
 			{
 				worklist.ScheduleTime = DateTime.ParseExact(item.date, "yyyyMMdd", null);
-				worklist.ScheduleTime += DateTime.ParseExact(item.time, "HHmmss", null).TimeOfDay;
+				worklist.ScheduleTime += DateTime.ParseExact(item.time, new[] { "HHmmss", "HHmmss.FFFFFF" }, null, DateTimeStyles.None).TimeOfDay;
 			}
 			catch
 			{

@@ -21,16 +21,22 @@ namespace ECG
         /// Read by the polling loop and by IsValidPort, so Stop also ends a probe early.
         /// </summary>
         private bool _working = false;
+        /// <summary>
+        /// Counts the starts, so a polling loop left over from before a Stop and Start ends.
+        /// </summary>
+        private volatile int _generation = 0;
+        private readonly object _detectLock = new object();
 
         public void Start()
         {
             if (!_working)
             {
                 _working = true;
+                int generation = ++_generation;
                 // Starting again begins with an empty list, so every present port is probed again
                 // and counts as added.
                 COMList = new List<string>();
-                Task.Run(() => DetectCOMS());
+                Task.Run(() => DetectCOMS(generation));
             }
         }
 
@@ -39,14 +45,18 @@ namespace ECG
             _working = false;
         }
 
-        private async void DetectCOMS()
+        private async void DetectCOMS(int generation)
         {
-            while (_working)
+            while (_working && generation == _generation)
             {
-                bool changed = DetectChanges(SerialPort.GetPortNames().ToList());
-                if (changed)
+                lock (_detectLock)
                 {
-                    PortsChanged?.Invoke(false);
+                    if (generation != _generation) break;
+                    bool changed = DetectChanges(SerialPort.GetPortNames().ToList());
+                    if (changed)
+                    {
+                        PortsChanged?.Invoke(false);
+                    }
                 }
                 // Polls about every 700 ms. A probe can take up to about a second per new port, so
                 // one cycle can run much longer.

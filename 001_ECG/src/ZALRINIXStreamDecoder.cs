@@ -22,7 +22,8 @@ namespace ECG
                 Padding = PaddingMode.None,
                 KeySize = 128,
                 BlockSize = 128,
-                Key = _KeyArray
+                Key = _KeyArray,
+                IV = new byte[16]
             };
 
             Lead = new int[8];
@@ -106,7 +107,7 @@ namespace ECG
             }
             for (int i = 0; i < 8; i++)
             {
-                Lead[i] = (ushort)(_msb[i] << 8) | _lsb[i];
+                Lead[i] = (ushort)(_msb[i] << 7) | _lsb[i];
             }
         }
     }

@@ -65,6 +65,8 @@ namespace CYSAVEX
 
             var recv_size = _stream.Read(array, 0, BUFFER_SIZE);
 
+            if (recv_size == 0) throw new SocketException((int)SocketError.ConnectionReset);
+
             for (int i = 0; i < recv_size; i++)
             {
                 _recvBuffer.Enqueue(array[i]);

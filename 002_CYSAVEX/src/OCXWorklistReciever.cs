@@ -87,7 +87,9 @@ namespace CYSAVEX
             }
             catch (Exception ex)
             {
+                _listener.Stop();
 
+                IsWorking = false;
             }
         }
 

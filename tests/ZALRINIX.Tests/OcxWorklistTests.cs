@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using CommonLibs;
@@ -47,6 +48,20 @@ namespace ZALRINIX.Tests
             int updates = 0;
             OCXWorklistReciever.OCXWorklistUpdateCallback counter = () => updates++;
             receiver.Updated += counter;
+
+            // a port that another program holds leaves the receiver stopped, so that it starts again
+            var taken = new TcpListener(IPAddress.Any, 2005);
+            taken.Start();
+            try
+            {
+                Assert.True(receiver.Start("127.0.0.1"));
+                Assert.True(TestEnvironment.WaitFor(() => !receiver.IsWorking));
+            }
+            finally
+            {
+                taken.Stop();
+            }
+
             for (int round = 0; round < 2; round++)
             {
                 Assert.True(receiver.Start("127.0.0.1"));

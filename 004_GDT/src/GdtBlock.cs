@@ -68,7 +68,7 @@ namespace GDT
             Lines.Add(line);
         }
         /// <summary>
-        /// Inserts before the closing pair of lines once an end line exists, so the end line stays
+        /// Inserts before the end line once an end line exists, so the end line stays
         /// last.
         /// </summary>
         public int AddLine(GdtLine line)
@@ -79,7 +79,7 @@ namespace GDT
             GdtLine lastLine = Lines.Last();
             if (lastLine?.Id == GDT_FIELD_ID.FIELD_OBJECT_END)
             {
-                Lines.Insert(Lines.Count - 2, newline);
+                Lines.Insert(Lines.Count - 1, newline);
                 // This refreshes the count without a digit width, unlike AssertBlockEnd.
                 lastLine.SetContent(Lines.Count);
             }
@@ -120,7 +120,9 @@ namespace GDT
                     Block += str;
                 }
             } while (!(line.IsBlockEnd() || reader.EndOfStream));
-            // Lines.Last() throws if no line parsed, and the size read here is discarded.
+            // With no parsed line there is no block; the size read here is discarded.
+            if (Lines.Count == 0)
+                return false;
             Lines.Last().GetContent(out int size);
             return true;
         }

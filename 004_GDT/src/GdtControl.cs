@@ -597,9 +597,11 @@ namespace GDT
                     string filepath = System.IO.Path.GetTempPath() + annex;
                     try
                     {
-                        // The status returned by CopyFile is not checked for annex files. Only a
-                        // thrown exception aborts the send.
-                        _fileContainer.CopyFile(filepath, token);
+                        // A failed copy status or a thrown exception aborts the send.
+                        if (_fileContainer.CopyFile(filepath, token) != StudyStatusEnum.COMPLETED)
+                        {
+                            return StudyStatusEnum.ABORTED;
+                        }
                         System.IO.File.Delete(filepath);
                     }
                     catch (Exception)

@@ -284,31 +284,19 @@ namespace ZALRINIX.Desktop
         }
 
         /// <summary>
-        /// Only the sub-page currently shown restores its settings. In mode None nothing happens.
+        /// Every retained sub-page restores its settings. In mode None nothing happens.
         /// </summary>
         private void RestoreSettings()
         {
-            switch (_setupMode)
+            if (_setupMode == SetupMode.None)
             {
-                case SetupMode.Ecg:
-                    _ecgSetupPage.RestoreSettings();
-                    break;
-
-                case SetupMode.File:
-                    _fileSetupPage.RestoreSettings();
-                    break;
-
-                case SetupMode.System:
-                    _systemSetupPage.RestoreSettings();
-                    break;
-
-                case SetupMode.Service:
-                    _serviceSetupPage.RestoreSettings();
-                    break;
-
-                default:
-                    break;
+                return;
             }
+
+            _ecgSetupPage.RestoreSettings();
+            _fileSetupPage.RestoreSettings();
+            _systemSetupPage.RestoreSettings();
+            _serviceSetupPage.RestoreSettings();
         }
 
         public void PrintMenuSelected()

@@ -173,9 +173,11 @@ namespace ECG.FileFormat
         {
             // Puts in a fresh object before copying. This also covers the case where the entry
             // holds a JsonElement after ParseDiagnosisInfo, which the cast in SetRhythmParameter
-            // would turn into null.
+            // would turn into null. The copy is then kept as a JsonElement, as ParseDiagnosisInfo
+            // leaves it, so the Get* methods read it.
             DiagnosisInfo[kRhythmParameter] = new RhythmParameter();
             SetRhythmParameter(parameter);
+            DiagnosisInfo[kRhythmParameter] = JsonSerializer.SerializeToElement(DiagnosisInfo[kRhythmParameter]);
         }
 
         public void SetMorphologyParameter(MorphologyParameter parameter)
@@ -210,6 +212,7 @@ namespace ECG.FileFormat
         {
             DiagnosisInfo[kMorphologyParameter] = new MorphologyParameter();
             SetMorphologyParameter(parameter);
+            DiagnosisInfo[kMorphologyParameter] = JsonSerializer.SerializeToElement(DiagnosisInfo[kMorphologyParameter]);
         }
 
         public void SetDiagnosisName(DiagnosisName name)
@@ -224,6 +227,7 @@ namespace ECG.FileFormat
         {
             DiagnosisInfo[kDiagnosisName] = new DiagnosisName();
             SetDiagnosisName(name);
+            DiagnosisInfo[kDiagnosisName] = JsonSerializer.SerializeToElement(DiagnosisInfo[kDiagnosisName]);
         }
         /// <summary>
         /// Takes 10 seconds at 500 samples per second, starting offset seconds into each list. Each
@@ -431,8 +435,10 @@ namespace ECG.FileFormat
             composer.SetFilter(GetFilter());
             composer.SetPacemakerData(GetPacemakerPositonData(PaceMaker));
             composer.SetLeadData(GetLeadData(Wave, 10));
-            composer.SetRawPacemakerData(GetPacemakerPositonData(RawPaceMaker));
-            composer.SetRawLeadData(GetLeadData(RawWave, 12));
+            if (RawPaceMaker != null)
+                composer.SetRawPacemakerData(GetPacemakerPositonData(RawPaceMaker));
+            if (RawWave != null)
+                composer.SetRawLeadData(GetLeadData(RawWave, 12));
             return composer.MakeRestingXML(isVet);
         }
         public override void ReadAdditionalWaveData(BinaryReader reader)
@@ -482,7 +488,7 @@ namespace ECG.FileFormat
         public void SetRawPaceMakers(List<bool[]> list, int offset = 0)
         {
             int idx = 0;
-            int num = list.Count;
+            int num = list.Count - offset;
             // Assumes every row has 25 flags. A longer row overruns the buffer, and a shorter one
             // leaves zero bytes at the end.
             RawPaceMaker = new byte[num * 25];

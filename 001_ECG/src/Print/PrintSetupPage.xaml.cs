@@ -241,7 +241,10 @@ namespace ECG.Print
             // printerName stores an index into InstalledPrinters, not a name, because the combo
             // box binds it to SelectedIndex. The index changes meaning if printers are added or
             // removed between sessions.
-            var printer = System.Drawing.Printing.PrinterSettings.InstalledPrinters[Settings.Default.printerName];
+            var printers = System.Drawing.Printing.PrinterSettings.InstalledPrinters;
+            if (Settings.Default.printerName < 0 || Settings.Default.printerName >= printers.Count)
+                return;
+            var printer = printers[Settings.Default.printerName];
             OpenPrinterPropertiesDialog(printer);
         }
 
@@ -316,7 +319,7 @@ namespace ECG.Print
             IntPtr hPrinter,
             [MarshalAs(UnmanagedType.LPWStr)] string pDeviceName,
             IntPtr pDevModeOutput,
-            ref IntPtr pDevModeInput,
+            IntPtr pDevModeInput,
             int fMode);
 
         private void OpenPrinterPropertiesDialog(string printerName)
@@ -347,7 +350,7 @@ namespace ECG.Print
                     IntPtr.Zero,
                     printQueue.Name,
                     p,
-                    ref p,
+                    p,
                     14); //DM_IN_BUFFER | DM_IN_PROMPT | DM_OUT_BUFFER
 
                 // Free runs only when the call above does not throw. An exception leaves the

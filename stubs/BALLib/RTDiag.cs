@@ -1,6 +1,6 @@
 // Stand-in for the maker's managed analysis assembly "BALLib" (class BALLib.RTDiag), which the
 // program references but which is not part of this repository. It is written only from how the
-// program calls it (001_ECG/src/ECGAnalyzer.cs, ECGRecorder.cs, FileFormat/LongtermFile.cs) and
+// program calls it (ECG/src/ECGAnalyzer.cs, ECGRecorder.cs, FileFormat/LongtermFile.cs) and
 // from the layouts the program's parsers read (FileFormat/ECGDiagnosis.cs, HRVParameter.cs).
 //
 // It is a plain interpretation engine. Everything it reports is computed from the samples handed

@@ -1,6 +1,6 @@
 /*
  * Stand-in for BAL_DSP500.dll, the maker's native ECG filter library at 500 samples/s
- * (wrapped by 001_ECG/src/BAL/DSP500.cs). Built as an ELF shared object named BAL_DSP500.dll.
+ * (wrapped by ECG/src/BAL/DSP500.cs). Built as an ELF shared object named BAL_DSP500.dll.
  * Small real filters, state kept per channel (0..31; a higher channel is passed through).
  * DSP500_FilterInitialize resets every channel. A changed mode resets that filter's state.
  *

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the maker's vet ECG analysis library (the "BEV" engine behind the missing
- * BEV_NativeMethods class; used by 001_ECG/src/VetEcgDiagnosis.cs). Built as an ELF shared
+ * BEV_NativeMethods class; used by ECG/src/VetEcgDiagnosis.cs). Built as an ELF shared
  * object named BEV.dll. A plain stand-in like libshuma.dll: it finds beats and measures per-beat
  * RR, HR, QRS, R/P amplitudes, ST levels, PR, QT and QTc (Bazett) on the one lead it is given,
  * and reports no diagnosis (num_diag = 0, no VE, arrhythmia condition 0 = none).

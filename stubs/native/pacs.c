@@ -16,7 +16,7 @@
  *       // no temporary folder, C-FIND failed). The callers report 1 and 2 as network errors.
  *       // rcsid (the caller's process name) is not used.
  *
- * The structs, C# side in 001_ECG/src/tPACSWorklist.cs (namespace ECG), Sequential with strings
+ * The structs, C# side in ECG/src/tPACSWorklist.cs (namespace ECG), Sequential with strings
  * as LPStr (UTF-8 on Linux). Search strings that are NULL or empty match everything; modality,
  * name, id and access number are sent as the worklist's matching keys as given (DICOM matching:
  * exact, or * and ? wildcards), startDay-endDay (yyyyMMdd) as the scheduled start date range.

@@ -3,7 +3,7 @@
  * with pacs.c). It makes a plain DICOM waveform object of the study with dcmtk's dump2dcm and sends it
  * to the store SCP with storescu (Debian package dcmtk), both started with an argument vector (no shell).
  *
- * Exports (cdecl), called by FileExporter (001_ECG/src/FileExporter.cs); wave holds `channels` runs of
+ * Exports (cdecl), called by FileExporter (ECG/src/FileExporter.cs); wave holds `channels` runs of
  * `samples` values back to back (as the study file keeps them):
  *   int WriteDicomStudy(const char *path, tPACSStudyInfo *study, const short *wave,
  *                       int channels, int samples, int sampling);

@@ -1,6 +1,6 @@
 /*
  * Stand-in for libshuma.dll, the maker's 12-lead resting ECG interpretation engine
- * (Shuma_main, called from 001_ECG/src/ECGRecorder.cs and FileFormat/RestingFile.cs).
+ * (Shuma_main, called from ECG/src/ECGRecorder.cs and FileFormat/RestingFile.cs).
  * Built as an ELF shared object named libshuma.dll. It computes only what is plain from the
  * input: beats, heart rate, RR, PR, QRS, QT/QTc (Bazett), frontal axes, and per-lead amplitudes
  * of a median beat. It reports no diagnostic statement: Num = 0.

@@ -573,56 +573,56 @@ namespace ECG
                     DataSet dataSet = db.ReadPetWorklistRecord(condition, i, _worklistGridPageSize);
                     if (dataSet.Tables.Count > 0)
                     {
-                        foreach (var row in dataSet.Tables[0].Rows)
+                        foreach (DataRow row in dataSet.Tables[0].Rows)
                         {
-                            int          k  = ((DataRow)row).Field<int>("Id");
-                            DateTime     dt = ((DataRow)row).Field<DateTime>("ScheduleTime");
-                            string       st = dt.ToString(dateTimeFormat);
+                            int          key              = row.Field<int>("Id");
+                            DateTime     scheduleDateTime = row.Field<DateTime>("ScheduleTime");
+                            string       scheduleTime     = scheduleDateTime.ToString(dateTimeFormat);
 
-                            string       an = ((DataRow)row).Field<string>("AccessNum")?.Trim();
-                            string       su = ((DataRow)row).Field<string>("StudyUId")?.Trim(); 
-                            string       sd = ((DataRow)row).Field<string>("StudyDescription")?.Trim();
-                            string       ph = ((DataRow)row).Field<string>("Physician")?.Trim();
+                            string       accessNumber     = row.Field<string>("AccessNum")?.Trim();
+                            string       studyUid         = row.Field<string>("StudyUId")?.Trim(); 
+                            string       studyDescription = row.Field<string>("StudyDescription")?.Trim();
+                            string       physician        = row.Field<string>("Physician")?.Trim();
 
-                            string       pi  = ((DataRow)row).Field<string>("PetId")?.Trim();
-                            string       pn  = ((DataRow)row).Field<string>("Name")?.Trim();
-                            string       pc  = ((DataRow)row).Field<string>("Client")?.Trim();
-                            string       pb  = ((DataRow)row).Field<DateTime>("Birthday").ToString(dateFormat);
-                            int          pe  = ((DataRow)row).Field<int>("Age");
-                            int          pg  = ((DataRow)row).Field<int>("Gender");
-                            SpeciesEnum  ps  = (SpeciesEnum)((DataRow)row).Field<int>("Species");
-                            string       psl = Utils.SpeciesLabelFrom(ps);
-                            int          pr  = ((DataRow)row).Field<int>("Race");
-                            double       pw  = (double) ((DataRow)row).Field<double>("Weight");  // Float -> Double. 
-                            double       ph2 = (double) ((DataRow)row).Field<double>("Height");
-                            AgeEnum      pu  = (AgeEnum)((DataRow)row).Field<int>("AgeUnit");
-                            int          psk = ((DataRow)row).Field<int>("Smoke");
-                            bool         ppm = ((DataRow)row).Field<int>("Pacemaker")>0;
+                            string       petId      = row.Field<string>("PetId")?.Trim();
+                            string       name       = row.Field<string>("Name")?.Trim();
+                            string       client     = row.Field<string>("Client")?.Trim();
+                            string       birthDate  = row.Field<DateTime>("Birthday").ToString(dateFormat);
+                            int          age        = row.Field<int>("Age");
+                            int          gender     = row.Field<int>("Gender");
+                            SpeciesEnum  species    = (SpeciesEnum)row.Field<int>("Species");
+                            string       speciesStr = Utils.SpeciesLabelFrom(species);
+                            int          race       = row.Field<int>("Race");
+                            double       weight     = row.Field<double>("Weight");
+                            double       height     = row.Field<double>("Height");
+                            AgeEnum      ageUnit    = (AgeEnum)row.Field<int>("AgeUnit");
+                            int          smoke      = row.Field<int>("Smoke");
+                            bool         pacemaker  = row.Field<int>("Pacemaker")>0;
 
-                            string       dept = ((DataRow)row).Field<string>("Department")?.Trim();
-                            string       room = ((DataRow)row).Field<string>("RoomNum")?.Trim();
+                            string       dept = row.Field<string>("Department")?.Trim();
+                            string       room = row.Field<string>("RoomNum")?.Trim();
 
                             _worklistCollection.Add(new PetWorklistItem
                             {
                                 IsChecked         = false,
-                                ID                = pi,
-                                Name              = pn,
-                                Client            = pc,
-                                BirthDate         = pb,
-                                SpeciesStr        = psl,
-                                Species           = ps,
-                                ScheduleTime      = st,
-                                Key               = k,
-                                AccessNumber      = an,
-                                StudyUid          = su,
-                                StudyDescription  = sd,
-                                Physician         = ph,
-                                Age               = pe,
-                                Weight            = pw,
-                                Height            = ph2,
-                                Gender            = (GenderEnum)pg,
-                                AgeUnit           = pu,
-                                Pacemaker         = ppm,
+                                ID                = petId,
+                                Name              = name,
+                                Client            = client,
+                                BirthDate         = birthDate,
+                                SpeciesStr        = speciesStr,
+                                Species           = species,
+                                ScheduleTime      = scheduleTime,
+                                Key               = key,
+                                AccessNumber      = accessNumber,
+                                StudyUid          = studyUid,
+                                StudyDescription  = studyDescription,
+                                Physician         = physician,
+                                Age               = age,
+                                Weight            = weight,
+                                Height            = height,
+                                Gender            = (GenderEnum)gender,
+                                AgeUnit           = ageUnit,
+                                Pacemaker         = pacemaker,
                                 Department        = dept,
                                 RoomNum           = room
                             });
@@ -650,7 +650,7 @@ namespace ECG
                     }
                     else
                     {
-                        tPACSServerInfo _serverInfo = new tPACSServerInfo
+                        tPACSServerInfo serverInfo = new tPACSServerInfo
                         {
                             ownAE   = ownTitle,
                             peerAE  = aeTitle,
@@ -660,7 +660,7 @@ namespace ECG
 
                         searches.modality   = Properties.Settings.Default.pacsModalityECG.ToUpper();
                         _worklistcallback   = new WorklistCallback(PACSWorklistCallbackFunc);
-                        errorCode           = QueryPACSWorklist(Process.GetCurrentProcess().ProcessName, ref _serverInfo, ref searches, _worklistcallback);
+                        errorCode           = QueryPACSWorklist(Process.GetCurrentProcess().ProcessName, ref serverInfo, ref searches, _worklistcallback);
                     }   
                     
                     if (errorCode != 0) 

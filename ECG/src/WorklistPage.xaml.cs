@@ -416,9 +416,9 @@ namespace ECG
 				searchingWnd.Title = Properties.Resources.SEARCHING;
 				searchingWnd.Message = Properties.Resources.PLEASEWAIT;
 				searchingWnd.Show();
-				bool num = await ECGModule.GdtSessionFetchRecord();
+				bool fetched = await ECGModule.GdtSessionFetchRecord();
 				searchingWnd.Close();
-				if (!num)
+				if (!fetched)
 				{
 					ShowWarning(Properties.Resources.NETWORKERROR);
 				}
@@ -440,8 +440,8 @@ namespace ECG
 				// a duplicate patient. Otherwise a new record is created.
 				if (instance.IsExistSameID(selectedItem.ID))
 				{
-					PatientInfo patientInfo2 = ECGModule.DB.ReadPatientInfo(selectedItem.ID);
-					patientInfo.Key = patientInfo2.Key;
+					PatientInfo patientInfoFromDB = ECGModule.DB.ReadPatientInfo(selectedItem.ID);
+					patientInfo.Key = patientInfoFromDB.Key;
 					patientInfo.RegisterDate = DateTime.Now.Date;
 					instance.UpdateRecord(patientInfo);
 					FileUtils.UpdateFilePatientInfo(patientInfo, Properties.Resources.APPLYWORKODER);
@@ -608,12 +608,12 @@ namespace ECG
 				_worklistCollection.Clear();
 				string dateFormat = Utils.GetDateFormat(ECGSettings.DateFormat);
 				string dateTimeFormat = Utils.GetDateTimeFormat(ECGSettings.DateFormat);
-				// Reads the rows in pages of 76, the value of _worklistGridPageSize. The loop
+				// Reads the rows in pages of _worklistGridPageSize (76). The loop
 				// bound is the unfiltered row count taken in UpdateWorklist, so a filtered query
 				// may return fewer rows than pages requested, and an empty page is simply skipped.
-				for (int j = 0; j < _worklistCount; j += 76)
+				for (int j = 0; j < _worklistCount; j += _worklistGridPageSize)
 				{
-					DataSet dataSet = db.ReadWorklistRecord(condition, j, 76);
+					DataSet dataSet = db.ReadWorklistRecord(condition, j, _worklistGridPageSize);
 					if (dataSet.Tables.Count <= 0)
 					{
 						continue;
@@ -621,11 +621,11 @@ namespace ECG
 					foreach (DataRow row in dataSet.Tables[0].Rows)
 					{
 						int key = row.Field<int>("Id");
-						string sche = row.Field<DateTime>("ScheduleTime").ToString(dateTimeFormat);
-						string an = row.Field<string>("AccessNum")?.Trim();
-						string stu = row.Field<string>("StudyUId")?.Trim();
-						string des = row.Field<string>("StudyDescription")?.Trim();
-						string phy = row.Field<string>("Physician")?.Trim();
+						string scheduleTime = row.Field<DateTime>("ScheduleTime").ToString(dateTimeFormat);
+						string accessNumber = row.Field<string>("AccessNum")?.Trim();
+						string studyUid = row.Field<string>("StudyUId")?.Trim();
+						string description = row.Field<string>("StudyDescription")?.Trim();
+						string physician = row.Field<string>("Physician")?.Trim();
 						string id = row.Field<string>("PatientId")?.Trim();
 						string name = row.Field<string>("FirstName")?.Trim();
 						string family = row.Field<string>("LastName")?.Trim();
@@ -634,13 +634,13 @@ namespace ECG
 						GenderEnum gender = (GenderEnum)row.Field<int>("Gender");
 						string sex = Utils.GenderLabelFrom(gender);
 						int race = row.Field<int>("Race");
-						double we = row.Field<double>("Weight");
-						double he = row.Field<double>("Height");
-						AgeEnum aunit = (AgeEnum)row.Field<int>("AgeUnit");
+						double weight = row.Field<double>("Weight");
+						double height = row.Field<double>("Height");
+						AgeEnum ageUnit = (AgeEnum)row.Field<int>("AgeUnit");
 						SmokeEnum smoke = (SmokeEnum)row.Field<int>("Smoke");
 						bool pacemaker = row.Field<int>("Pacemaker") > 0;
-						string de = row.Field<string>("Department")?.Trim();
-						string ro = row.Field<string>("RoomNum")?.Trim();
+						string department = row.Field<string>("Department")?.Trim();
+						string roomNum = row.Field<string>("RoomNum")?.Trim();
 						_worklistCollection.Add(new WorklistItem
 						{
 							IsChecked = false,
@@ -649,22 +649,22 @@ namespace ECG
 							FirstName = name,
 							BirthDate = birth,
 							Sex = sex,
-							ScheduleTime = sche,
+							ScheduleTime = scheduleTime,
 							Key = key,
-							AccessNumber = an,
-							StudyUid = stu,
-							StudyDescription = des,
-							Physician = phy,
+							AccessNumber = accessNumber,
+							StudyUid = studyUid,
+							StudyDescription = description,
+							Physician = physician,
 							Age = age,
-							Weight = we,
-							Height = he,
+							Weight = weight,
+							Height = height,
 							Race = (RaceEnum)race,
 							Gender = gender,
-							AgeUnit = aunit,
+							AgeUnit = ageUnit,
 							Smoke = smoke,
 							Pacemaker = pacemaker,
-							Department = de,
-							RoomNum = ro
+							Department = department,
+							RoomNum = roomNum
 						});
 					}
 				}
@@ -676,39 +676,39 @@ namespace ECG
 		{
 			await Task.Run(delegate
 			{
-				string text;
-				string text2;
-				string text3;
-				string text4;
-				if (CheckWorklistNetworkSettings(out text, out text2, out text3, out text4))
+				string ownTitle;
+				string aeTitle;
+				string ip;
+				string port;
+				if (CheckWorklistNetworkSettings(out ownTitle, out aeTitle, out ip, out port))
 				{
-					int num = 0;
+					int errorCode = 0;
 					if (!CheckPACSServerConnection())
 					{
-						num = 1;
+						errorCode = 1;
 					}
 					else
 					{
-						tPACSServerInfo tPACSServerInfo = new tPACSServerInfo
+						tPACSServerInfo serverInfo = new tPACSServerInfo
 						{
-							ownAE = text,
-							peerAE = text2,
-							peerIP = text3,
-							peerPort = int.Parse(text4)
+							ownAE = ownTitle,
+							peerAE = aeTitle,
+							peerIP = ip,
+							peerPort = int.Parse(port)
 						};
 						searches.modality = Settings.Default.pacsModalityECG.ToUpper();
 						// Assigned right before the native call so the marshalled function pointer
 						// refers to a live delegate for the whole query.
 						_worklistcallback = PACSWorklistCallbackFunc;
-						num = QueryPACSWorklist(Process.GetCurrentProcess().ProcessName, ref tPACSServerInfo, ref searches, _worklistcallback);
+						errorCode = QueryPACSWorklist(Process.GetCurrentProcess().ProcessName, ref serverInfo, ref searches, _worklistcallback);
 					}
 					// Codes 1 and 2 are reported as network errors and any other non-zero code as
 					// a general worklist failure. Code 1 is also used here when the server cannot
 					// be reached.
-					if (num != 0)
+					if (errorCode != 0)
 					{
 						string err = Properties.Resources.FAILWORKLIST;
-						if (num == 1 || num == 2)
+						if (errorCode == 1 || errorCode == 2)
 						{
 							err = Properties.Resources.NETWORKERROR;
 						}
@@ -737,15 +737,15 @@ namespace ECG
 		/// </summary>
 		public static void PACSWorklistCallbackFunc(ref tPACSWorklist item)
 		{
-			DateTime dateTime = DateTime.Now;
+			DateTime birthDate = DateTime.Now;
 			int age = 0;
 			try
 			{
 				// A birth date that is not exactly "yyyyMMdd" falls back to today with age 0. Age
 				// is whole days divided by 365, so leap days are not counted: someone born 10,000
 				// days ago gets 27.
-				dateTime = DateTime.ParseExact(item.birth, "yyyyMMdd", null);
-				age = (DateTime.Now.Date - dateTime).Days / 365;
+				birthDate = DateTime.ParseExact(item.birth, "yyyyMMdd", null);
+				age = (DateTime.Now.Date - birthDate).Days / 365;
 			}
 			catch
 			{
@@ -764,7 +764,7 @@ namespace ECG
 				PatientId = item.id,
 				FirstName = Utils.GetNameFrom(item.name, NameEnum.First),
 				LastName = Utils.GetNameFrom(item.name, NameEnum.Last),
-				Birthday = dateTime,
+				Birthday = birthDate,
 				Age = age,
 				AgeUnit = AgeEnum.Year,
 				Gender = Utils.GenderEnumFrom(item.gender),

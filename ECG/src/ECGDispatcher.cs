@@ -182,10 +182,10 @@ namespace ECG
                 DispatchWaveData?.Invoke(_dispatchingData.Clone() as ECGWaveData);
             }
 
-            int[,] demo = _analyzer.RawWaveData.Clone() as int[,];
+            int[,] raw = _analyzer.RawWaveData.Clone() as int[,];
 
             // Disclosure Buffer에 100회씩 Fill, 전체가 Full 되면 저장
-            _disclosingData.Merge(_invokeCount, 100, demo, filtered);
+            _disclosingData.Merge(_invokeCount, 100, raw, filtered);
 
             if (_disclosingData.IsFull)
             {

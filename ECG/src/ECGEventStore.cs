@@ -110,7 +110,7 @@ namespace ECG
         DateTime _lastVBrady = DateTime.MinValue;
         DateTime _lastACCVENT = DateTime.MinValue;
         DateTime _lastVTACH = DateTime.MinValue;
-        DateTime _lastVTACH2 = DateTime.MinValue;
+        DateTime _lastVFib = DateTime.MinValue;
         DateTime _lastAsystole = DateTime.MinValue;
         DateTime _lastPacemaker = DateTime.MinValue;
         DateTime _lastPVC = DateTime.MinValue;
@@ -281,11 +281,11 @@ namespace ECG
             {
                 DateTime crtTime = (DateTime)dateTime;
 
-                long _crtKey = Interlocked.Read(ref _latestKey);
+                long latestKey = Interlocked.Read(ref _latestKey);
 
                 TimeSpan upperSpan = new TimeSpan(0, 30, 0); // 30분을 넘지 않게
 
-                for (long i = _crtKey - 1; i > -1; i--)
+                for (long i = latestKey - 1; i > -1; i--)
                 {
                     var (stat, output) = _session.Read(i);
 
@@ -456,13 +456,13 @@ namespace ECG
         /// </summary>
         public void Clear()
         {
-            long _fourthKey = Interlocked.Read(ref _latestKey);
+            long latestKey = Interlocked.Read(ref _latestKey);
 
             long oldestKey = Interlocked.Read(ref _oldestKey);
 
             Interlocked.Exchange(ref _oldestKey, _latestKey);
 
-            for (long i = oldestKey; i < _fourthKey; i++)
+            for (long i = oldestKey; i < latestKey; i++)
             {
                 var stat = _session.Delete(i);
             }
@@ -486,7 +486,7 @@ namespace ECG
                     case ArrhythmiaEnumVet.SR: return IsEventDuplicated(ref _lastShortRun);
                     case ArrhythmiaEnumVet.ACVP: return IsEventDuplicated(ref _lastACCVENT);
                     case ArrhythmiaEnumVet.SVB: return IsEventDuplicated(ref _lastVBrady);
-                    case ArrhythmiaEnumVet.VF: return IsEventDuplicated(ref _lastVTACH2);
+                    case ArrhythmiaEnumVet.VF: return IsEventDuplicated(ref _lastVFib);
                     case ArrhythmiaEnumVet.VT: return IsEventDuplicated(ref _lastVTACH);
                     case ArrhythmiaEnumVet.ASY: return IsEventDuplicated(ref _lastAsystole);
                     default: return false;

@@ -324,19 +324,16 @@ namespace ECG
             };
             var InputData = Utils.MakeShumaInputData(_startTime.Second, analysisSettings, waveList, paceData);
             var OutputBufferOriginal = Utils.AllocateShumaOutputBuffer();
-            // The buffer names are crossed: InputBuff is sized for the output and receives
-            // Shuma_main's result, while OutputBuff holds the input bytes passed as the first
-            // argument.
-            IntPtr InputBuff = Marshal.AllocHGlobal(OutputBufferOriginal.Length);
-            IntPtr OutputBuff = Marshal.AllocHGlobal(InputData.Length);
-            Marshal.Copy(InputData, 0, OutputBuff, InputData.Length);
+            IntPtr OutputBuff = Marshal.AllocHGlobal(OutputBufferOriginal.Length);
+            IntPtr InputBuff = Marshal.AllocHGlobal(InputData.Length);
+            Marshal.Copy(InputData, 0, InputBuff, InputData.Length);
             // Both unmanaged blocks are freed only after the result has been copied back into the
             // managed array; freeing earlier would lose the diagnosis output.
-            Shuma_main(OutputBuff, InputBuff);
-            Marshal.Copy(InputBuff, OutputBufferOriginal, 0, OutputBufferOriginal.Length);
+            Shuma_main(InputBuff, OutputBuff);
+            Marshal.Copy(OutputBuff, OutputBufferOriginal, 0, OutputBufferOriginal.Length);
 
-            Marshal.FreeHGlobal(OutputBuff);
             Marshal.FreeHGlobal(InputBuff);
+            Marshal.FreeHGlobal(OutputBuff);
 
             (RhythmParameter? r, MorphologyParameter? m, DiagnosisName? d) = RestingFile.GetResultFromShuma(OutputBufferOriginal);
 

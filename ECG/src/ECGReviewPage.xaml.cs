@@ -77,7 +77,7 @@ namespace ECG
         private double _hittedPaddingX;
         private int _hittedColumn;
         private Point _ptPrev = new Point(0, 0);
-        private double _magnifierRadius;
+        private double _magnifierDiameter;
         private double _sidePanelWidthTarget;
         private ReviewEventLabel _focusEventLabel;
 
@@ -1351,11 +1351,11 @@ namespace ECG
         {
             // The lens is 8 grid units across, and the brush viewbox is half that, giving 2x
             // magnification.
-            _magnifierRadius = UnitGrid.Width * 8;
-            magnifierBackground.Width = magnifierBackground.Height = _magnifierRadius;
-            magnifierEllipse.Width = magnifierEllipse.Height = _magnifierRadius;
-            magnifier.Width = magnifier.Height = _magnifierRadius;
-            ((VisualBrush)magnifier.Fill).Viewbox = new Rect(new Size(_magnifierRadius / 2, _magnifierRadius / 2));
+            _magnifierDiameter = UnitGrid.Width * 8;
+            magnifierBackground.Width = magnifierBackground.Height = _magnifierDiameter;
+            magnifierEllipse.Width = magnifierEllipse.Height = _magnifierDiameter;
+            magnifier.Width = magnifier.Height = _magnifierDiameter;
+            ((VisualBrush)magnifier.Fill).Viewbox = new Rect(new Size(_magnifierDiameter / 2, _magnifierDiameter / 2));
         }
 
         private void UpdateRRButton(bool isEnabled)

@@ -75,7 +75,7 @@ namespace ECG
         private double _hittedPaddingX;
         private string _hittedGridName;
         private Point _ptPrev = new Point(0, 0);
-        private double _magnifierRadius;
+        private double _magnifierDiameter;
         private double _sidePanelWidthTarget;
         private ReviewEventLabel _focusEventLabel;
 
@@ -1676,11 +1676,11 @@ namespace ECG
         {
             // The lens is 8 grid units across, and the brush viewbox is half that, giving 2x
             // magnification. For example, a 10 px unit gives an 80 px lens showing a 40 px square.
-            _magnifierRadius = UnitGrid.Width * 8;
-            magnifierBackground.Width = magnifierBackground.Height = _magnifierRadius;
-            magnifierEllipse.Width = magnifierEllipse.Height = _magnifierRadius;
-            magnifier.Width = magnifier.Height = _magnifierRadius;
-            ((VisualBrush)magnifier.Fill).Viewbox = new Rect(new Size(_magnifierRadius / 2, _magnifierRadius / 2));
+            _magnifierDiameter = UnitGrid.Width * 8;
+            magnifierBackground.Width = magnifierBackground.Height = _magnifierDiameter;
+            magnifierEllipse.Width = magnifierEllipse.Height = _magnifierDiameter;
+            magnifier.Width = magnifier.Height = _magnifierDiameter;
+            ((VisualBrush)magnifier.Fill).Viewbox = new Rect(new Size(_magnifierDiameter / 2, _magnifierDiameter / 2));
         }
 
         private void UpdateRRButton(bool isEnabled)

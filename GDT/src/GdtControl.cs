@@ -508,7 +508,7 @@ namespace GDT
         {
             // The cancel entry carries only the patient id, the ECG type and the current time.
             // Which stored entries DeleteRecords matches with these fields is decided inside it.
-            var id = new List<Worklist>
+            var worklists = new List<Worklist>
             {
                 new Worklist
                 {
@@ -518,7 +518,7 @@ namespace GDT
                 }
             };
 
-            SecureSQLite3Interface.GetInstance().DeleteRecords(id);
+            SecureSQLite3Interface.GetInstance().DeleteRecords(worklists);
         }
 
         public StudyStatusEnum SendRecord(GdtRecordWriter record, CancellationToken token)

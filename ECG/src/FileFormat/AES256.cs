@@ -33,10 +33,10 @@ namespace ECG.FileFormat
 
             // Generar la sal a partir de la clave usando SHA256
             var sha256 = new SHA256Managed();
-            byte[] iv = sha256.ComputeHash(key);
+            byte[] salt = sha256.ComputeHash(key);
 
             // Derivar la clave y el IV usando PBKDF2
-            var deriveBytes = new Rfc2898DeriveBytes(key, iv, 65535, HashAlgorithmName.SHA256);
+            var deriveBytes = new Rfc2898DeriveBytes(key, salt, 65535, HashAlgorithmName.SHA256);
 
             byte[] derivedKey = deriveBytes.GetBytes(aes.KeySize / 8);
             byte[] derivedIV = deriveBytes.GetBytes(aes.BlockSize / 8);

@@ -965,9 +965,9 @@ namespace ECG.FileFormat
             // The offset is in bytes. Each lead occupies samplingDuration × samplingCount samples,
             // and pos counts windows of length duration. For example, leadNo 2, samplingDuration
             // 10, pos 3, duration 2 and samplingCount 500 give (20 + 6) × 500 × 4 = 52000.
-            int pos2 = (int)(((leadNo * samplingDuration) + pos * duration) * samplingCount * 4);
+            int byteOffset = (int)(((leadNo * samplingDuration) + pos * duration) * samplingCount * 4);
             // The copy length is also in bytes: the sample count times 4.
-            Buffer.BlockCopy(Wave, pos2, data, 0, (int)(duration * samplingCount) * 4);
+            Buffer.BlockCopy(Wave, byteOffset, data, 0, (int)(duration * samplingCount) * 4);
             return data;
         }
 

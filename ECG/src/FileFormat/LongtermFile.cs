@@ -505,9 +505,9 @@ namespace ECG.FileFormat
 		/// </summary>
 		private bool IsPaceMakerDetected()
 		{
-			foreach (byte position in PaceMaker)
+			foreach (byte flag in PaceMaker)
 			{
-				if (position == 1)
+				if (flag == 1)
 				{
 					return true;
 				}

@@ -51,16 +51,16 @@ namespace ECG.FileFormat
             // Rescales each sample by 4096/10000 before narrowing to short. For example, 10000
             // becomes 4096 and 2500 becomes 1024; the integer division truncates toward zero.
             var wave = Array.ConvertAll(src.Wave, (d) => { return (short)(d * 4096 / 10000); });
-            int lead = wave.Length / 12;
+            int samplesPerLead = wave.Length / 12;
 
             for (int i = 0; i < 12; i++)
             {
                 // This count is in bytes, two per short sample, so lead i starts at byte i *
-                // samples in the short array.
-                int samples = lead * 2;
-                var lead_wave = new byte[samples];
-                Buffer.BlockCopy(wave, i * samples, lead_wave, 0, samples);
-                fs.Write(lead_wave, 0, samples);
+                // bytesPerLead in the short array.
+                int bytesPerLead = samplesPerLead * 2;
+                var lead_wave = new byte[bytesPerLead];
+                Buffer.BlockCopy(wave, i * bytesPerLead, lead_wave, 0, bytesPerLead);
+                fs.Write(lead_wave, 0, bytesPerLead);
                 // Each lead block is followed by 200 zero bytes.
                 fs.Write(pad, 0, pad.Length);
             }
@@ -326,49 +326,49 @@ namespace ECG.FileFormat
             if (!IsRhythmParameter)
                 return;
 
-            int P = 10000;
-            param[P++] = 0x60;
-            param[P++] = (byte)0xc;
+            int offset = 10000;
+            param[offset++] = 0x60;
+            param[offset++] = (byte)0xc;
             var morphology = src.GetMorphologyParameter();
             for (int i = 0; i < 12; i++)
             {
                 short val = morphology.M_RepresentativeNo[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Start[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_End[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_PRint[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Pamp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Pdur[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Qamp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Qdur[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Ramp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Rdur[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Samp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Sdur[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 // No T-offset value is written for any lead; the field is always zero.
                 val = 0; // toff
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_QRSdur[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_QRSamp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_Tamp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_STamp[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
                 val = morphology.M_QTCint[i];
-                WriteHighLowByte(val, P); P += 2;
+                WriteHighLowByte(val, offset); offset += 2;
             }
         }
         

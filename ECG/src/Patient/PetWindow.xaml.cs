@@ -62,10 +62,10 @@ namespace ECG.Patient
             InitializeCombo(comboBoxSpecies, new[] { Properties.Resources.UNKNOWN, Properties.Resources.P_OTHERS, Properties.Resources.P_CANINE, Properties.Resources.P_FELINE });
             InitializeCombo(comboBoxNeutered, new[] { Properties.Resources.UNKNOWN, Properties.Resources.YES, Properties.Resources.NO });
             ClearTheForm();
-            Loaded += PatientWindow_Loaded;
+            Loaded += PetWindow_Loaded;
         }
 
-        private void PatientWindow_Loaded(object sender, RoutedEventArgs e)
+        private void PetWindow_Loaded(object sender, RoutedEventArgs e)
         {
             double left = Utils.GetWindowLeft(Application.Current.MainWindow);
             double top = Utils.GetWindowTop(Application.Current.MainWindow);
@@ -405,7 +405,7 @@ namespace ECG.Patient
             }
         }
 
-        private void FillPatientInfoFromForm()
+        private void FillPetInfoFromForm()
         {
             // The modification checks compare the stored record with the form, so they must run
             // before the fields below are overwritten.
@@ -749,7 +749,7 @@ namespace ECG.Patient
             }
             else
             {
-                FillPatientInfoFromForm();
+                FillPetInfoFromForm();
                 SecureSQLite3Interface.GetInstance().UpdateRecord(_pet);
 
                 Result = MessageBoxResult.None;
@@ -791,7 +791,7 @@ namespace ECG.Patient
                     return;
                 }
             }
-            FillPatientInfoFromForm();
+            FillPetInfoFromForm();
             if (_isNew)  // 환자정보 추가(신규)의 경우
             {
                 sqlInterface?.CreateRecord(_pet, true);

@@ -451,12 +451,12 @@ namespace ECG.Print
             }
             if ((int)_study.Period > 1)
             {
-                // min holds seconds here. Every third Holter strip lands on a whole minute; for
-                // example, index 3 gives 60 and "+1min", and index 4 gives an empty stamp.
-                var min = index * 20;
-                if (min % 60 == 0)
+                // Every third Holter strip lands on a whole minute; for example, index 3 gives 60
+                // seconds and "+1min", and index 4 gives an empty stamp.
+                var seconds = index * 20;
+                if (seconds % 60 == 0)
                 {
-                    return $"+{min / 60}min";
+                    return $"+{seconds / 60}min";
                 }
                 else
                 {

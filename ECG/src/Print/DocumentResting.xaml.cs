@@ -193,9 +193,9 @@ namespace ECG.Print
 
                 // Dividing by 1000 gives the mV figure printed with two decimals, e.g. -1850
                 // becomes 1.85. The sum uses the absolute values.
-                double samp5 = Math.Abs(paramm.M_Samp[6]) / 1000.0;
-                double ramp5 = Math.Abs(paramm.M_Ramp[10]) / 1000.0;
-                LabelSV1RV5.Content = string.Format("SV1/RV5/R+S: {0:F2}/{1:F2}/{2:F2} mV", samp5, ramp5, samp5 + ramp5);
+                double sV1 = Math.Abs(paramm.M_Samp[6]) / 1000.0;
+                double rV5 = Math.Abs(paramm.M_Ramp[10]) / 1000.0;
+                LabelSV1RV5.Content = string.Format("SV1/RV5/R+S: {0:F2}/{1:F2}/{2:F2} mV", sV1, rV5, sV1 + rV5);
             }
             else
             {
@@ -303,22 +303,22 @@ namespace ECG.Print
         {
             var diagAbnormal = new int[3] { 0, 0, 0 };
 
-            string[] struct0 = new string[] { Properties.Resources.R710 + "(", Properties.Resources.R720 + "(", Properties.Resources.R730 + "(" };
-            int[] structi = new int[] { 710, 720, 730 };
-            int[] structj = new int[] { 720, 730, 740 };
+            string[] groupStr = new string[] { Properties.Resources.R710 + "(", Properties.Resources.R720 + "(", Properties.Resources.R730 + "(" };
+            int[] lIndex = new int[] { 710, 720, 730 };
+            int[] uIndex = new int[] { 720, 730, 740 };
 
             for (int i = 0; i < 3; i++)
             {
                 foreach (int code in abnormalCodes)
                 {
-                    if ((code > structi[i]) && (code < structj[i]))
+                    if ((code > lIndex[i]) && (code < uIndex[i]))
                     {
-                        if (diagAbnormal[i] > 0) struct0[i] += ", ";
-                        struct0[i] += DiagnosisLabelFrom(code);
+                        if (diagAbnormal[i] > 0) groupStr[i] += ", ";
+                        groupStr[i] += DiagnosisLabelFrom(code);
                         diagAbnormal[i]++;
                     }
                 }
-                if (diagAbnormal[i] > 0) struct0[i] += ")";
+                if (diagAbnormal[i] > 0) groupStr[i] += ")";
             }
 
             string label = null;
@@ -330,7 +330,7 @@ namespace ECG.Print
                     {
                         label += Environment.NewLine;
                     }
-                    label += struct0[i];
+                    label += groupStr[i];
                 }
             }
             if (!string.IsNullOrEmpty(label))

@@ -274,8 +274,8 @@ namespace ZALRINIX.Desktop
                         foreach (DataRow r in fileInfos?.Tables[0].Rows)
                         {
                             String id = r.Field<String>("PatientId").Trim();
-                            String name1 = r.Field<String>("FirstName")?.Trim();
-                            String name2 = r.Field<String>("LastName")?.Trim();
+                            String firstName = r.Field<String>("FirstName")?.Trim();
+                            String lastName = r.Field<String>("LastName")?.Trim();
                             String birthStr = r.Field<DateTime>("Birthday").ToString(strDate);
                             String genderStr = Utils.GenderLabelFrom((GenderEnum)r.Field<Int32>("Gender"));
                             DateTime registerDate = r.Field<DateTime>("RecordTime");
@@ -290,8 +290,8 @@ namespace ZALRINIX.Desktop
                             {
                                 IsChecked = false,
                                 ID = id,
-                                LastName = name2,
-                                FirstName = name1,
+                                LastName = lastName,
+                                FirstName = firstName,
                                 BirthDate = age > -1 ? birthStr : String.Empty,
                                 Sex = genderStr,
                                 RecordTime = recordTime,
@@ -496,7 +496,7 @@ namespace ZALRINIX.Desktop
                             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
                                 delegate ()
                                 {
-                                    MessageWindow _ = new MessageWindow
+                                    MessageWindow message = new MessageWindow
                                     {
                                         Topmost = true,
                                         TimeOutMs = 7000,
@@ -505,7 +505,7 @@ namespace ZALRINIX.Desktop
                                         Button = MessageWindowButton.Ok,
                                         Message = Properties.Resources.STORAGEFULL
                                     };
-                                    _.Show();
+                                    message.Show();
                                 }
                             ));
                             break;
@@ -539,7 +539,7 @@ namespace ZALRINIX.Desktop
                             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
                                 delegate ()
                                 {
-                                    MessageWindow _ = new MessageWindow
+                                    MessageWindow message = new MessageWindow
                                     {
                                         Topmost = true,
                                         TimeOutMs = 7000,
@@ -548,7 +548,7 @@ namespace ZALRINIX.Desktop
                                         Button = MessageWindowButton.Ok,
                                         Message = $"{currentFile}: {Properties.Resources.WRONGFILE}"
                                     };
-                                    _.Show();
+                                    message.Show();
                                 }
                             ));
                             break;

@@ -671,25 +671,25 @@ namespace ZALRINIX.Desktop
         /// Menu Button Clicked.
         /// </summary>
         /// <param name="sender">UniversalButton sender</param>
-        /// <param name="a">Never used</param>
-        private void Menu_Click(object sender, RoutedEventArgs a)
+        /// <param name="e">Never used</param>
+        private void Menu_Click(object sender, RoutedEventArgs e)
         {
-            var b = sender as UniversalButton;
+            var button = sender as UniversalButton;
             // Callers that navigate in code set IsChecked to true before calling, so they get past
             // this guard. A click that leaves the button unchecked only re-checks it and keeps the
             // current page.
-            if (!b.IsChecked)
+            if (!button.IsChecked)
             {
-                b.IsChecked = true;
+                button.IsChecked = true;
                 return;
             }
 
             // The snapshot has to be taken before UncheckedMenuWithout changes the check states.
             // It also captures the page currently shown, which PrintSetup and Setup receive as
             // PrevPage so they can return to it.
-            BackupMenuStatus(b);
-            UncheckedMenuWithout(b);
-            switch (b.Name)
+            BackupMenuStatus(button);
+            UncheckedMenuWithout(button);
+            switch (button.Name)
             {
                 case "TBEcg":
                     ECGViewSelectionHandler(ECGViewMode.ECGMode);
@@ -739,7 +739,7 @@ namespace ZALRINIX.Desktop
                 case "TBPrint":
                     // Print, Help, Minimize, Lock and Logout uncheck themselves because they do
                     // not replace the page in mainFrame.
-                    b.IsChecked = false;
+                    button.IsChecked = false;
                     (mainFrame.Content as IPrintMenu)?.PrintMenuSelected();
                     break;
 
@@ -756,7 +756,7 @@ namespace ZALRINIX.Desktop
 
                     annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.PRINTFORM));
                     mainFrame.Navigate(vetPrintSetupPage);
-                    AllMenuDisableWithout(b);
+                    AllMenuDisableWithout(button);
                     break;
 
                 case "TBPrintSetup":
@@ -775,7 +775,7 @@ namespace ZALRINIX.Desktop
 
                     // Settings pages lock the rest of the menu. They get the snapshot so that
                     // GoBack can put the menu back.
-                    AllMenuDisableWithout(b);
+                    AllMenuDisableWithout(button);
                     break;
 
                 case "TBSetup":
@@ -792,17 +792,17 @@ namespace ZALRINIX.Desktop
                     annucicator.Navigate(new TitleOnlyAnnuciator(Properties.Resources.SETUP));
                     mainFrame.Navigate(setupPage);
 
-                    AllMenuDisableWithout(b);
+                    AllMenuDisableWithout(button);
                     break;
 
                 case "TBHelp":
-                    b.IsChecked = false;
-                    var myApp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                    var path = myApp + "\\FENMETRA\\ZALRINIX\\manual.pdf";
+                    button.IsChecked = false;
+                    var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                    var path = appData + "\\FENMETRA\\ZALRINIX\\manual.pdf";
                     // Language setting 1 selects manual-kr.pdf; any other value uses manual.pdf.
                     // If the file is absent, nothing happens.
                     if (ECGSettings.UserLanguage == 1)
-                        path = myApp + "\\FENMETRA\\ZALRINIX\\manual-kr.pdf";
+                        path = appData + "\\FENMETRA\\ZALRINIX\\manual-kr.pdf";
 
                     if (File.Exists(path))
                     {
@@ -836,18 +836,18 @@ namespace ZALRINIX.Desktop
                     break;
 
                 case "TBMinimized":
-                    b.IsChecked = false;
+                    button.IsChecked = false;
                     WindowState = WindowState.Minimized;
                     break;
 
                 case "TBLock":
-                    b.IsChecked = false;
+                    button.IsChecked = false;
                     var lockWindow = LockWindow.GetInstance();
                     lockWindow.Show();
                     break;
 
                 case "TBLogout":
-                    b.IsChecked = false;
+                    button.IsChecked = false;
 
                     Log.Write(ECGModule.User.Name + USERLOGGEDOUT);
                     _loginWindow = new LoginWindow();

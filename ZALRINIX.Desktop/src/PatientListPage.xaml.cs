@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Windows1 = System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using CommonLibs;

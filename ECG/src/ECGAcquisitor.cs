@@ -406,7 +406,7 @@ namespace ECG
             // in _packet.
             for (var i = 0; i < _packetSize; ++i)
             {
-                _packet.stream[i] = (byte)_queue.Dequeue();
+                _packet.stream[i] = _queue.Dequeue();
             }
 
             ProcessZALRINIXStream(ref _packet);

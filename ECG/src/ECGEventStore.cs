@@ -39,7 +39,7 @@ namespace ECG
             obj = new ECGEventData()
             {
                 TimeStamp = DateTime.FromBinary(reader.ReadInt64()),
-                ArrythmiaEvent = (int)reader.ReadInt32(),
+                ArrythmiaEvent = reader.ReadInt32(),
                 UserEvent = reader.ReadString(),
                 SeqNo = reader.ReadInt64(),
             };

@@ -448,10 +448,9 @@ namespace ECG
                 }
                 if (_quickKey == QuickKeyEnum.F11)   // F11=QuickStore&Send
                 {
-                    var queue = new FileCollection();
-                    queue.Add(item);
+                    var collection = new FileCollection();
+                    collection.Add(item);
 
-                    FileCollection collection = queue;
                     if (FileUtils.IsExportable(collection, true) == true)
                     {
                         var fex = new FileExporter();
@@ -486,10 +485,9 @@ namespace ECG
 
                 if (Settings.Default.autoKeyExport == true)
                 {
-                    var queue = new FileCollection();
-                    queue.Add(item);
+                    var collection = new FileCollection();
+                    collection.Add(item);
 
-                    FileCollection collection = queue;                    
                     if (FileUtils.IsExportable(collection, true) == true)
                     {
                         var fex = new FileExporter();

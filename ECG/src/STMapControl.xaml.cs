@@ -191,7 +191,7 @@ namespace ECG
             {
                 // The amplitude is capped at 6.0 and maps onto the 42-pixel ring between radius 33
                 // and 75. For example, STamp 300 gives 3.0 * 42 / 6 = 21 pixels.
-                double len = Math.Min(Math.Abs(_STamp[i] / 100.0), 6) * (Double)(rIn[1] - rIn[0]) / 6.0;
+                double len = Math.Min(Math.Abs(_STamp[i] / 100.0), 6) * (rIn[1] - rIn[0]) / 6.0;
                 // Negative values push outward from the inner circle and positive values push
                 // inward from the outer circle; a zero value marks neither point as valid.
                 Double r1 = rIn[0] + (_STamp[i] < 0 ? len : 0.0);

@@ -467,7 +467,7 @@ namespace ECG
                 // before the press falls inside the study. With recordPreAcquisition 5, the
                 // display starts at 00:04 and the record time is 4 s before the Utils.Truncate
                 // time. With 0, the count is -1 and READY shows until the first lead report.
-                _recordTickCount = (int)Properties.Settings.Default.recordPreAcquisition - 1;
+                _recordTickCount = Properties.Settings.Default.recordPreAcquisition - 1;
                 recordTime = recordTime.AddSeconds(-_recordTickCount);
             }
             // SelectedIndex is cast straight to RecordPeriodEnum here and to Utils.SecondsFrom in

@@ -1414,7 +1414,7 @@ namespace ECG
                         // Converts the event's absolute sample index to one relative to the
                         // visible window. For example, an event at sample 30000 with the window
                         // starting at 55 s becomes 2500.
-                        var index = (int)(_focusEventLabel.Index - position * 500);
+                        var index = _focusEventLabel.Index - position * 500;
 
                         // Only the matching event kind gets the focus index; the other kind gets
                         // -1.
@@ -1861,7 +1861,7 @@ namespace ECG
             // Centres the event in the window. For example, an event at sample 30000 (60 s) with a
             // 6 s page starts the window at 57 s. The clamps below keep the window between 0 and
             // one second short of the selector maximum.
-            var position = (int)(eventLabel.Index / 500) - pageSize / 2;
+            var position = eventLabel.Index / 500 - pageSize / 2;
             if (position < 0) position = 0;
             if (position + pageSize > maximum) position = maximum - pageSize;
 

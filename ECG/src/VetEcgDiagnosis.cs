@@ -258,8 +258,7 @@ namespace ECG
             // The whole native context, including the large per-beat result arrays, is copied into
             // managed memory here. Only the config fields are changed before the full struct is
             // written back.
-            var context = Marshal.PtrToStructure(_context, typeof(BEVContext));
-            var c = (BEVContext)context;
+            var c = (BEVContext)Marshal.PtrToStructure(_context, typeof(BEVContext));
 
             c.config.species = (short)pet.Species;
             c.config.breeds = (short)pet.Breeds;
@@ -323,8 +322,7 @@ namespace ECG
 
         public (FileFormat.ECGDiagnosis, FileFormat.BEVResult1ch) GetECGDiagnosis()
         {
-            var context = Marshal.PtrToStructure(_context, typeof(BEVContext));
-            var c = (BEVContext)context;
+            var c = (BEVContext)Marshal.PtrToStructure(_context, typeof(BEVContext));
 
             var eCGDiagnosis = new FileFormat.ECGDiagnosis
             {
@@ -403,8 +401,7 @@ namespace ECG
 
         public FileFormat.BEVDiagResultFile GetBEVDiagResultFile()
         {
-            var context = Marshal.PtrToStructure(_context, typeof(BEVContext));
-            var c = (BEVContext)context;
+            var c = (BEVContext)Marshal.PtrToStructure(_context, typeof(BEVContext));
 
             var bevDiagResultFile = new FileFormat.BEVDiagResultFile
             {

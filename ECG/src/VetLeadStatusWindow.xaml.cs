@@ -18,11 +18,11 @@ namespace ECG
     public partial class VetLeadStatusWindow : Window
     {
         public static readonly DependencyProperty ScaleXProperty = DependencyProperty.Register("ScaleX",
-            typeof(double), typeof(VetLeadStatusWindow), new UIPropertyMetadata((double)1.0,
+            typeof(double), typeof(VetLeadStatusWindow), new UIPropertyMetadata(1.0,
                 new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
 
         public static readonly DependencyProperty ScaleYProperty = DependencyProperty.Register("ScaleY",
-            typeof(double), typeof(VetLeadStatusWindow), new UIPropertyMetadata((double)1.0,
+            typeof(double), typeof(VetLeadStatusWindow), new UIPropertyMetadata(1.0,
                 new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
 
         private ushort _leadstate;

@@ -1007,8 +1007,8 @@ namespace ECG.FileFormat
         {
             // startTime and length are in seconds, scaled by samplingCount to give pacemaker
             // indices.
-            int pos_ = (int)startTime * samplingCount;      
-            int count_ = (int)length * samplingCount;    
+            int pos_ = startTime * samplingCount;      
+            int count_ = length * samplingCount;    
             if (pos_ + count_ > PaceMaker.Length) count_ = PaceMaker.Length - pos_;
             bool[] data = new bool[count_];
             Buffer.BlockCopy(PaceMaker, pos_, data, 0, count_);

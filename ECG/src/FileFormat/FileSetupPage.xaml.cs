@@ -379,10 +379,10 @@ namespace ECG.FileFormat
                 case ResourceEnum.PngImageWhite:
                     // content is a file name under the white or black resource folder of the ECG
                     // assembly.
-                    this.Resources.Add(name, new ImageSourceConverter().ConvertFromString("pack://application:,,,/ECG;component/Resources/White/" + (string)content));
+                    this.Resources.Add(name, new ImageSourceConverter().ConvertFromString("pack://application:,,,/ECG;component/Resources/White/" + content));
                     break;
                 case ResourceEnum.PngImageBlack:
-                    this.Resources.Add(name, new ImageSourceConverter().ConvertFromString("pack://application:,,,/ECG;component/Resources/Black/" + (string)content));
+                    this.Resources.Add(name, new ImageSourceConverter().ConvertFromString("pack://application:,,,/ECG;component/Resources/Black/" + content));
                     break;
             }
         }

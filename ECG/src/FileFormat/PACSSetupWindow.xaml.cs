@@ -46,7 +46,7 @@ namespace ECG.FileFormat
         }
 
         private static object OnCoerceScaleValue(DependencyObject o, object value)
-            => o is PACSSetupWindow control ? control.OnCoerceScaleValue((double)value) : (object)value;
+            => o is PACSSetupWindow control ? control.OnCoerceScaleValue((double)value) : value;
 
         private static void OnScaleValueChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {

@@ -663,7 +663,7 @@ namespace ECG.Patient
 
                 // Age is whole units in the chosen age unit, rounded down; e.g. 400 days with a
                 // 7-day unit gives 57.
-                int days = diff.Value.Days / (int)Utils.DaysIn((AgeEnum)comboBoxAgeType.SelectedIndex);
+                int days = diff.Value.Days / Utils.DaysIn((AgeEnum)comboBoxAgeType.SelectedIndex);
                 textBoxAge.Text = days.ToString();
             }
             else
@@ -702,7 +702,7 @@ namespace ECG.Patient
                 // leaves the age text unchanged when the unit changes.
                 if (diff.Value.Ticks > 0)
                 {
-                    int days = diff.Value.Days / (int)Utils.DaysIn((AgeEnum)comboBoxAgeType.SelectedIndex);
+                    int days = diff.Value.Days / Utils.DaysIn((AgeEnum)comboBoxAgeType.SelectedIndex);
                     textBoxAge.Text = days.ToString();
                 }
             }
@@ -716,7 +716,7 @@ namespace ECG.Patient
                     DateTime now = DateTime.Now.Date;
                     // The birth date is moved back by the age times the days in the unit, e.g. 3
                     // with a 7-day unit sets it 21 days before today.
-                    int dayGap = (int.Parse(textBoxAge.Text) * (int)Utils.DaysIn((AgeEnum)comboBoxAgeType.SelectedIndex));
+                    int dayGap = (int.Parse(textBoxAge.Text) * Utils.DaysIn((AgeEnum)comboBoxAgeType.SelectedIndex));
                     TimeSpan ts = new TimeSpan(dayGap, 0, 0, 0);
                     pickerBirthday.SelectedDate = now - ts;
                 }

@@ -240,7 +240,7 @@ namespace ECG.Print
             // printerName is stored as an index into InstalledPrinters, not a name; if printers
             // were added or removed since it was saved, the index can point at a different printer
             // or fall outside the collection, in which case no dialog is opened.
-            var printerIndex = (int)Properties.Settings.Default.printerName;
+            var printerIndex = Properties.Settings.Default.printerName;
             if (printerIndex < 0 || printerIndex >= System.Drawing.Printing.PrinterSettings.InstalledPrinters.Count)
             {
                 return;
@@ -292,7 +292,7 @@ namespace ECG.Print
                 // Any failure here, including an out-of-range stored index or a queue that cannot
                 // be opened, lands in the catch and shows "Not available" instead of stopping the
                 // page.
-                var printerName = System.Drawing.Printing.PrinterSettings.InstalledPrinters[(int)Properties.Settings.Default.printerName];
+                var printerName = System.Drawing.Printing.PrinterSettings.InstalledPrinters[Properties.Settings.Default.printerName];
                 var printerProperties = new System.Printing.PrintServer().GetPrintQueue(printerName);
 
                 // The null checks cover calls made before the named elements exist, since this can

@@ -232,7 +232,7 @@ namespace ECG
                 BaseFilter = (DspBaseFilterEnum)Properties.Settings.Default.filterBase,
                 ACFilter = (DspACFilterEnum)Properties.Settings.Default.filterAC,
                 LPFilter = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
-                MuscleFilter = (Properties.Settings.Default.filterMuscle == 1 ? true : false)
+                MuscleFilter = (Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.ON_Muscle ? true : false)
             };
 
             // DSP500 filters one sample of all 12 channels per call, in time order.

@@ -556,7 +556,7 @@ namespace ECG
         {
             // Status values above 0 count as failures. A null item shows the check-export message
             // instead of the export-failure message.
-            if (status > 0)
+            if (status > StudyStatusEnum.COMPLETED)
             {
                 Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 {
@@ -576,7 +576,7 @@ namespace ECG
             {
                 // On success with fileExport set to 1, the study is deleted only after an F11
                 // export. Otherwise deletion follows fileDeleteAfterExportServer.
-                if (Default.fileExport == 1)
+                if (Default.fileExport == (int)DataTransferType.Export_USB)
                 {
                     if (_quickKey == QuickKeyEnum.F11) DeleteCurrentRecord(item); 
                 }
@@ -747,7 +747,7 @@ namespace ECG
                 DateTime firstTimeStamp = ECGModule.DStore.GetFirstTimeStamp().Item2;
                 // Codes below 15 are listed as rhythm events and code 15 as user events. Both
                 // lists cover the span from the store's first stamp to _lastTimeStamp.
-                ECGModule.EStore.GetEvents(Event => Event < 15, firstTimeStamp, _lastTimeStamp, out List<ECGEventLabel> eventList);
+                ECGModule.EStore.GetEvents(Event => Event < (int)ArrhythmiaEnum.USR, firstTimeStamp, _lastTimeStamp, out List<ECGEventLabel> eventList);
                 arrhythmiaEventGrid.ItemsSource = eventList;
                 // Column widths are set again on every refresh: 72 px for the time and the rest
                 // for the label.
@@ -763,7 +763,7 @@ namespace ECG
             Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
                 DateTime firstTimeStamp = ECGModule.DStore.GetFirstTimeStamp().Item2;
-                ECGModule.EStore.GetEvents(Event => Event == 15, firstTimeStamp, _lastTimeStamp, out List<ECGEventLabel> eventList);
+                ECGModule.EStore.GetEvents(Event => Event == (int)ArrhythmiaEnum.USR, firstTimeStamp, _lastTimeStamp, out List<ECGEventLabel> eventList);
                 userEventGrid.ItemsSource = eventList;
                 userEventGrid.Columns[0].Width = new DataGridLength(72);
                 userEventGrid.Columns[1].Width = new DataGridLength(1, DataGridLengthUnitType.Star);

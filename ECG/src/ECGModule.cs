@@ -169,7 +169,7 @@ namespace ECG
                 BaseFilter = (DspBaseFilterEnum)Properties.Settings.Default.filterBase,
                 ACFilter = (DspACFilterEnum)Properties.Settings.Default.filterAC,
                 LPFilter = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
-                MuscleFilter = (Properties.Settings.Default.filterMuscle == 1) ? true : false
+                MuscleFilter = (Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.ON_Muscle) ? true : false
             };
         }
 

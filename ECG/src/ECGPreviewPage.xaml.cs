@@ -312,12 +312,12 @@ namespace ECG
             // other value acts like 0.
             switch (Properties.Settings.Default.generalAutoReturn)
             {
-                case 0:
+                case (int)AutoReturnEnum.OFF:
                     break;
-                case 1:
+                case (int)AutoReturnEnum.WORKLIST:
                     WorklistHandler?.Invoke();
                     break;
-                case 2:
+                case (int)AutoReturnEnum.REVIEW:
                     ReturnToReview();
                     break;
             }

@@ -244,7 +244,7 @@ namespace ECG
                 BaseFilter = (DspBaseFilterEnum)Properties.Settings.Default.filterBase,
                 ACFilter = (DspACFilterEnum)Properties.Settings.Default.filterAC,
                 LPFilter = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
-                MuscleFilter = Properties.Settings.Default.filterMuscle == 1
+                MuscleFilter = Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.ON_Muscle
             };
             var filter = new DSP500();
             int c = 0;
@@ -408,7 +408,7 @@ namespace ECG
                 BaseFilter = (DspBaseFilterEnum)Properties.Settings.Default.filterBase,
                 ACFilter = (DspACFilterEnum)Properties.Settings.Default.filterAC,
                 LPFilter = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
-                MuscleFilter = Properties.Settings.Default.filterMuscle == 1
+                MuscleFilter = Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.ON_Muscle
             };
             var filter = new DSP500();
             filter.SingleChannel(waveData, settings);
@@ -486,8 +486,8 @@ namespace ECG
         {
             // Codes below 15 are taken as arrhythmia events and code 15 as user events; both
             // queries span the same window.
-            ECGModule.EStore.GetEvents(startTime, duration, (Event) => { return Event < 15; }, out var arrhythmiaList);
-            ECGModule.EStore.GetEvents(startTime, duration, (Event) => { return Event == 15; }, out var eventList);
+            ECGModule.EStore.GetEvents(startTime, duration, (Event) => { return Event < (int)ArrhythmiaEnum.USR; }, out var arrhythmiaList);
+            ECGModule.EStore.GetEvents(startTime, duration, (Event) => { return Event == (int)ArrhythmiaEnum.USR; }, out var eventList);
             var userEvents = new LongtermUserEvent
             {
                 Count = eventList.Count
@@ -584,7 +584,7 @@ namespace ECG
                 Base = (DspBaseFilterEnum)Properties.Settings.Default.filterBase,
                 Ac =(DspACFilterEnum) Properties.Settings.Default.filterAC,
                 Lpf = (DspLowPassFilterEnum)Properties.Settings.Default.filterLPF,
-                Muscle = Properties.Settings.Default.filterMuscle == 1
+                Muscle = Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.ON_Muscle
             });
             file.SetSetting(Properties.Settings.Default.displayDemo);
             file.SetWaveData(new WaveData

@@ -98,7 +98,7 @@ namespace ECG
             AC = Utils.ACString(Properties.Settings.Default.filterAC);
             LPF = Utils.LPFString(Properties.Settings.Default.filterLPF);
             // Any non-zero value reports "On".
-            Muscle = Properties.Settings.Default.filterMuscle == 0 ? "Off" : "On";
+            Muscle = Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.OFF_Muscle ? "Off" : "On";
         }
     }
 
@@ -158,7 +158,7 @@ namespace ECG
 
         public void Save()
         {
-            Target = Properties.Settings.Default.fileExport == 0 ? "Server" : "USB";
+            Target = Properties.Settings.Default.fileExport == (int)DataTransferType.Export_Server ? "Server" : "USB";
             // The integer is cast to FileFormatEnum without a range check, so an unknown value
             // reaches FileFormatString as is.
             Format = Utils.FileFormatString((FileFormatEnum)Properties.Settings.Default.fileExportFormat);

@@ -133,9 +133,9 @@ namespace ECG
                     stats.Add(state);
                     // States 0 and 1 are not listed. State 2 goes to the saturation list, and
                     // every higher state goes to the lead-off list.
-                    if ((int)state > 1)
+                    if (state > LeadStatusEnum.Ok)
                     {
-                        if ((int)state == 2)
+                        if (state == LeadStatusEnum.Saturation)
                         {
                             saturationList.Add(i);
                         }
@@ -190,7 +190,7 @@ namespace ECG
                 {
                     for (int i = 0; i < stats.Count; i++)
                     {
-                        if ((int)stats[i] > 1)
+                        if (stats[i] > LeadStatusEnum.Ok)
                         {
                             this._lead[i].Fill = Brushes.DarkGray;
                             this._place[i].Visibility = Visibility.Hidden;

@@ -45,9 +45,9 @@ namespace ECG
 					{
 						NetworkStatusButton.IsEnabled = alive;
 						NetworkStatusButton.IsChecked = server > 0 ? alive : false;
-						NetworkStatusButton.ToolTip = (server == 1) ? ECG.Properties.Resources.PACS : (server == 2) ? ECG.Properties.Resources.GDT :
-							(server == 3) ? ECG.Properties.Resources.WEBSERVER : (server == 4) ? ECG.Properties.Resources.EMRHIS :
-							(server == 5) ? ECG.Properties.Resources.OPENCARDIOIQ : ECG.Properties.Resources.NOSERVER;
+						NetworkStatusButton.ToolTip = (server == (int)FileformatType.PACS_SERVER) ? ECG.Properties.Resources.PACS : (server == (int)FileformatType.GDT_SERVER) ? ECG.Properties.Resources.GDT :
+							(server == (int)FileformatType.WEB_SERVER) ? ECG.Properties.Resources.WEBSERVER : (server == (int)FileformatType.EMR_HIS_SERVER) ? ECG.Properties.Resources.EMRHIS :
+							(server == (int)FileformatType.OPEN_CARDIO_IQ_SERVER) ? ECG.Properties.Resources.OPENCARDIOIQ : ECG.Properties.Resources.NOSERVER;
 					}));
 				}
 			}

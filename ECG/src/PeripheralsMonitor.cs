@@ -80,13 +80,13 @@ namespace ECG
 		{
 			switch(server)
 			{
-				case 1:
+				case (int)FileformatType.PACS_SERVER:
 					return IsAlivePACS();
-				case 2:
+				case (int)FileformatType.GDT_SERVER:
 					return IsAliveGDT();
-				case 3:
+				case (int)FileformatType.WEB_SERVER:
 					return IsAliveWebServer();
-				case 4:
+				case (int)FileformatType.EMR_HIS_SERVER:
 					return IsAliveEMR();
 				default:
 					return IsAliveNCSI();

@@ -231,15 +231,15 @@ namespace ECG
                 roleCombo.SelectedIndex = (int)User.RoleVal;
                 roleCombo.IsEnabled = ECGModule.User.Role == UserRoleEnum.Administrator;
                 TimeSpan semi = User.Expire - User.Creation;
-                if (semi.TotalDays > 330.0) { periodCombo.SelectedIndex = 2; }
-                else if (semi.TotalDays > 150.0) { periodCombo.SelectedIndex = 1; }
-                else { periodCombo.SelectedIndex = 0; }
+                if (semi.TotalDays > 330.0) { periodCombo.SelectedIndex = (int)ValidityPeriodEnum.Year1; }
+                else if (semi.TotalDays > 150.0) { periodCombo.SelectedIndex = (int)ValidityPeriodEnum.Month6; }
+                else { periodCombo.SelectedIndex = (int)ValidityPeriodEnum.Month3; }
                 periodCombo.IsEnabled = ECGModule.User.Role == UserRoleEnum.Administrator;
             }
             else
             {
-                roleCombo.SelectedIndex = 1;
-                periodCombo.SelectedIndex = 1;
+                roleCombo.SelectedIndex = (int)UserRoleEnum.Doctor;
+                periodCombo.SelectedIndex = (int)ValidityPeriodEnum.Month6;
             }
 
         }

@@ -711,7 +711,7 @@ namespace ECG
             {
                 // With fileExport set to 1, a successful export deletes the record only when F11
                 // started it. Otherwise fileDeleteAfterExportServer decides.
-                if (Properties.Settings.Default.fileExport == 1)
+                if (Properties.Settings.Default.fileExport == (int)DataTransferType.Export_USB)
                 {
                     if (_quickKey == QuickKeyEnum.F11)
                     {
@@ -905,7 +905,7 @@ namespace ECG
                     var dtime = ECGModule.DStore.GetFirstTimeStamp().Item2;
                     // Types below 15 are arrhythmia events and type 15 is a user event. The range
                     // runs from the store's first timestamp to _lastTimeStamp.
-                    ECGModule.EStore.GetEvents(x => x < 15, dtime, _lastTimeStamp, out List<ECGEventLabel> labels);
+                    ECGModule.EStore.GetEvents(x => x < (int)ArrhythmiaEnum.USR, dtime, _lastTimeStamp, out List<ECGEventLabel> labels);
                     arrhythmiaEventGrid.ItemsSource = labels;
 
                     // The widths are set again after each new ItemsSource: 72 px for the time
@@ -932,7 +932,7 @@ namespace ECG
                 {
                     var dtime = ECGModule.DStore.GetFirstTimeStamp().Item2;
                     // Same range as the arrhythmia list, type 15 only.
-                    ECGModule.EStore.GetEvents(x => x == 15, dtime, _lastTimeStamp, out List<ECGEventLabel> labels);
+                    ECGModule.EStore.GetEvents(x => x == (int)ArrhythmiaEnum.USR, dtime, _lastTimeStamp, out List<ECGEventLabel> labels);
                     userEventGrid.ItemsSource = labels;
 
                     userEventGrid.Columns[0].Width = new System.Windows.Controls.DataGridLength(72);

@@ -615,11 +615,11 @@ namespace ECG
                         // Return to worklist windows
                         switch (Properties.Settings.Default.generalAutoReturn)
                         {
-                            case 1:
+                            case (int)AutoReturnEnum.WORKLIST:
                                 WorklistHandler?.Invoke();
                                 break;
 
-                            case 2:
+                            case (int)AutoReturnEnum.REVIEW:
                                 ReturnToReview(info, study);
                                 break;
                         }
@@ -633,7 +633,7 @@ namespace ECG
             // Any status above zero counts as a failure and zero as success. Invoke blocks the
             // caller until the message window is shown. A null item switches the message to
             // CHECKEXPORT.
-            if (status > 0)
+            if (status > CommonLibs.StudyStatusEnum.COMPLETED)
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
@@ -647,7 +647,7 @@ namespace ECG
             {
                 // With fileExport 1, a successful export deletes the study only when it came from
                 // the F11 quick key. Otherwise deletion follows fileDeleteAfterExportServer.
-                if (Properties.Settings.Default.fileExport == 1)
+                if (Properties.Settings.Default.fileExport == (int)DataTransferType.Export_USB)
                 {
                     if (_quickKey == QuickKeyEnum.F11)                                          // F11 quick key need to do delete action
                     {
@@ -1024,7 +1024,7 @@ namespace ECG
             lpfValBlock.Text = Utils.LPFString(Properties.Settings.Default.filterLPF);
             acValBlock.Text = Utils.ACString(Properties.Settings.Default.filterAC);
             // Any nonzero filterMuscle shows ON.
-            emgValBlock.Text = Properties.Settings.Default.filterMuscle == 0 ? Properties.Resources.OFF:Properties.Resources.ON;
+            emgValBlock.Text = Properties.Settings.Default.filterMuscle == (int)FilterMuscleEnum.OFF_Muscle ? Properties.Resources.OFF:Properties.Resources.ON;
         }
 
         public void RefreshRetryQueueControl()

@@ -515,8 +515,7 @@ namespace ECG
                 // member, so callers must compare against it explicitly.
                 return (ArrhythmiaEnumVet)(-1);
             }
-            // The value 2 matches BEVDiagTag.BEV_DIAG_ARRHYTHMIA_CONDITION.
-            var type = 2; // BEV_DIAG_ARRHYTHMIA_CONDITION
+            var type = (int)BEVDiagTag.BEV_DIAG_ARRHYTHMIA_CONDITION;
             return (ArrhythmiaEnumVet)BEV_NativeMethods.bev_get_diagnosis(_context, type);
         }
 

@@ -340,12 +340,12 @@ namespace ECG
             // other value behaves like 0.
             switch (Settings.Default.generalAutoReturn)
             {
-                case 0: // Back to ECG_Real Page
+                case (int)AutoReturnEnum.OFF: // Back to ECG_Real Page
                     break;
-                case 1: // Back to WorkList Page
+                case (int)AutoReturnEnum.WORKLIST: // Back to WorkList Page
                     WorklistHandler?.Invoke();
                     break;
-                case 2:
+                case (int)AutoReturnEnum.REVIEW:
                     ReturnToReview();
                     break;
             }

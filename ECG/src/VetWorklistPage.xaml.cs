@@ -204,7 +204,7 @@ namespace ECG
             SetEnable?.Invoke(false);
 
             updateButton.Content = Properties.Resources.DELETE;
-            if (Properties.Settings.Default.fileServer == 1)
+            if (Properties.Settings.Default.fileServer == (int)FileformatType.PACS_SERVER)
             {
                 updateButton.Content = Properties.Resources.UPDATE;
 
@@ -215,7 +215,7 @@ namespace ECG
                     return;
                 }
             }
-            else if (Properties.Settings.Default.fileServer == 2)
+            else if (Properties.Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
             {
                 if (Properties.Settings.Default.gdtWorkType == 1)
                 {
@@ -223,7 +223,7 @@ namespace ECG
                 }
                 ECGModule.GDTSession.Updated += UpdateGdtWorklist;
             }
-            else if (Properties.Settings.Default.fileServer == 4)
+            else if (Properties.Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
             {
                 ECGModule.OCXSession.Updated += UpdateGdtWorklist;
             }
@@ -234,11 +234,11 @@ namespace ECG
 
         private void worklistPage_Unloaded(object sender, RoutedEventArgs e)
         {
-            if (Properties.Settings.Default.fileServer == 2)
+            if (Properties.Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
             {
                 ECGModule.GDTSession.Updated -= UpdateGdtWorklist;
             }
-            else if (Properties.Settings.Default.fileServer == 4)
+            else if (Properties.Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
             {
                 ECGModule.OCXSession.Updated -= UpdateGdtWorklist;
             }
@@ -278,13 +278,13 @@ namespace ECG
         private void updateButton_Click(object sender, RoutedEventArgs e)
         {
             (sender as UniversalButton).IsChecked = false;
-            if (Properties.Settings.Default.fileServer == 1)
+            if (Properties.Settings.Default.fileServer == (int)FileformatType.PACS_SERVER)
             {
                 tPACSSearchInfo searchInfo = GetPACSSearchInfo();
                 Task.Run(() => PACSWorklistUpdate(searchInfo));
                 return;
             }
-            else if (Properties.Settings.Default.fileServer == 2)
+            else if (Properties.Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
             {
                 if (Properties.Settings.Default.gdtWorkType == 0)           // DELETE
                 {
@@ -300,7 +300,7 @@ namespace ECG
                     return;
                 }
             }
-            else if (Properties.Settings.Default.fileServer == 4)
+            else if (Properties.Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
             {
                 DeleteSelectedWorklist();
             }
@@ -449,12 +449,12 @@ namespace ECG
             patientButton.IsEnabled = (selectedCount == 1);
             examButton.IsEnabled = (selectedCount == 1);
 
-            if (Properties.Settings.Default.fileServer == 1)            // PACS Mode
+            if (Properties.Settings.Default.fileServer == (int)FileformatType.PACS_SERVER)            // PACS Mode
             {
                 updateButton.IsEnabled = true;
                 searchForCombobox.IsEnabled = true;
             }
-            else if (Properties.Settings.Default.fileServer == 2)       // GDT Physician or Hospital 
+            else if (Properties.Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)       // GDT Physician or Hospital 
             {
                 if (Properties.Settings.Default.gdtWorkType == 1)       // Physician
                 {

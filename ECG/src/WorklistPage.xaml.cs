@@ -223,7 +223,7 @@ namespace ECG
 		{
 			this.SetEnable?.Invoke(false);
 			updateButton.Content = Properties.Resources.DELETE;
-			if (Settings.Default.fileServer == 1)
+			if (Settings.Default.fileServer == (int)FileformatType.PACS_SERVER)
 			{
 				updateButton.Content = Properties.Resources.UPDATE;
 				if(ECGSettings.PACSAutoUpdateWorklist)
@@ -233,7 +233,7 @@ namespace ECG
 					return;
 				}
             }
-            else if (Settings.Default.fileServer == 2)
+            else if (Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
 			{
 				if (Settings.Default.gdtWorkType == 1)
 				{
@@ -244,7 +244,7 @@ namespace ECG
 				// remove the right handler.
 				ECGModule.GDTSession.Updated += UpdateGdtWorklist;
 			}
-			else if (Settings.Default.fileServer == 4)
+			else if (Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
 			{
 				ECGModule.OCXSession.Updated += UpdateGdtWorklist;
 			}
@@ -254,11 +254,11 @@ namespace ECG
 
 		private void worklistPage_Unloaded(object sender, RoutedEventArgs e)
 		{
-			if (Settings.Default.fileServer == 2)
+			if (Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
 			{
 				ECGModule.GDTSession.Updated -= UpdateGdtWorklist;
 			}
-			else if (Settings.Default.fileServer == 4)
+			else if (Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
 			{
 				ECGModule.OCXSession.Updated -= UpdateGdtWorklist;
 			}
@@ -298,7 +298,7 @@ namespace ECG
 		private void updateButton_Click(object sender, RoutedEventArgs e)
 		{
 			(sender as UniversalButton).IsChecked = false;
-			if (Settings.Default.fileServer == 1)
+			if (Settings.Default.fileServer == (int)FileformatType.PACS_SERVER)
 			{
 				tPACSSearchInfo searchInfo = GetPACSSearchInfo();
 				Task.Run(delegate
@@ -307,7 +307,7 @@ namespace ECG
 				});
 				return;
 			}
-			else if (Settings.Default.fileServer == 2)
+			else if (Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
 			{
 				if (Settings.Default.gdtWorkType == 0)
 				{
@@ -329,7 +329,7 @@ namespace ECG
 					DeleteSelectedWorklist();
 				}
 			}
-			else if (Settings.Default.fileServer == 4)
+			else if (Settings.Default.fileServer == (int)FileformatType.EMR_HIS_SERVER)
 			{
 				DeleteSelectedWorklist();
 			}
@@ -475,12 +475,12 @@ namespace ECG
 			int count = worklistDataGrid.SelectedItems.Count;
 			patientButton.IsEnabled = count == 1;
 			examButton.IsEnabled = count == 1;
-			if (Settings.Default.fileServer == 1)
+			if (Settings.Default.fileServer == (int)FileformatType.PACS_SERVER)
 			{
 				updateButton.IsEnabled = true;
 				searchForCombobox.IsEnabled = true;
 			}
-			else if (Settings.Default.fileServer == 2)
+			else if (Settings.Default.fileServer == (int)FileformatType.GDT_SERVER)
 			{
 				if (Settings.Default.gdtWorkType == 1)
 				{

@@ -101,7 +101,7 @@ namespace GDT
             int type = (int)id;
             // Only record types in 6300 to 6303 and 6310 to 6311 are accepted; the id line is
             // moved to the front as Save requires.
-            if ((type >= 6300 && type <= 6303) || (type >= 6310 && type <= 6311))
+            if ((type >= (int)GDT_RECORD_ID.REQUEST_MASTER_DATA && type <= (int)GDT_RECORD_ID.CANCEL_REQUESTED_EXAM) || (type >= (int)GDT_RECORD_ID.TRANSMISSION_EXAM_DATA && type <= (int)GDT_RECORD_ID.DISPLAY_EXAM_DATA))
             {
                 GdtLine line2 = FindLine(GDT_FIELD_ID.FIELD_RECORD_ID);
                 if (line2 != null)

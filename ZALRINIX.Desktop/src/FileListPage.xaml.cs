@@ -397,7 +397,7 @@ namespace ZALRINIX.Desktop
 
         private void OnExportStatus(FileListItem item, StudyStatusEnum status)
         {
-            if (status > 0)
+            if (status > StudyStatusEnum.COMPLETED)
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
                     delegate ()

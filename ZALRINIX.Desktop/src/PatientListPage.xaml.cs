@@ -659,7 +659,7 @@ namespace ZALRINIX.Desktop
         {
             // Files are deleted only when delete-after-export is enabled and FileExport is 0.
             // Otherwise the record is kept.
-            if (ECGSettings.FileDeleteAfterExportServer && (ECGSettings.FileExport == 0))
+            if (ECGSettings.FileDeleteAfterExportServer && (ECGSettings.FileExport == (int)DataTransferType.Export_Server))
             {
                 List<Database.Study> deleteList = new List<Database.Study>();
                 // The study row is matched by patient key, creation time, file name and access

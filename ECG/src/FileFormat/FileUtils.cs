@@ -171,7 +171,7 @@ namespace ECG.FileFormat
             var mode = Properties.Settings.Default.fileServer;
             // A File Export setting of 1 overrides the file server mode so the file server export
             // format is used.
-            if (Properties.Settings.Default.fileExport == 1) mode = 0; //'File Export' setting '1' means using it like a FileServer
+            if (Properties.Settings.Default.fileExport == (int)DataTransferType.Export_USB) mode = 0; //'File Export' setting '1' means using it like a FileServer
             FileFormatEnum convertTo;
             switch (mode)
             {

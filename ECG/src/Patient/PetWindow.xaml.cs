@@ -313,7 +313,7 @@ namespace ECG.Patient
         {
             int ft;
             double inch;
-            if (Properties.Settings.Default.generalHeightUnit == 1) // 0: cm, 1: inch
+            if (Properties.Settings.Default.generalHeightUnit == (int)HeightEnum.Feet) // 0: cm, 1: inch
             {
                 if (_pet.Height > -1)
                 {
@@ -341,7 +341,7 @@ namespace ECG.Patient
             // The kg text is written first and is replaced just below when the weight unit setting
             // is pounds.
             textBoxWeight.Text = _pet.Weight > -1 ? (Math.Truncate(_pet.Weight) < _pet.Weight) ? _pet.Weight.ToString("N2") : _pet.Weight.ToString() : "";
-            if (Properties.Settings.Default.generalWeightUnit == 1) // kg, 1: pound
+            if (Properties.Settings.Default.generalWeightUnit == (int)WeightEnum.Pound) // kg, 1: pound
             {
                 if (_pet.Weight > -1)
                 {
@@ -366,12 +366,12 @@ namespace ECG.Patient
             textBoxHeightInch.Clear();
             SetHeightBoxVisibility();
             textBoxWeight.Clear();
-            if (Properties.Settings.Default.generalWeightUnit == 1) // kg, 1: pound
+            if (Properties.Settings.Default.generalWeightUnit == (int)WeightEnum.Pound) // kg, 1: pound
             {
                 weightUnitLabel.Content = "lbs";
             }
             pickerBirthday.SelectedDate = null;
-            comboBoxAgeType.SelectedIndex = 0;
+            comboBoxAgeType.SelectedIndex = (int)AgeEnum.Year;
             comboBoxGender.SelectedIndex = 0;
             comboBoxSpecies.SelectedIndex = 0;
             comboBoxBodyType.SelectedIndex = 0;
@@ -387,7 +387,7 @@ namespace ECG.Patient
         }
         private void SetHeightBoxVisibility()
         {
-            if (Properties.Settings.Default.generalHeightUnit == 1) // 0: cm, 1: inch
+            if (Properties.Settings.Default.generalHeightUnit == (int)HeightEnum.Feet) // 0: cm, 1: inch
             {
                 textBoxHeight.Visibility = Visibility.Collapsed;
                 textBoxHeightFt.Visibility = Visibility.Visible;
@@ -479,7 +479,7 @@ namespace ECG.Patient
             double ret = -1;
             try
             {
-                if (Properties.Settings.Default.generalHeightUnit == 1) // 0: cm, 1: inch
+                if (Properties.Settings.Default.generalHeightUnit == (int)HeightEnum.Feet) // 0: cm, 1: inch
                 {
                     int ft = textBoxHeightFt.Text.Length > 0 ? int.Parse(textBoxHeightFt.Text) : 0;
                     double inch = textBoxHeightInch.Text.Length > 0 ? double.Parse(textBoxHeightInch.Text) : 0;
@@ -500,7 +500,7 @@ namespace ECG.Patient
             try
             {
                 double weight = textBoxWeight.Text.Length > 0 ? double.Parse(textBoxWeight.Text) : -1;
-                if (Properties.Settings.Default.generalWeightUnit == 1) // kg, 1: pound
+                if (Properties.Settings.Default.generalWeightUnit == (int)WeightEnum.Pound) // kg, 1: pound
                 {
                     // The -1 marker is passed through as is so that "not set" is never converted
                     // into a pound value.
@@ -607,7 +607,7 @@ namespace ECG.Patient
 
                 double weight = double.Parse(str);
                 // The limit depends on the weight unit setting: 500 for kg and 1102 for pounds.
-                if (Properties.Settings.Default.generalWeightUnit == 0) // kg, 1: pound
+                if (Properties.Settings.Default.generalWeightUnit == (int)WeightEnum.Kilogram) // kg, 1: pound
                     return weight >= 0 && weight <= 500;
                 else
                     return weight >= 0 && weight <= 1102;

@@ -195,7 +195,7 @@ namespace ECG.Print
             // A Period above 1 is treated as a Holter recording. The HRV grid is only for non-vet
             // reports with the option on; otherwise one heart-rate line from the diagnosis is
             // shown.
-            if ((int)_study.Period > 1 /*Holter*/)
+            if (_study.Period > RecordPeriodEnum.Q1Min /*Holter*/)
             {
                 if (!IsVet && Options.HRVParameter)
                 {
@@ -291,7 +291,7 @@ namespace ECG.Print
 
             // Must match RenderWaves: Holter strips are always drawn at gain 10 and 25 mm/s, the
             // others at the chosen gain and 50 mm/s.
-            if ((int)_study.Period > 1)
+            if (_study.Period > RecordPeriodEnum.Q1Min)
             {
                 LabelSpeedGain.Content = $"{Utils.LabelFrom(SignalGainEnum.Gain_10)}, {Utils.LabelFrom(PaperSpeedEnum.Speed_25mm)}";
             }
@@ -311,13 +311,13 @@ namespace ECG.Print
             var waveHeight = _waveHeight[(int)_study.Period];
             var waveOffsetY = _waveOffsetY[(int)_study.Period];
             // Seconds per strip: 20 for Holter, 10 otherwise.
-            var duration = ((int)_study.Period > 1 ? 20 : 10);
+            var duration = (_study.Period > RecordPeriodEnum.Q1Min ? 20 : 10);
 
             var selectedLead = Options.Lead;
 
             var gain = Options.Gain;
             var speed = PaperSpeedEnum.Speed_50mm;
-            if ((int)_study.Period > 1)
+            if (_study.Period > RecordPeriodEnum.Q1Min)
             {
                 speed = PaperSpeedEnum.Speed_25mm;
                 gain = SignalGainEnum.Gain_10;
@@ -449,7 +449,7 @@ namespace ECG.Print
             {
                 return _study.RecordTime.ToString("HH:mm:ss");
             }
-            if ((int)_study.Period > 1)
+            if (_study.Period > RecordPeriodEnum.Q1Min)
             {
                 // Every third Holter strip lands on a whole minute; for example, index 3 gives 60
                 // seconds and "+1min", and index 4 gives an empty stamp.

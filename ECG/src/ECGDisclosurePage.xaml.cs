@@ -239,11 +239,11 @@ namespace ECG
             }));
         }
 
-        private void EnableButtons(bool yesNo)
+        private void EnableButtons(bool enabled)
         {
-            liveButton.IsEnabled = yesNo;
+            liveButton.IsEnabled = enabled;
             // Live mode keeps Update disabled, so Update is left untouched while live is on.
-            if (liveButton.IsChecked != true) updateButton.IsEnabled = yesNo;
+            if (liveButton.IsChecked != true) updateButton.IsEnabled = enabled;
         }
 
         private void Page_SizeChanged(object sender, SizeChangedEventArgs e)

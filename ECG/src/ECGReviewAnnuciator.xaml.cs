@@ -50,13 +50,13 @@ namespace ECG
             }
         }
 
-        public void SetLontermFileMode(bool flag, CommonLibs.RecordPeriodEnum period)
+        public void SetLontermFileMode(bool isLongterm, CommonLibs.RecordPeriodEnum period)
         {
-            halfButton.Content = flag ? global::ECG.Properties.Resources.SIXCH : global::ECG.Properties.Resources.SIXCH1;
+            halfButton.Content = isLongterm ? global::ECG.Properties.Resources.SIXCH : global::ECG.Properties.Resources.SIXCH1;
             // The segment trend and beat views are unavailable for long recordings.
-            stButton.IsEnabled = !flag;
-            beatButton.IsEnabled = !flag;
-            if (flag)
+            stButton.IsEnabled = !isLongterm;
+            beatButton.IsEnabled = !isLongterm;
+            if (isLongterm)
             {
                 // In long-recording mode, measurement stays available except for the ten-minute
                 // period.

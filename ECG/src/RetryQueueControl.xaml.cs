@@ -50,8 +50,8 @@ namespace ECG
             string whereClause = "WHERE Status > 0";
             // Counts StudyTable rows whose Status is above zero; any such row keeps the button
             // visible, zero rows collapse it so it takes no layout space.
-            int protocolCount = ECGModule.DB.ReadRecordCountFrom("StudyTable", whereClause);
-            RetryQueueButton.Visibility = protocolCount > 0 ? Visibility.Visible : Visibility.Collapsed;
+            int queuedCount = ECGModule.DB.ReadRecordCountFrom("StudyTable", whereClause);
+            RetryQueueButton.Visibility = queuedCount > 0 ? Visibility.Visible : Visibility.Collapsed;
 
             // Raised on every refresh, including the one on Loaded, whether or not the visibility
             // changed.

@@ -309,14 +309,14 @@ namespace ECG
 
         private void ShowWarning(string message)
         {
-            MessageWindow passwordWindow = new MessageWindow()
+            MessageWindow warningWindow = new MessageWindow()
             {
                 Title = Properties.Resources.WARNING,
                 Message = message,
                 Image = MessageBoxImage.Warning,
                 Button = MessageWindowButton.OK
             };
-            passwordWindow.ShowDialog();
+            warningWindow.ShowDialog();
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)

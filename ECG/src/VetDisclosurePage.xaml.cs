@@ -493,7 +493,7 @@ namespace ECG
             double widthPerData = dataWidth / _dataCountInRow;
             _startInData = Math.Max((ptr / 500) * 500, 0);
 
-            WaveRange regions = new WaveRange()
+            WaveRange selectedRange = new WaveRange()
             {
                 Start = _startInData,
                 End = _startInData + selectedSpan - 1
@@ -501,7 +501,7 @@ namespace ECG
             // GetPointsFrom places each piece by its midpoint's row and its start column, so each
             // range it gets must lie within one row. The pieces are folded at the row length
             // _dataCountInRow.
-            regions.Fold(out List<WaveRange> folded, _dataCountInRow);
+            selectedRange.Fold(out List<WaveRange> folded, _dataCountInRow);
             foreach (WaveRange range in folded)
             {
                 GetPointsFrom(out PointCollection points, range, offset, widthPerData);

@@ -570,9 +570,9 @@ namespace ECG
                     FileCollection fileList = new FileCollection() {item};
                     if (FileUtils.IsExportable(fileList, true))
                     {
-                        FileExporter fileToSftp = new FileExporter() { FileList = fileList, RetryQueueControl = this.retryQueue };
-                        fileToSftp.SendStatusHandler += this.OnExportStatus;
-                        fileToSftp.Start(StudySendTriggerEnum.QuickKey, true);
+                        FileExporter exporter = new FileExporter() { FileList = fileList, RetryQueueControl = this.retryQueue };
+                        exporter.SendStatusHandler += this.OnExportStatus;
+                        exporter.Start(StudySendTriggerEnum.QuickKey, true);
                     }
                 }
                 else if (_quickKey == QuickKeyEnum.F10)
@@ -602,9 +602,9 @@ namespace ECG
                             FileCollection fileList = new FileCollection() { item };
                             if (FileUtils.IsExportable(fileList, true))
                             {
-                                FileExporter fileToSftp = new FileExporter() { FileList = fileList, RetryQueueControl = this.retryQueue };
-                                fileToSftp.SendStatusHandler += this.OnExportStatus;
-                                fileToSftp.Start(StudySendTriggerEnum.AutoKey, true);
+                                FileExporter exporter = new FileExporter() { FileList = fileList, RetryQueueControl = this.retryQueue };
+                                exporter.SendStatusHandler += this.OnExportStatus;
+                                exporter.Start(StudySendTriggerEnum.AutoKey, true);
                             }
                         }
                         else

@@ -243,12 +243,12 @@ namespace ECG
             }
             else
             {
-                // isOut records that a printout was made, so the record's files are kept on disk
+                // isPrinted records that a printout was made, so the record's files are kept on disk
                 // below.
-                bool isOut = false;
+                bool isPrinted = false;
                 if (Settings.Default.autoKeyPrintOut)
                 {
-                    isOut = true;
+                    isPrinted = true;
                     PrintService print = new PrintService(true);
                     // The second argument is true only when auto-store is off.
                     print.Print(File, !Settings.Default.autoKeyStore);
@@ -274,7 +274,7 @@ namespace ECG
                 {
                     // Without export, the database row is dropped when auto-store is off. The
                     // files on disk are kept if they were just printed.
-                    DeleteCurrentRecord(false, !isOut);
+                    DeleteCurrentRecord(false, !isPrinted);
                 }
             }
 

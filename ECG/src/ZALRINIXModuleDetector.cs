@@ -120,7 +120,7 @@ namespace ECG
                 Queue<byte> queue = new Queue<byte>();
                 try
                 {
-                    int bytesToRead = 0;
+                    int bytesRead = 0;
                     Stopwatch stopwatch = new Stopwatch();
                     if (!serialPort.IsOpen)
                     {
@@ -129,14 +129,14 @@ namespace ECG
                     stopwatch.Start();
                     // Reads until at least 80 bytes arrive. Ending early because Stop was called
                     // leaves too few bytes, so the port fails.
-                    while (bytesToRead < _packetSize * 4 && _working)
+                    while (bytesRead < _packetSize * 4 && _working)
                     {
                         // Reads only what is waiting now. An empty buffer simply loops again until
                         // the stopwatch runs out.
                         byte[] buffer = new byte[serialPort.BytesToRead];
                         serialPort.Read(buffer, 0, buffer.Length);
                         buffer.ToList().ForEach(b => queue.Enqueue(b));
-                        bytesToRead += buffer.Length;
+                        bytesRead += buffer.Length;
                         // One second with fewer than 80 bytes counts as no module, as does any
                         // open or read error.
                         if (stopwatch.ElapsedMilliseconds > 1000) throw new TimeoutException();

@@ -14,26 +14,26 @@ namespace GDT
         /// </summary>
         public bool Save(string filename)
         {
-            GdtLine line0 = Lines.First() as GdtLine;
-            if (line0?.Id != GDT_FIELD_ID.FIELD_RECORD_ID)
+            GdtLine idLine = Lines.First() as GdtLine;
+            if (idLine?.Id != GDT_FIELD_ID.FIELD_RECORD_ID)
             {
                 ErrorCode = GDT_RECORD_ERROR.WRONG_FORMAT;
                 return false;
             }
             // Lines.First() and Lines.Last() throw on an empty record.
-            GdtLine line1 = Lines.Last() as GdtLine;
-            if(line1?.Id != GDT_FIELD_ID.FIELD_RECORD_END)
+            GdtLine endLine = Lines.Last() as GdtLine;
+            if(endLine?.Id != GDT_FIELD_ID.FIELD_RECORD_END)
             {
-                line1 = new GdtLine(GDT_FIELD_ID.FIELD_RECORD_END);
-                Lines.Add(line1);
+                endLine = new GdtLine(GDT_FIELD_ID.FIELD_RECORD_END);
+                Lines.Add(endLine);
             }
-            line1.SetContent(GetRecordCount(), 0);
+            endLine.SetContent(GetRecordCount(), 0);
 
             // Size is computed after the end line is updated, so that line's own length is
             // included.
             UpdateRecordSize();
-            GdtLine line2 = FindLine(GDT_FIELD_ID.FIELD_RECORD_LENGTH);
-            line2?.SetContent(Size, 7);
+            GdtLine lengthLine = FindLine(GDT_FIELD_ID.FIELD_RECORD_LENGTH);
+            lengthLine?.SetContent(Size, 7);
             StreamWriter writer = new StreamWriter(new FileStream(filename, FileMode.Create));
             foreach(GdtObject obj in Lines)
             {
@@ -103,12 +103,12 @@ namespace GDT
             // moved to the front as Save requires.
             if ((type >= (int)GDT_RECORD_ID.REQUEST_MASTER_DATA && type <= (int)GDT_RECORD_ID.CANCEL_REQUESTED_EXAM) || (type >= (int)GDT_RECORD_ID.TRANSMISSION_EXAM_DATA && type <= (int)GDT_RECORD_ID.DISPLAY_EXAM_DATA))
             {
-                GdtLine line2 = FindLine(GDT_FIELD_ID.FIELD_RECORD_ID);
-                if (line2 != null)
-                    Lines.Remove(line2);
-                line2 = new GdtLine(GDT_FIELD_ID.FIELD_RECORD_ID);
-                line2.SetContent(((int)id).ToString());
-                Lines.Insert(0, line2);
+                GdtLine idLine = FindLine(GDT_FIELD_ID.FIELD_RECORD_ID);
+                if (idLine != null)
+                    Lines.Remove(idLine);
+                idLine = new GdtLine(GDT_FIELD_ID.FIELD_RECORD_ID);
+                idLine.SetContent(((int)id).ToString());
+                Lines.Insert(0, idLine);
                 addRecordSizeLine();
                 return true;
             }
@@ -123,9 +123,9 @@ namespace GDT
             // check existed
             if (FindLine(GDT_FIELD_ID.FIELD_RECORD_LENGTH) == null)
             {
-                GdtLine line2 = new GdtLine(GDT_FIELD_ID.FIELD_RECORD_LENGTH);
-                line2.SetContent(0, 7);
-                Lines.Insert(1, line2);
+                GdtLine lengthLine = new GdtLine(GDT_FIELD_ID.FIELD_RECORD_LENGTH);
+                lengthLine.SetContent(0, 7);
+                Lines.Insert(1, lengthLine);
             }
         }
         /// <summary>

@@ -83,10 +83,10 @@ namespace ZALRINIX.Desktop
                 ECGSettings.HotLine2 = tb.Text;
             }
         }
-        private void SetHotlineReadOnly(bool yesNo)
+        private void SetHotlineReadOnly(bool readOnly)
         {
-            HotlineBox1.IsReadOnly = yesNo;
-            HotlineBox2.IsReadOnly = yesNo;
+            HotlineBox1.IsReadOnly = readOnly;
+            HotlineBox2.IsReadOnly = readOnly;
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -366,14 +366,14 @@ namespace ECG.FileFormat
 
         private void ShowWarning(string message)
         {
-            MessageWindow EMMessageBox = new MessageWindow
+            MessageWindow warningWindow = new MessageWindow
             {
                 Title = Properties.Resources.WARNING,
                 Message = message,
                 Image = MessageBoxImage.Exclamation,
                 Button = MessageWindowButton.OK
             };
-            EMMessageBox.ShowDialog();
+            warningWindow.ShowDialog();
         }
 
         private void TextBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)

@@ -457,9 +457,9 @@ namespace ECG
                 }
 
                 long remains = 500 - wavePick;
-                // The flags left in a record are (500 − offset) / 20. An offset of 250 leaves 12
-                // flags.
-                long take = Math.Min(count, remains / 20);
+                // The flags left in a record are (500 − offset) / 20, rounded up. An offset of 250
+                // leaves 13 flags, 12 to 24.
+                long take = Math.Min(count, (remains + 19) / 20);
 
                 Buffer.BlockCopy(read.data.IsPaceDetected, (int)(wavePick / 20) * sizeof(bool), paces, (int)(doneCell) * sizeof(bool), (int)(take) * sizeof(bool));
 

@@ -62,6 +62,15 @@ namespace ZALRINIX.Tests
             var second = ECGModule.DStore.GetWaveData(ECGModule.DStore.GetLastTimeStamp().AddSeconds(-3), 3).First(w => Array.IndexOf(w.Values[1], w.Values[1].Max()) >= 25);
             int peak = Array.IndexOf(second.Values[1], second.Values[1].Max());
             Assert.True(second.IsPaceDetected[(peak - 25) / 20]);
+            // Flags read from a sample off a flag boundary go on into the next second as read from its start.
+            Assert.True(TestEnvironment.WaitFor(() => ECGModule.DStore.GetSize() > 10));
+            long end = (ECGModule.DStore.GetSize() - 3) * 500;
+            for (long start = end - 6 * 500; start < end; start += 500)
+            {
+                ECGModule.DStore.GetPacemakerData(start, 50, out var aligned);
+                ECGModule.DStore.GetPacemakerData(start + 255, 26, out var offset);
+                Assert.Equal(aligned.Skip(12).Take(26), offset);
+            }
             ECGModule.Dispatcher.IsEnabledPacemaker = false;
 
             using var leadOff = DeviceStandIn.Module("--lead-off 0x105");

@@ -266,14 +266,20 @@ namespace ECG
                 if (!_sent || ++_timeout > 300) 
                 {
                     // The four greeting bytes are written one at a time with 1 ms gaps between
-                    // them.
-                    _com.Write(_hello, 0, 1); // 상태 메세지를 write 한다.
-                    System.Threading.Thread.Sleep(1);
-                    _com.Write(_hello, 1, 1); // 상태 메세지를 write 한다.
-                    System.Threading.Thread.Sleep(1);
-                    _com.Write(_hello, 2, 1); // 상태 메세지를 write 한다.
-                    System.Threading.Thread.Sleep(1);
-                    _com.Write(_hello, 3, 1); // 상태 메세지를 write 한다.
+                    // them. A failed write (device gone, write timeout) is dropped like a failed
+                    // read, so the timer goes on.
+                    try
+                    {
+                        _com.Write(_hello, 0, 1); // 상태 메세지를 write 한다.
+                        System.Threading.Thread.Sleep(1);
+                        _com.Write(_hello, 1, 1); // 상태 메세지를 write 한다.
+                        System.Threading.Thread.Sleep(1);
+                        _com.Write(_hello, 2, 1); // 상태 메세지를 write 한다.
+                        System.Threading.Thread.Sleep(1);
+                        _com.Write(_hello, 3, 1); // 상태 메세지를 write 한다.
+                    }
+                    catch (Exception)
+                    { }
 
                     _sent = true;
                     _timeout = 0;

@@ -47,9 +47,18 @@ namespace ZALRINIX.Tests
         [Fact]
         public void LiveAcquisitionFromModule()
         {
-            using var device = DeviceStandIn.Module("--hr 75 --version 3.7 --start-after 1 --pace");
             Settings.Default.waveCalFactor = 0;
             Load();
+            // A port whose device goes away before it answers: the greeting written to it again (every 3 s) fails, and
+            // acquisition goes on.
+            using (var gone = DeviceStandIn.OtherBytes())
+            {
+                Settings.Default.selectedPort = gone.Port;
+                Thread.Sleep(500);
+            }
+            Thread.Sleep(3500);
+
+            using var device = DeviceStandIn.Module("--hr 75 --version 3.7 --start-after 1 --pace");
             ECGModule.Dispatcher.IsEnabledPacemaker = true;
             Settings.Default.selectedPort = device.Port;
 

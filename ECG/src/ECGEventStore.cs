@@ -177,7 +177,10 @@ namespace ECG
 
         private void Close()
         {
-            _session.Dispose();
+            lock (_lockEraser)
+            {
+                _session.Dispose();
+            }
 
             _store.Dispose();
 
@@ -231,18 +234,21 @@ namespace ECG
             };
 
             // The key is advanced only after a successful upsert, so a failed write leaves no gap
-            // in the keys.
-            var stat = _session.Upsert(Interlocked.Read(ref _latestKey), input);
-
-            if (stat.IsCompletedSuccessfully)
+            // in the keys. The session is used by one thread at a time, under the pruning lock.
+            lock (_lockEraser)
             {
-                Interlocked.Increment(ref _latestKey);
+                var stat = _session.Upsert(Interlocked.Read(ref _latestKey), input);
 
-                // Pruning runs on a worker task, measured against this event's time rather than
-                // the clock.
-                Task.Factory.StartNew(DeleteOldData, input.TimeStamp);
+                if (stat.IsCompletedSuccessfully)
+                {
+                    Interlocked.Increment(ref _latestKey);
 
-                DataChanged?.Invoke();
+                    // Pruning runs on a worker task, measured against this event's time rather than
+                    // the clock.
+                    Task.Factory.StartNew(DeleteOldData, input.TimeStamp);
+
+                    DataChanged?.Invoke();
+                }
             }
         }
 
@@ -250,23 +256,29 @@ namespace ECG
         {
             // The record is changed in place and then upserted again; the key and its place in the
             // sequence stay the same.
-            var (stat, output) = _session.Read(key);
-
-            if (stat.Found)
+            lock (_lockEraser)
             {
-                output.data.UserEvent = eventData;
+                var (stat, output) = _session.Read(key);
 
-                _session.Upsert(key, output.data);
+                if (stat.Found)
+                {
+                    output.data.UserEvent = eventData;
+
+                    _session.Upsert(key, output.data);
+                }
             }
         }
 
         public void DeleteEvent(long key)
         {
-            var (stat, _) = _session.Read(key);
-
-            if (stat.Found)
+            lock (_lockEraser)
             {
-                _session.Delete(key);
+                var (stat, _) = _session.Read(key);
+
+                if (stat.Found)
+                {
+                    _session.Delete(key);
+                }
             }
         }
 
@@ -462,9 +474,12 @@ namespace ECG
 
             Interlocked.Exchange(ref _oldestKey, _latestKey);
 
-            for (long i = oldestKey; i < latestKey; i++)
+            lock (_lockEraser)
             {
-                var stat = _session.Delete(i);
+                for (long i = oldestKey; i < latestKey; i++)
+                {
+                    var stat = _session.Delete(i);
+                }
             }
         }
 

@@ -102,7 +102,6 @@ namespace ECG.BAL
             // floor of 125 once any new maximum is seen.
             if (_globalPeakWin < TIME2SEC)
             {
-                _learnFlag = false;
                 if (_xpHRasv > _localPeak)
                 {
                     _localPeak = _xpHRasv;
@@ -122,6 +121,8 @@ namespace ECG.BAL
                 }
                 _localPeak = 0;
                 _globalPeakWin = 0;
+                // Learning ends with the 2 s window.
+                _learnFlag = false;
             }
 
             // After 300 steps with no beat, history is cleared and the global peak halved; a

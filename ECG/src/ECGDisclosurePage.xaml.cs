@@ -675,6 +675,7 @@ namespace ECG
                 _channelNo = leadComboBox.SelectedIndex;
                 channel0.Label = Utils.LeadLabel(_channelNo);
                 channelLabel.Text = channel0.Label;
+                channel0.AutoGainDenominator = _channelNo > 5 ? 2 : 1;
                 ECGModule.Dispatcher.DispatchWaveData += OnWaveData;
                 ArrangeWaveControls();
                 Default.Save();

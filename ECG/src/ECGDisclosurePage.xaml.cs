@@ -488,6 +488,7 @@ namespace ECG
                 if (pWindow.Result != MessageBoxResult.OK)
                 {
                     autoButton.IsChecked = false;
+                    _quickKey = QuickKeyEnum.NONE;
                     return;
                 }
                 patientControl.UpdatePatientTitle(pWindow.Patient);
@@ -529,7 +530,8 @@ namespace ECG
                 }
                 else if (_quickKey == QuickKeyEnum.F11)
                 {
-                    // For F11, _quickKey is reset in OnExportStatus rather than here.
+                    // For F11, _quickKey is reset in OnExportStatus rather than here, unless
+                    // nothing is exported.
                     FileCollection itemToSend = new FileCollection() { item };
                     if (FileUtils.IsExportable(itemToSend, true))
                     {
@@ -540,6 +542,10 @@ namespace ECG
                         };
                         exporter.SendStatusHandler += OnExportStatus;
                         exporter.Start(StudySendTriggerEnum.MANUAL, false);
+                    }
+                    else
+                    {
+                        _quickKey = QuickKeyEnum.NONE;
                     }
                 }
                 else if (_quickKey == QuickKeyEnum.F10)

@@ -382,6 +382,8 @@ namespace ECG
             if (_recordTimer.Tag == null)
             {               
                 ECGModule.Recorder.DiscardBooking();
+                // No study follows, so no quick key is left for the next recording.
+                _quickKey = QuickKeyEnum.NONE;
             }
             _recordTimer.Tag = null;
         }
@@ -458,6 +460,10 @@ namespace ECG
                         fex.SendStatusHandler += OnExportStatus;
                         fex.RetryQueueControl = retryQueue;
                         fex.Start(StudySendTriggerEnum.AUTO_TRIGGER_KEY, false);
+                    }
+                    else
+                    {
+                        _quickKey = QuickKeyEnum.NONE;
                     }
 
                     return;

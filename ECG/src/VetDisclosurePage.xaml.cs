@@ -600,6 +600,7 @@ namespace ECG
                 if (window.Result != MessageBoxResult.OK)
                 {
                     autoButton.IsChecked = false;
+                    _quickKey = QuickKeyEnum.NONE;
                     return;
                 }
                 petControl.UpdatePetTitle(window.Pet);
@@ -665,6 +666,10 @@ namespace ECG
                         FileExporter exporter = new FileExporter { FileList = list, RetryQueueControl = retryQueue };
                         exporter.SendStatusHandler += OnExportStatus;
                         exporter.Start(StudySendTriggerEnum.AUTO_DIRECTLY, true);
+                    }
+                    else
+                    {
+                        _quickKey = QuickKeyEnum.NONE;
                     }
                 }
                 else if (_quickKey == QuickKeyEnum.F10)

@@ -494,8 +494,10 @@ namespace ECG
             {
                 // The tag holds "expired" only when recordTimer_Tick saw DoJob report the time
                 // over. A STOP press, a quick key pressed while recording, a cancelled pet dialog
-                // and ClearAllWaves all arrive here with a null tag.
+                // and ClearAllWaves all arrive here with a null tag. No study follows, so no quick
+                // key is left for the next recording.
                 ECGModule.Recorder.DiscardBooking();
+                _quickKey = QuickKeyEnum.NONE;
             }
 
             // Reset so the next recording starts unmarked.
@@ -565,14 +567,18 @@ namespace ECG
                 }
                 else if (_quickKey == QuickKeyEnum.F11)
                 {
-                    // _quickKey is left as F11 here; OnExportStatus reads it to decide on deletion
-                    // and then resets it.
+                    // _quickKey is left as F11 for an export; OnExportStatus reads it to decide on
+                    // deletion and then resets it.
                     FileCollection fileList = new FileCollection() {item};
                     if (FileUtils.IsExportable(fileList, true))
                     {
                         FileExporter exporter = new FileExporter() { FileList = fileList, RetryQueueControl = this.retryQueue };
                         exporter.SendStatusHandler += this.OnExportStatus;
                         exporter.Start(StudySendTriggerEnum.QuickKey, true);
+                    }
+                    else
+                    {
+                        _quickKey = QuickKeyEnum.NONE;
                     }
                 }
                 else if (_quickKey == QuickKeyEnum.F10)
@@ -996,8 +1002,8 @@ namespace ECG
         public void ProcessF9Key()
         {
             // The key is stored before toggling because toggling runs the Checked or Unchecked
-            // handler at once. Pressed during a recording, it stops and discards that recording.
-            // The value then stays until OnRecordCompleted (F12) or OnExportStatus clears it.
+            // handler at once. Pressed during a recording, it stops and discards that recording,
+            // and the discard clears the value.
             _quickKey = QuickKeyEnum.F9;
             autoButton.IsChecked = !autoButton.IsChecked;
         }

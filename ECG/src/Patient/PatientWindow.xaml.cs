@@ -564,7 +564,9 @@ namespace ECG.Patient
 
                 if (Settings.Default.generalWeightUnit == (int)WeightEnum.Pound && weight != -1)
                 {
-                    return CommonLibs.Utils.pound2kg(weight);
+                    // Rounded to the two decimals that the kilogram text shows, so the pound text
+                    // of a stored weight reads back as that weight.
+                    return Math.Round(CommonLibs.Utils.pound2kg(weight), 2);
                 }
 
                 return weight;
@@ -899,7 +901,13 @@ namespace ECG.Patient
             else
             {
                 // In reanalysis mode this button saves the form and closes with Result None, which
-                // lets callers tell it apart from OK and Cancel.
+                // lets callers tell it apart from OK and Cancel. An ID changed to one that another
+                // record holds is refused, as OK refuses it.
+                if (_patient.PatientId != textBoxID.Text && SecureSQLite3Interface.GetInstance().IsExistSameID(textBoxID.Text))
+                {
+                    ShowErrorMessage();
+                    return;
+                }
                 FillPatientInfoFromForm();
                 SecureSQLite3Interface.GetInstance().UpdateRecord(_patient);
                 Result = MessageBoxResult.None;

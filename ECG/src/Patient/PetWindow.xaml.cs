@@ -503,10 +503,11 @@ namespace ECG.Patient
                 if (Properties.Settings.Default.generalWeightUnit == (int)WeightEnum.Pound) // kg, 1: pound
                 {
                     // The -1 marker is passed through as is so that "not set" is never converted
-                    // into a pound value.
+                    // into a pound value. The kilograms are rounded to the two decimals that the
+                    // kilogram text shows, so the pound text of a stored weight reads back as it.
                     if (weight != -1)
                     {
-                        return Utils.pound2kg(weight);
+                        return Math.Round(Utils.pound2kg(weight), 2);
                     }
                 }
                 return weight;

@@ -181,12 +181,12 @@ namespace ECG.Print
 				case 631://left atrial enlargement
 					return GetImage("lae");
 				case 641://LVH LIFT VENTRICULAR HYPERTROPHY
-					return GetImage("bvh");
+					return GetImage("lvh");
 				case 650://right vestricular hypertrophy
 				case 651://RVH and STENOSIS
 					return GetImage("rvh");
 				case 661://both ventricle hypertrophy
-					return GetImage("lvh");
+					return GetImage("bvh");
 				case 711://ANTEROSEPTAL MYOCARDIAL INFARCTION ACUTE
 				case 721://ANTEROSEPTAL MYOCARDIAL INFARCTION EVOLVING
 				case 731://ANTEROSEPTAL MYOCARDIAL INFARCTION OLD OR HEALED

@@ -345,13 +345,19 @@ namespace ECG.Print
                 // driver dialog edits the converted user-default DEVMODE in place. Mode 14 is the
                 // bitwise OR of the three DM_ flags named beside the call: read the input buffer,
                 // show the prompt, write the output buffer.
-                DocumentProperties(
+                // A confirmed dialog (IDOK, 1) becomes the queue's user print ticket, which
+                // PrintService prints with.
+                if (DocumentProperties(
                     ((HwndSource)PresentationSource.FromVisual(this)).Handle,
                     IntPtr.Zero,
                     printQueue.Name,
                     p,
                     p,
-                    14); //DM_IN_BUFFER | DM_IN_PROMPT | DM_OUT_BUFFER
+                    14) == 1) //DM_IN_BUFFER | DM_IN_PROMPT | DM_OUT_BUFFER
+                {
+                    printQueue.UserPrintTicket = ptConvert.ConvertDevModeToPrintTicket((byte[])dm.Target);
+                    printQueue.Commit();
+                }
 
                 // Free runs only when the call above does not throw. An exception leaves the
                 // handle pinned, because the catch below swallows it without freeing.

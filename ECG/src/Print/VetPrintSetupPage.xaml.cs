@@ -347,9 +347,13 @@ namespace ECG.Print
                 System.Runtime.InteropServices.GCHandle hDevMode = System.Runtime.InteropServices.GCHandle.Alloc(converter.ConvertPrintTicketToDevMode(printTicket, System.Printing.Interop.BaseDevModeType.UserDefault), System.Runtime.InteropServices.GCHandleType.Pinned);
                 IntPtr pDevModeInput = hDevMode.AddrOfPinnedObject();
                 // Passing the same pointer as input and output lets the driver dialog edit the
-                // DEVMODE in place; the result stays in the pinned buffer and is not written back
-                // to the print ticket or to settings.
-                DocumentProperties(((System.Windows.Interop.HwndSource)PresentationSource.FromVisual(this)).Handle, IntPtr.Zero, printQueue.Name, pDevModeInput, pDevModeInput, 14);
+                // DEVMODE in place; a confirmed dialog (IDOK, 1) becomes the queue's user print
+                // ticket, which PrintService prints with.
+                if (DocumentProperties(((System.Windows.Interop.HwndSource)PresentationSource.FromVisual(this)).Handle, IntPtr.Zero, printQueue.Name, pDevModeInput, pDevModeInput, 14) == 1)
+                {
+                    printQueue.UserPrintTicket = converter.ConvertDevModeToPrintTicket((byte[])hDevMode.Target);
+                    printQueue.Commit();
+                }
 
                 // If DocumentProperties or anything before it throws, control jumps to the empty
                 // catch and this Free is skipped, leaving the buffer pinned.

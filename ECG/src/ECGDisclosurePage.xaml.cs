@@ -790,7 +790,8 @@ namespace ECG
         }
         private void userEventGrid_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Delete)
+            // Delete in the event's TextBox deletes a character, not the event.
+            if (e.Key == Key.Delete && e.OriginalSource is not TextBox)
             {
                 if (userEventGrid.SelectedItem is ECGEventLabel eventLabel)
                 {

@@ -968,8 +968,8 @@ namespace ECG
         private void userEventGrid_KeyDown(object sender, KeyEventArgs e)
         {
             // This handler is wired to PreviewKeyDown, so Delete also arrives here while a cell's
-            // TextBox has focus.
-            if (e.Key == Key.Delete && userEventGrid.SelectedItem is ECGEventLabel label)
+            // TextBox has focus; there it deletes a character, not the event.
+            if (e.Key == Key.Delete && e.OriginalSource is not System.Windows.Controls.TextBox && userEventGrid.SelectedItem is ECGEventLabel label)
             {
                 ECGModule.EStore.DeleteEvent(label.Key);
                 UpdateDisclosureView();

@@ -3825,6 +3825,15 @@ namespace ECG.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The file could not be saved..
+        /// </summary>
+        internal static string SAVEFAIL {
+            get {
+                return ResourceManager.GetString("SAVEFAIL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Searching.
         /// </summary>
         internal static string SEARCHING {
@@ -4244,6 +4253,15 @@ namespace ECG.Properties {
         internal static string WORKLIST {
             get {
                 return ResourceManager.GetString("WORKLIST", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to This file cannot be read..
+        /// </summary>
+        internal static string WRONGFILE {
+            get {
+                return ResourceManager.GetString("WRONGFILE", resourceCulture);
             }
         }
         

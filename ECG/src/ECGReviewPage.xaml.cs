@@ -423,9 +423,10 @@ namespace ECG
 
                 using (var fs = System.IO.File.OpenRead(study.FileName))
                 {
-                    ((FileFormat.FileCommons)_studyFiles[viewNo]).ReadStream(fs);
-                    return true;
+                    if (((FileFormat.FileCommons)_studyFiles[viewNo]).ReadStream(fs)) return true;
                 }
+                _studyFiles[viewNo] = null;
+                return false;
             }
             catch (Exception)
             {
@@ -847,7 +848,13 @@ namespace ECG
             // combo boxes were filled.
             var study = viewNo == 0 ? Collection.ElementAt(index) : CollectionResting.ElementAt(index);
 
-            if (!ReadStudyFile(viewNo, study)) return;
+            // A study that cannot be read leaves its view empty, not showing the previous study.
+            if (!ReadStudyFile(viewNo, study))
+            {
+                ClearGrid(_viewGrids[viewNo]);
+                FileFormat.FileUtils.ShowFileWarning(Properties.Resources.WRONGFILE);
+                return;
+            }
 
             ClearGrid(_viewGrids[viewNo]);
             AddWaveControls(viewNo);
@@ -1526,7 +1533,7 @@ namespace ECG
 
             // Same index mapping as in fileComboBox_SelectionChanged.
             var study = viewNo == 0 ? Collection.ElementAt(file1ComboBox.SelectedIndex) : CollectionResting.ElementAt(file2ComboBox.SelectedIndex);
-            FileFormat.FileUtils.UpdateDoctorComment(study.FileName, _commentBoxes[viewNo].Text);
+            if (!FileFormat.FileUtils.UpdateDoctorComment(study.FileName, _commentBoxes[viewNo].Text)) FileFormat.FileUtils.ShowFileWarning(Properties.Resources.SAVEFAIL);
         }
 
         private void arrhythmiaEventGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)

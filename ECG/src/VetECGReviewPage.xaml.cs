@@ -480,9 +480,10 @@ namespace ECG
 
                 using (var fs = System.IO.File.OpenRead(study.FileName))
                 {
-                    ((FileFormat.FileCommons)_studyFiles[viewNo]).ReadStream(fs);
-                    return true;
+                    if (((FileFormat.FileCommons)_studyFiles[viewNo]).ReadStream(fs)) return true;
                 }
+                _studyFiles[viewNo] = null;
+                return false;
             }
             catch (Exception)
             {
@@ -1107,7 +1108,13 @@ namespace ECG
             // combo boxes were filled.
             var study = viewNo == 0 ? Collection.ElementAt(index) : CollectionResting.ElementAt(index);
 
-            if (!ReadStudyFile(viewNo, study)) return;
+            // A study that cannot be read leaves its view empty, not showing the previous study.
+            if (!ReadStudyFile(viewNo, study))
+            {
+                ClearGrid(_viewGrids[viewNo]);
+                FileFormat.FileUtils.ShowFileWarning(Properties.Resources.WRONGFILE);
+                return;
+            }
 
             ClearGrid(_viewGrids[viewNo]);
             switch (ViewMode)
@@ -1827,7 +1834,7 @@ namespace ECG
             var index = viewNo == 0 ? file1ComboBox.SelectedIndex : file2ComboBox.SelectedIndex;
             // Same index mapping as in fileComboBox_SelectionChanged.
             var study = viewNo == 0 ? Collection.ElementAt(index) : CollectionResting.ElementAt(index);
-            FileFormat.FileUtils.UpdateDoctorComment(study.FileName, commentBox.Text);
+            if (!FileFormat.FileUtils.UpdateDoctorComment(study.FileName, commentBox.Text)) FileFormat.FileUtils.ShowFileWarning(Properties.Resources.SAVEFAIL);
         }
 
         private void arrhythmiaEventGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -87,12 +87,14 @@ namespace ZALRINIX.Tests
         {
             foreach (var path in new[] { StudyFileTests.WriteResting(TestEnvironment.NewFolder()), WriteLongterm() })
             {
-                FileUtils.UpdateDoctorComment(path, "sinus rhythm");
+                Assert.True(FileUtils.UpdateDoctorComment(path, "sinus rhythm"));
 
                 FileCommons file = path.EndsWith(".ekgx") ? StudyFileTests.Read<RestingFile>(path) : StudyFileTests.Read<LongtermFile>(path);
                 Assert.False(file.IsVet());
                 Assert.Equal(("Berg", "sinus rhythm"), (file.GetPatientInfo().LastName, file.GetPatientInfo().Comment));
             }
+            // A comment that cannot be saved is reported to the review page.
+            Assert.False(FileUtils.UpdateDoctorComment(Path.Combine(TestEnvironment.NewFolder(), "gone.ekgx"), "sinus rhythm"));
         }
     }
 }

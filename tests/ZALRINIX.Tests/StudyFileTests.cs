@@ -189,7 +189,12 @@ namespace ZALRINIX.Tests
             patient.Comment = "not taken";
             foreach (var study in db.ReadStudyCollection(patient.Key, DateFormatEnum.YYYYMMDD))
             {
-                FileUtils.UpdatePatientInfo(study.FileName, patient, false);
+                Assert.True(FileUtils.UpdatePatientInfo(study.FileName, patient, false));
+            }
+            // A file another program holds is not updated, and the bulk update is told so.
+            using (new FileStream(paths[0], FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.False(FileUtils.UpdatePatientInfo(paths[0], patient, false));
             }
 
             foreach (var path in paths)

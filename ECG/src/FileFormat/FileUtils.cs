@@ -126,10 +126,10 @@ namespace ECG.FileFormat
         /// <summary>
         /// 医師コメントの更新
         /// </summary>
-        public static void UpdateDoctorComment(string filePath, string comment)
+        public static bool UpdateDoctorComment(string filePath, string comment)
         {
-            // The file is rewritten while the read stream is still open; any error, including a
-            // sharing conflict, is swallowed and the file is left as it was or partly written.
+            // ReadStream closes the read stream before the file is rewritten; any error returns
+            // false and the file is left as it was or partly written.
             try
             {
                 using (var fs = File.OpenRead(filePath))
@@ -153,9 +153,11 @@ namespace ECG.FileFormat
                         longterm.WriteStream(File.OpenWrite(filePath), longterm.IsVet());
                     }
                 }
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
         #endregion
@@ -442,13 +444,15 @@ namespace ECG.FileFormat
             // The progress window only appears for more than 30 files, and the same test decides
             // whether to close it.
             if (list.Count > 30) progress.Show();
+            var saved = true;
             foreach (var file in list)
             {
-                // Each file is updated alone and failures are swallowed, so one bad file does not
-                // stop the rest.
-                UpdatePatientInfo(file.FileName, info, mandatoryOnly);
+                // Each file is updated alone, so one bad file does not stop the rest; a failure is
+                // reported once at the end.
+                saved &= UpdatePatientInfo(file.FileName, info, mandatoryOnly);
             }
             if (list.Count > 30) progress.Close();
+            if (!saved) ShowFileWarning(Properties.Resources.SAVEFAIL);
         }
 
         /// <summary>
@@ -466,11 +470,27 @@ namespace ECG.FileFormat
             var list = ECGModule.DB.ReadStudyCollection(info.Key, ECGSettings.DateFormat);
             // Same 30-file threshold as the patient version.
             if (list.Count > 30) progress.Show();
+            var saved = true;
             foreach (var file in list)
             {
-                UpdatePetInfo(file.FileName, info, mandatoryOnly);
+                saved &= UpdatePetInfo(file.FileName, info, mandatoryOnly);
             }
             if (list.Count > 30) progress.Close();
+            if (!saved) ShowFileWarning(Properties.Resources.SAVEFAIL);
+        }
+
+        /// <summary>
+        /// ファイルを保存または読み込みできなかったことを知らせる
+        /// </summary>
+        public static void ShowFileWarning(string message)
+        {
+            new MessageWindow()
+            {
+                Title = Properties.Resources.WARNING,
+                Message = message,
+                Image = MessageBoxImage.Warning,
+                Button = MessageWindowButton.OK,
+            }.ShowDialog();
         }
 
         /// <summary>
@@ -478,7 +498,7 @@ namespace ECG.FileFormat
         /// </summary>
         /// <param name="filePath">ファイルパス</param>
         /// <param name="info">変更する患者情報</param>
-        public static void UpdatePatientInfo(string filePath, PatientInfo info, bool mandatoryOnly)
+        public static bool UpdatePatientInfo(string filePath, PatientInfo info, bool mandatoryOnly)
         {
             try
             {
@@ -519,9 +539,11 @@ namespace ECG.FileFormat
                         longterm.WriteStream(File.OpenWrite(filePath), false);
                     }
                 }
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
 
@@ -530,7 +552,7 @@ namespace ECG.FileFormat
         /// </summary>
         /// <param name="filePath">ファイルパス</param>
         /// <param name="info">変更するペット情報</param>
-        public static void UpdatePetInfo(string filePath, PetInfo info, bool mandatoryOnly)
+        public static bool UpdatePetInfo(string filePath, PetInfo info, bool mandatoryOnly)
         {
             try
             {
@@ -568,9 +590,11 @@ namespace ECG.FileFormat
                         longterm.WriteStream(File.OpenWrite(filePath), isVet: true);
                     }
                 }
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
         #endregion
